@@ -61,21 +61,21 @@ public static class HealthCommand
         }.Max(popisek => popisek.Length) + 2;
 
         Line(width, Strings.HealthLastBackup, health.LastBackup, health.SinceBackup,
-            health.LastBackupOutcome == HistoryOutcome.Failure
+            health.LastBackupOutcome == HistoryOutcome.Failed
                 ? Strings.HealthFailed : health.LastBackupWhat);
         Line(width, Strings.HealthLastVerify, health.LastVerify, health.SinceVerify,
             health.LastVerifyOutcome switch
             {
-                HistoryOutcome.Success => Strings.HealthNoProblems,
-                HistoryOutcome.Warning => Strings.HealthProblems(health.LastVerifyProblems),
-                HistoryOutcome.Failure => Strings.HealthFailed,
+                HistoryOutcome.Succeeded => Strings.HealthNoProblems,
+                HistoryOutcome.FoundProblems => Strings.HealthProblems(health.LastVerifyProblems),
+                HistoryOutcome.Failed => Strings.HealthFailed,
                 _ => string.Empty,
             });
         // The boot-test age is computed here against the current time because the health result
         // carries none for it.
         Line(width, Strings.HealthLastBootTest, health.LastBootTest,
             health.LastBootTest.HasValue ? DateTimeOffset.UtcNow - health.LastBootTest.Value : null,
-            health.LastBootTestOutcome == HistoryOutcome.Failure
+            health.LastBootTestOutcome == HistoryOutcome.Failed
                 ? Strings.HealthFailed : string.Empty);
 
         // Shown only when a backup exists, so an empty history does not claim an unverified

@@ -32,10 +32,10 @@ internal static class PoskozenaZaloha
             cislo =>
             {
                 var oddil = bod.Disk.Partitions.FirstOrDefault(p => p.Number == cislo);
-                // Every partition gets its own read-back stream. leaveOpen keeps the reader from
+                // Every partition gets its own read-back stream. ownsDisk: false keeps the reader from
                 // disposing that stream. A partition number missing from the snapshot gives no
                 // reader.
-                return oddil is null ? null : new PartitionReader(cil.OpenReadBack(), oddil.Offset, oddil.Length, leaveOpen: true);
+                return oddil is null ? null : new PartitionReader(cil.OpenReadBack(), oddil.Offset, oddil.Length, ownsDisk: false);
             });
     }
 

@@ -101,6 +101,54 @@ public sealed class BlockCodec : IDisposable
         }
     }
 
+    /// <summary>
+    /// The inverse of <see cref="Encode"/>: checks the tag, unpacks the payload into
+    /// <paramref name="destination"/> and returns its length. A body that is short, of an unknown
+    /// codec, fails its fingerprint or does not fit throws <see cref="InvalidDataException"/>; a
+    /// failed GCM tag throws <see cref="CryptographicException"/>.
+    /// </summary>
+    public int Decode(ReadOnlySpan<byte> stored, ChunkId id, Span<byte> destination)
+    {
+        if (stored.Length < Overhead || stored[0] > (byte)BlockEncoding.Zstd)
+            throw new InvalidDataException("The stored block is too short or of an unknown codec.");
+
+        var payload = stored[1..^TagSize];
+        byte[]? plain = null;
+        try
+        {
+            if (_cipher is null)
+            {
+                Span<byte> expected = stackalloc byte[TagSize];
+                Otisk(payload, expected);
+                if (!expected.SequenceEqual(stored[^TagSize..]))
+                    throw new InvalidDataException("The stored block does not match its fingerprint.");
+            }
+            else
+            {
+                Span<byte> nonce = stackalloc byte[NonceSize];
+                DeriveNonce(id, nonce);
+                plain = ArrayPool<byte>.Shared.Rent(payload.Length);
+                _cipher.Decrypt(nonce, payload, stored[^TagSize..], plain.AsSpan(0, payload.Length));
+                payload = plain.AsSpan(0, payload.Length);
+            }
+
+            if ((BlockEncoding)stored[0] == BlockEncoding.Raw)
+                return CopyRaw(payload, destination);
+            return _decompressor.TryUnwrap(payload, destination, out var written)
+                ? written
+                : throw new InvalidDataException("The restored block does not fit the destination.");
+        }
+        catch (Exception e) when (e is ArgumentException or ZstdException)
+        {
+            throw new InvalidDataException("The stored block cannot be restored.", e);
+        }
+        finally
+        {
+            if (plain is not null)
+                ArrayPool<byte>.Shared.Return(plain);
+        }
+    }
+
     private static void Otisk(ReadOnlySpan<byte> data, Span<byte> destination)
     {
         Span<byte> hash = stackalloc byte[32];

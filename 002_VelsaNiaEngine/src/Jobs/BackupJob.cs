@@ -133,5 +133,5 @@ public sealed record BackupJob
     /// LastRun wins over Created, so after any run the creation time no longer affects scheduling.
     /// </summary>
     private DateTime? Odkdy()
-        => !Enabled || Schedule.Kind == ScheduleKind.Manualni ? null : LastRun ?? Created;
+        => !Enabled || Schedule.Kind == ScheduleKind.Manual ? null : LastRun ?? Created;
 }

@@ -5,19 +5,6 @@ using VelsaNia.Engine.Resources;
 
 namespace VelsaNia.Engine.Jobs
 {
-    /// <summary>How a run ended.</summary>
-    public enum RunOutcome
-    {
-        /// <summary>Finished without errors.</summary>
-        Ok,
-
-        /// <summary>Finished, but with the errors listed in <see cref="RunRecord.Message"/>.</summary>
-        Warnings,
-
-        /// <summary>Did not run, or stopped before it was done.</summary>
-        Failed,
-    }
-
     /// <summary>
     /// What one finished run left of itself: its duration, how it ended and how it left the cloud. What holds over
     /// many runs is what <see cref="PlanStats"/> makes of these.

@@ -165,10 +165,10 @@ public sealed record RunStatus
     /// <summary>What the status icon should show for it.</summary>
     public TrayState Tray(DateTime now) => State switch
     {
-        RunState.Running => StalledSince(now) is null ? TrayState.Active : TrayState.Stalled,
+        RunState.Running => StalledSince(now) is null ? TrayState.Running : TrayState.Stalled,
         _ when IsPaused(now) => TrayState.Paused,
         RunState.Ok => TrayState.Ok,
-        RunState.Failed or RunState.NoSlot => TrayState.Failed,
+        RunState.Failed or RunState.Cancelled => TrayState.Failed,
         _ => TrayState.Idle,
     };
 
@@ -335,7 +335,7 @@ public sealed record RunStatus
             Message = null,
         }).Write();
 
-    /// <summary>A run ended. <paramref name="state" /> is <see cref="RunState.Ok" />, <see cref="RunState.Failed" /> or <see cref="RunState.NoSlot" />.</summary>
+    /// <summary>A run ended. <paramref name="state" /> is <see cref="RunState.Ok" />, <see cref="RunState.Failed" /> or <see cref="RunState.Cancelled" />.</summary>
     public static void Finished(RunState state, string job, string what, string message)
     {
         // A pause or the quiet window survive a run; the rest describes the run, so it goes.

@@ -77,7 +77,7 @@ public sealed class BootTestOperation
                 var table = snapshot.Disk.ToPartitionTable();
                 // The image is disposed before the host boots it, so the virtualizer gets a closed
                 // file.
-                using (var disk = new ImageDiskTarget(imagePath, table, snapshot.Disk.SizeBytes, dynamic: true))
+                using (var disk = new ImageDiskTarget(imagePath, table, snapshot.Disk.SizeBytes))
                     new DiskRestoreOperation(_repository).Run(snapshot, disk, restoring, cancellationToken);
 
                 var firmware = FirmwareFor(snapshot.Disk);

@@ -228,10 +228,10 @@ public sealed class DiskBackupOperation
     {
         try
         {
-            // ownsUnderlying is true, so disposing the partition reader also closes the device
+            // ownsDisk is true, so disposing the partition reader also closes the device
             // handle opened here.
             using var reader = new PartitionReader(_platform.OpenReader(disk.DevicePath),
-                partition.Offset, partition.Length, ownsUnderlying: true);
+                partition.Offset, partition.Length, ownsDisk: true);
             // The parsed map is discarded; BackupOfflineFileSystem opens and reads it again. Both
             // reads have to succeed against the same idle device.
             NtfsVolume.Open(reader).ReadAllocationMap();
@@ -249,7 +249,7 @@ public sealed class DiskBackupOperation
         DateTimeOffset timestamp, Action<BackupProgress>? progress, CancellationToken cancellationToken)
     {
         using var reader = new PartitionReader(_platform.OpenReader(disk.DevicePath),
-            partition.Offset, partition.Length, ownsUnderlying: true);
+            partition.Offset, partition.Length, ownsDisk: true);
         var ntfs = NtfsVolume.Open(reader);
         var extents = ntfs.ReadAllocationMap();
 
@@ -276,7 +276,7 @@ public sealed class DiskBackupOperation
         DateTimeOffset timestamp, Action<BackupProgress>? progress, CancellationToken cancellationToken)
     {
         using var reader = new PartitionReader(_platform.OpenReader(disk.DevicePath),
-            partition.Offset, partition.Length, ownsUnderlying: true);
+            partition.Offset, partition.Length, ownsDisk: true);
 
         var header = new SnapshotHeader
         {

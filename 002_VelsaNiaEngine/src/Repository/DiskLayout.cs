@@ -67,14 +67,14 @@ public sealed record DiskLayout
     public PartitionTable ToPartitionTable()
     {
         // Ordering by offset gives the table partitions in disk order whatever order the manifest
-        // lists them in; an unknown role string becomes Other rather than failing.
+        // lists them in; an unknown role string becomes Unknown rather than failing.
         List<PartitionInfo> partitions = Partitions
             .OrderBy(p => p.Offset)
             .Select(p => new PartitionInfo(
                 p.Number,
                 p.Offset,
                 p.Length,
-                Enum.TryParse<PartitionRole>(p.Role, ignoreCase: true, out PartitionRole role) ? role : PartitionRole.Other,
+                Enum.TryParse<PartitionRole>(p.Role, ignoreCase: true, out PartitionRole role) ? role : PartitionRole.Unknown,
                 p.TypeId,
                 p.PartitionId,
                 p.Name,
@@ -92,7 +92,7 @@ public sealed record DiskLayout
     }
 
     /// <summary>Tabulka částí pořízená ze živého disku.</summary>
-    public static DiskLayout From(DiskInfo disk, long volumeOffset)
+    public static DiskLayout From(DiskInfo disk, long volumeOffset = -1)
     {
         // A null disk throws here instead of inside the partition projection.
         ArgumentNullException.ThrowIfNull(disk);

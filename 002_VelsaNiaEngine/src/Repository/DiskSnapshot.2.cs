@@ -106,7 +106,7 @@ public static class SystemVolumeGroup
         var parts = boot
             .Select(p => (p.Partition.Offset, Part: new DiskSnapshotPart(
                 p.Partition.Number, p.Kind.ToString(), p.Backup.SnapshotId)))
-            .Append((plan.Volume.Offset, new DiskSnapshotPart(
+            .Append((plan.Volume.Offset, Part: new DiskSnapshotPart(
                 plan.Volume.Number, "FileSystem", volumeSnapshotId)))
             .OrderBy(x => x.Offset)
             .Select(x => x.Part)

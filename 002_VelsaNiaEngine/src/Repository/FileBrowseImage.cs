@@ -119,7 +119,7 @@ public static class FileBrowseImage
         {
             // The target is disposed before returning, so the image is closed when its path is
             // handed out, and before the catch deletes it.
-            using (var target = new ImageDiskTarget(path, plan.Disk.ToPartitionTable(), plan.Disk.SizeBytes, vhdx: true))
+            using (var target = new ImageDiskTarget(path, plan.Disk.ToPartitionTable(), plan.Disk.SizeBytes))
                 new DiskRestoreOperation(repository).Run(plan, target, progress, cancellationToken);
             return path;
         }

@@ -40,7 +40,7 @@ public sealed record RepositoryGlance
     /// repository, otherwise back it up or verify it, depending on the verdict of
     /// <see cref="Health"/>.
     /// </summary>
-    public HealthAction Action => !Exists ? (Path.Length == 0 ? HealthAction.Add : HealthAction.Reconnect)
+    public HealthAction Action => !Exists ? (Path.Length == 0 ? HealthAction.CreateRepository : HealthAction.FindRepository)
         : Health.Verdict switch
         {
             HealthVerdict.NeverBackedUp or HealthVerdict.LastBackupFailed or HealthVerdict.Healthy => HealthAction.Backup,

@@ -123,7 +123,7 @@ public sealed record RepositoryHealth
 
         // Problems from a verification outrank a failed backup, even when the failed backup is
         // newer.
-        if (health.LastVerifyOutcome is HistoryOutcome.Issues or HistoryOutcome.Failed)
+        if (health.LastVerifyOutcome is HistoryOutcome.FoundProblems or HistoryOutcome.Failed)
             return HealthVerdict.HasProblems;
         if (health.LastBackupOutcome is HistoryOutcome.Failed)
             return HealthVerdict.LastBackupFailed;
@@ -132,7 +132,7 @@ public sealed record RepositoryHealth
         var basis = health.LastVerify;
         // Only a completed boot-test counts; a failed one neither refreshes nor stands in for a
         // verification.
-        if (health.LastBootTestOutcome is HistoryOutcome.Completed
+        if (health.LastBootTestOutcome is HistoryOutcome.Succeeded
             && health.LastBootTest is { } bootTest
             && (basis is null || bootTest > basis))
         {

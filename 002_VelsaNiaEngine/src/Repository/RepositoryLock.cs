@@ -3,21 +3,6 @@ using System.Collections.Immutable;
 namespace VelsaNia.Engine.Repository;
 
 /// <summary>
-/// Co od repozitáře proces chce.
-/// </summary>
-public enum RepositoryAccess
-{
-    /// <summary>Čtení: prohlížení snímků, obnova. Nikdy nepřidává data.</summary>
-    Read,
-
-    /// <summary>Přidávání bloků a nových snímků. Vylučuje jiný zápis, čtení ne.</summary>
-    Write,
-
-    /// <summary>Úklid. Vyloučí čtení i jiný zápis.</summary>
-    Exclusive,
-}
-
-/// <summary>
 /// Zámek repozitáře podle PLAN.md §6: ve složce <c>locks</c> drží soubory
 /// <c>zapis.lock</c> a <c>cteni.lock</c> otevřené s omezeným sdílením.
 /// Zámky drží operační systém, takže je po pádu procesu uvolní sám.

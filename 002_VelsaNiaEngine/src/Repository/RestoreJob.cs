@@ -87,7 +87,7 @@ public static class RestoreJob
         }
 
         // Planning comes first, before the target is opened: if the geometry does not fit, it overwrites nothing.
-        DiskSnapshot plan = request.Target == RestoreTarget.VolumeToDisk
+        DiskSnapshot plan = request.Target == RestoreTarget.VolumeToEmptyDisk
             ? VolumeOnEmptyDisk.Plan(VolumeHeader(repository, request.SnapshotId),
                 SnapshotManifest.ReadDiskLayout(repository.Layout.SnapshotFile(request.SnapshotId)), disk)
             : repository.ListDiskSnapshots().FirstOrDefault(
@@ -105,11 +105,11 @@ public static class RestoreJob
 
         // A damaged range whose partition number is not in the plan gets a null reader, so
         // DamageReport receives no data for it. Each reader shares target's read-back stream
-        // through leaveOpen, and target is disposed only when Run returns.
+        // without owning it, and target is disposed only when Run returns.
         IReadOnlyList<DamagedPart>? damaged = damage.Any
             ? DamageReport.Build(damage.Ranges,
                 cislo => plan.Disk.Partitions.FirstOrDefault(p => p.Number == cislo) is { } p2
-                    ? new PartitionReader(target.OpenReadBack(), p2.Offset, p2.Length, leaveOpen: true)
+                    ? new PartitionReader(target.OpenReadBack(), p2.Offset, p2.Length, ownsDisk: false)
                     : null)
             : null;
         // Parts counts the parts the operation restored. It is taken from the result, not from the

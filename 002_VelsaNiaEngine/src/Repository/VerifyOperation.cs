@@ -165,7 +165,7 @@ public sealed class VerifyOperation
             // A failed deep check is recorded as well. ProblemsFound is the exact total, not the
             // capped list length.
             RepositoryHistory.Record(_repository.Layout, HistoryEventKind.Verify,
-                result.IsHealthy ? HistoryOutcome.Success : HistoryOutcome.Failed,
+                result.IsHealthy ? HistoryOutcome.Succeeded : HistoryOutcome.Failed,
                 _repository.Layout.Root, problems: result.ProblemsFound,
                 bytesProcessed: result.BytesRead, duration: result.Elapsed);
         }

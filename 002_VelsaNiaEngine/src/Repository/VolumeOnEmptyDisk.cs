@@ -39,13 +39,14 @@ public static class VolumeOnEmptyDisk
         // A zero-byte volume still gets 1 MiB. A 1,000,000,000-byte volume becomes 954 MiB, which
         // is 1,000,341,504 bytes.
         var partition = new PartitionLayout(
-            Index: 1,
+            Number: 1,
             Offset: PartitionOffset,
             Length: Math.Max(Alignment, RoundUp(volume.VolumeBytes, Alignment)),
             Role: PartitionTypes.RoleOf(type).ToString(),
             TypeId: type.ToString(),
-            StorageId: Guid.NewGuid(),
-            Name: gpt ? original?.Name : null
+            PartitionId: Guid.NewGuid(),
+            Name: gpt ? original?.Name : null,
+            IsBootable: false
         );
 
         // The envelope reuses the volume backup's Id, and its single part names that same backup

@@ -290,7 +290,7 @@ public sealed class DiskCloneOperation
 				}
 
 				overeno += kus.Delka;
-				progress?.Invoke(new DiskCloneProgress(oddilu, oddilu, posledniOddil, overeno, kSeznamu, stopky.Elapsed, Readback: true));
+				progress?.Invoke(new DiskCloneProgress(oddilu, oddilu, posledniOddil, overeno, kSeznamu, stopky.Elapsed, Verifying: true));
 			}
 		}
 		catch (IOException chyba)

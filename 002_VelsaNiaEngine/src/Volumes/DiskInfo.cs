@@ -49,7 +49,7 @@ public sealed record DiskInfo(
         string.IsNullOrWhiteSpace(Model) ? $"Disk {Number}" : $"Disk {Number} - {Model}";
 
     /// <summary>Whether this disk is a virtual disk mounted from an image file.</summary>
-    public bool IsVirtual => BusType is StorageBusType.Virtual or StorageBusType.File;
+    public bool IsVirtual => BusType is StorageBusType.Virtual or StorageBusType.FileBackedVirtual;
 
     /// <summary>Whether this looks like a detachable drive rather than an internal disk.</summary>
     public bool IsExternal => IsRemovableMedia || BusType == StorageBusType.Usb;

@@ -197,7 +197,7 @@ public static class PartitionTableReader
                 Length: (long)sectors * sector,
                 Role: PartitionTypes.RoleOf(type),
                 TypeId: type.ToString("x2", System.Globalization.CultureInfo.InvariantCulture),
-                TypeGuid: null,
+                PartitionId: null,
                 Name: null,
                 IsBootable: (entry[0] & 0x80) != 0,
                 0UL);
@@ -211,7 +211,7 @@ public static class PartitionTableReader
         if (extended is not null)
             partitions.AddRange(MbrExtended.ReadChain(
                 device, extended, sector,
-                nextNumber: partitions.Count(p => p.Number != 0) + 1));
+                firstNumber: partitions.Count(p => p.Number != 0) + 1));
 
         // The 32-bit disk signature doubles as the MBR disk's identifier, printed as eight hex
         // digits.
