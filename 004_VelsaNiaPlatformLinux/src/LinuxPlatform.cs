@@ -49,7 +49,7 @@ public sealed class LinuxPlatform : IPlatform
 				d.BusType,
 				d.SizeBytes,
 				d.BytesPerSector,
-				table?.Style ?? PartitionStyle.RAW,
+				table?.Style ?? PartitionStyle.Raw,
 				table?.DiskId,
 				table?.Partitions ?? [],
 				d.IsRemovable)

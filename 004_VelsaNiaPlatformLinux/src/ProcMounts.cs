@@ -50,19 +50,20 @@ internal static class ProcMounts
 				var first = group.First();
 				var (total, free) = Place(first.MountPoint);
 				list.Add(new VolumeInfo(
-					VolumeId: group.Key,
+					Id: group.Key,
 					MountPoints: [.. group.Select(m => m.MountPoint)],
-					VolumeGuid: null,
+					Label: string.Empty,
 					FileSystem: first.FileSystem,
 					Kind: disk.IsRemovable ? VolumeKind.Removable : VolumeKind.Fixed,
 					TotalBytes: total,
 					FreeBytes: free,
-					DataBytes: 0,
-					IsSystemDisk: group.Any(m => m.MountPoint == "/"
+					BytesPerCluster: 0,
+					IsSystem: group.Any(m => m.MountPoint == "/"
 						|| m.MountPoint == "/run/velsania/medium"
 						|| m.MountPoint.StartsWith("/run/velsania/medium/", StringComparison.Ordinal)),
 					IsReadOnly: group.All(m => m.ReadOnly),
-					Extents: [new VolumeDiskExtent(disk.Number, start, length)]));
+					DiskExtents: [new VolumeDiskExtent(disk.Number, start, length)],
+					ExclusionReason: VolumeExclusionReason.None));
 				// Each device belongs to one disk, so the search stops at the first match; devices
 				// on no listed disk (loop, mapper) are left out.
 				break;

@@ -518,7 +518,7 @@ public sealed partial class RescueMounts
         LanNames.Answer? misto = _prelozit(address.Server);
         if (misto is null)
             return new VelsaNia.Engine.Platform.ShareMountResult(
-                null, VelsaNia.Engine.Platform.ShareMountError.ServerNotFound, string.Empty);
+                null, VelsaNia.Engine.Platform.ShareMountError.UnknownName, string.Empty);
 
         string ip = misto.Address.ToString();
 
@@ -679,12 +679,12 @@ public sealed partial class RescueMounts
     {
         // A text mentioning "resolve" wins over any error number that appears in it.
         if (text.Contains("resolve", StringComparison.OrdinalIgnoreCase))
-            return VelsaNia.Engine.Platform.ShareMountError.ServerNotFound;
+            return VelsaNia.Engine.Platform.ShareMountError.UnknownName;
 
         return KodChyby(text) switch
         {
-            1 or 13 => VelsaNia.Engine.Platform.ShareMountError.Denied,
-            2 or 6 => VelsaNia.Engine.Platform.ShareMountError.ShareNotFound,
+            1 or 13 => VelsaNia.Engine.Platform.ShareMountError.BadLogin,
+            2 or 6 => VelsaNia.Engine.Platform.ShareMountError.NoShare,
             101 or 110 or 111 or 112 or 113 or 115
                 => VelsaNia.Engine.Platform.ShareMountError.Unreachable,
             _ => VelsaNia.Engine.Platform.ShareMountError.Other,
