@@ -136,17 +136,17 @@ internal static class WindowsDiskEnumerator
 
         var style = rawStyle switch
         {
-            0 => PartitionStyle.MasterBootRecord,
-            1 => PartitionStyle.GuidPartitionTable,
+            0 => PartitionStyle.Mbr,
+            1 => PartitionStyle.Gpt,
             2 => PartitionStyle.Raw,
             _ => PartitionStyle.Unknown
         };
 
         string? diskId = style switch
         {
-            PartitionStyle.MasterBootRecord => BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(8))
+            PartitionStyle.Mbr => BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(8))
                 .ToString("x8", CultureInfo.InvariantCulture),
-            PartitionStyle.GuidPartitionTable => ReadGuid(buffer, 8).ToString(),
+            PartitionStyle.Gpt => ReadGuid(buffer, 8).ToString(),
             _ => null
         };
 

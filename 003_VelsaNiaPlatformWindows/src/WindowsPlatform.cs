@@ -222,8 +222,8 @@ public sealed class WindowsPlatform : IPlatform
                 // "?" is the same file system value used below when the name comes back blank.
                 return new VolumeInfo(
                     volumeId, mountPoints, Label: null, FileSystem: "?",
-                    MapDriveType(driveTypeRaw), TotalBytes: 0, FreeBytes: 0, ClusterBytes: 0,
-                    IsSystem: false, IsReadOnly: false, extents, VolumeExclusionReason.NoMedia);
+                    MapDriveType(driveTypeRaw), TotalBytes: 0, FreeBytes: 0, BytesPerCluster: 0,
+                    IsSystem: false, IsReadOnly: false, extents, VolumeExclusionReason.NoFileSystem);
             }
 
             string labelText = ReadNullTerminated(label);
@@ -279,17 +279,17 @@ public sealed class WindowsPlatform : IPlatform
             // Network shares do not live on a local disk.
             if (kind == VolumeKind.Network)
             {
-                return VolumeExclusionReason.NotLocal;
+                return VolumeExclusionReason.Network;
             }
 
-            if (kind == VolumeKind.CdRom)
+            if (kind == VolumeKind.Optical)
             {
-                return VolumeExclusionReason.OpticalDrive;
+                return VolumeExclusionReason.Optical;
             }
 
             if (extents.Count == 0)
             {
-                return VolumeExclusionReason.NoDiskExtents;
+                return VolumeExclusionReason.NotBackedByPhysicalDisk;
             }
 
             // One virtual disk among a volume's extents excludes the whole volume. Extents on
@@ -396,10 +396,10 @@ public sealed class WindowsPlatform : IPlatform
         private static VolumeKind MapDriveType(uint driveType) => driveType switch
         {
             2 => VolumeKind.Removable,
-            3 => VolumeKind.LocalDisk,
+            3 => VolumeKind.Fixed,
             4 => VolumeKind.Network,
-            5 => VolumeKind.CdRom,
-            6 => VolumeKind.Ram,
+            5 => VolumeKind.Optical,
+            6 => VolumeKind.RamDisk,
             _ => VolumeKind.Unknown,
         };
 
