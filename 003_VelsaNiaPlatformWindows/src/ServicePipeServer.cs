@@ -98,6 +98,12 @@ public sealed class ServicePipeServer
         {
             try
             {
+                // Windows lets the server look at the client's token only once it has read from
+                // the pipe, so the request line comes first.
+                string? line = await ServicePipe.ReadLineAsync(pipe, token).ConfigureAwait(false);
+                if (line is null)
+                    return;
+
                 (string who, bool allowed) = Identify(pipe);
                 if (!allowed)
                 {
@@ -105,10 +111,6 @@ public sealed class ServicePipeServer
                     await SendAsync(pipe, new ServiceResponse { Error = Strings.GuiServiceDenied }, token).ConfigureAwait(false);
                     return;
                 }
-
-                string? line = await ServicePipe.ReadLineAsync(pipe, token).ConfigureAwait(false);
-                if (line is null)
-                    return;
 
                 ServiceRequest request = JsonSerializer.Deserialize<ServiceRequest>(line, ServicePipe.Json)
                     ?? throw new JsonException("Empty request.");
@@ -142,16 +144,24 @@ public sealed class ServicePipeServer
         string who = "?";
         bool allowed = false;
 
-        pipe.RunAsClient(() =>
+        try
         {
-            using WindowsIdentity identity = WindowsIdentity.GetCurrent(TokenAccessLevels.Query);
-            who = identity.Name;
-            // Without elevation the Administrators group is in the token only for denying, so it
-            // is looked for among the deny-only claims as well.
-            allowed = identity.IsSystem
-                || identity.Groups?.Any(group => group.Value == Administrators) == true
-                || identity.Claims.Any(claim => claim.Type == ClaimTypes.DenyOnlySid && claim.Value == Administrators);
-        });
+            pipe.RunAsClient(() =>
+            {
+                using WindowsIdentity identity = WindowsIdentity.GetCurrent(TokenAccessLevels.Query);
+                who = identity.Name;
+                // Without elevation the Administrators group is in the token only for denying, so
+                // it is looked for among the deny-only claims as well.
+                allowed = identity.IsSystem
+                    || identity.Groups?.Any(group => group.Value == Administrators) == true
+                    || identity.Claims.Any(claim => claim.Type == ClaimTypes.DenyOnlySid && claim.Value == Administrators);
+            });
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // A caller whose token cannot be read is no one the service knows.
+            return ("?", false);
+        }
 
         return (who, allowed);
     }

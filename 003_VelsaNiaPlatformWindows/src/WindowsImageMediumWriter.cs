@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Runtime.Versioning;
-using System.Security.Cryptography;
 using Microsoft.Win32.SafeHandles;
 using VelsaNia.Engine.FileSystems;
 using VelsaNia.Engine.Platform;
@@ -12,7 +11,7 @@ namespace VelsaNia.Platform.Windows;
 /// <summary>
 /// Makes a rescue medium out of a disk: the live image written over it byte for byte, then the
 /// VELSANIA-KEY volume with the key, the settings and the installer in a partition of its own past
-/// the image (<see cref="RescueMediumLayout"/>), then a read-back of the image.
+/// the image (<see cref="RescueMediumLayout"/>), then a read-back of all that was written.
 /// </summary>
 [SupportedOSPlatform("windows")]
 internal static class WindowsImageMediumWriter
@@ -56,10 +55,10 @@ internal static class WindowsImageMediumWriter
         WindowsPartitionTableWriter.Clear(disk.DevicePath, PartitionTable.FromDisk(disk), volumes);
 
         RescueMediumLayout.Plan? plan;
-        byte[] imageHash;
+        IReadOnlyList<RescueMediumLayout.Write> writes = [];
         using (var writer = new WindowsDiskWriter(disk.DevicePath, []))
         {
-            imageHash = CopyImage(imagePath, imageBytes, writer, progress, cancellationToken);
+            CopyImage(imagePath, imageBytes, writer, progress, cancellationToken);
 
             using (var image = new ImageFile(imagePath))
                 plan = RescueMediumLayout.For(PartitionTableReader.Read(image, 0, imageBytes), imageBytes, writer.Length);
@@ -70,14 +69,15 @@ internal static class WindowsImageMediumWriter
                 cancellationToken.ThrowIfCancellationRequested();
                 progress?.Invoke(new RescueMediaProgress(RescueMediaStep.WritingKey, string.Empty));
                 byte[] keyVolume = RescueKeyVolume.Create(plan.KeyPartition.Length, keyFileJson, settings.ToJson(), installerPath);
-                foreach (RescueMediumLayout.Write write in RescueMediumLayout.WritesFor(plan, writer.Length, keyVolume))
+                writes = RescueMediumLayout.WritesFor(plan, writer.Length, keyVolume);
+                foreach (RescueMediumLayout.Write write in writes)
                     writer.WriteExact(write.Offset, write.Bytes);
             }
 
             writer.Flush();
         }
 
-        Verify(disk, imageBytes, imageHash, progress, cancellationToken);
+        Verify(disk, imagePath, imageBytes, writes, progress, cancellationToken);
 
         WindowsPartitionTableWriter.Refresh(disk.DevicePath);
         string? keyRoot = plan is null ? null : WaitForKeyVolume(platform, disk.Number, plan.KeyPartition.Offset);
@@ -86,11 +86,10 @@ internal static class WindowsImageMediumWriter
         return keyRoot;
     }
 
-    /// <summary>Writes the image from the start of the disk and returns its SHA-256.</summary>
-    private static byte[] CopyImage(string imagePath, long imageBytes, IRandomAccessWriter writer,
+    /// <summary>Writes the image from the start of the disk.</summary>
+    private static void CopyImage(string imagePath, long imageBytes, IRandomAccessWriter writer,
         Action<RescueMediaProgress>? progress, CancellationToken cancellationToken)
     {
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         using FileStream image = new(imagePath, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkBytes, FileOptions.SequentialScan);
         byte[] chunk = new byte[ChunkBytes];
         long done = 0;
@@ -102,43 +101,75 @@ internal static class WindowsImageMediumWriter
         {
             cancellationToken.ThrowIfCancellationRequested();
             writer.WriteExact(done, chunk.AsSpan(0, read));
-            hash.AppendData(chunk, 0, read);
             done += read;
             Report(progress, RescueMediaStep.ApplyingImage, done, imageBytes, ref reported);
         }
-
-        return hash.GetHashAndReset();
     }
 
-    /// <summary>Reads the image back from the disk and compares it with what was written.</summary>
-    private static void Verify(DiskInfo disk, long imageBytes, byte[] expected,
+    /// <summary>
+    /// Reads back what was written and compares it: the image, with the table and key writes that
+    /// replaced some of its sectors laid over it, then the writes past its end.
+    /// </summary>
+    private static void Verify(DiskInfo disk, string imagePath, long imageBytes, IReadOnlyList<RescueMediumLayout.Write> writes,
         Action<RescueMediaProgress>? progress, CancellationToken cancellationToken)
     {
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         using SafeFileHandle device = WindowsRawDevice.Open(disk.DevicePath);
+        using SafeFileHandle image = File.OpenHandle(imagePath);
         int sector = disk.BytesPerSector > 0 ? disk.BytesPerSector : 512;
-        byte[] chunk = new byte[ChunkBytes];
+        List<RescueMediumLayout.Write> beyond = writes.Where(write => write.Offset >= imageBytes).ToList();
+        long total = imageBytes + beyond.Sum(write => (long)write.Bytes.Length);
+        byte[] expected = new byte[ChunkBytes];
+        byte[] actual = new byte[ChunkBytes + 2 * sector];
         long done = 0;
         int reported = -1;
 
-        Report(progress, RescueMediaStep.Verifying, 0, imageBytes, ref reported);
-        while (done < imageBytes)
+        Report(progress, RescueMediaStep.Verifying, 0, total, ref reported);
+        for (long at = 0; at < imageBytes; at += ChunkBytes)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            int wanted = (int)Math.Min(ChunkBytes, imageBytes - done);
-            // Devices are read in whole sectors; only the image's own bytes are compared.
-            int aligned = (wanted + sector - 1) / sector * sector;
-            int read = WindowsRawDevice.Read(device, done, chunk.AsSpan(0, aligned));
-            if (read < wanted)
-                throw new IOException(Strings.ErrorRescueMediumVerifyFailed(disk.DisplayName));
+            int length = (int)Math.Min(ChunkBytes, imageBytes - at);
+            if (RandomAccess.Read(image, expected.AsSpan(0, length), at) < length)
+                throw new IOException(Strings.ErrorRescueMediumVerifyFailed(imagePath));
+            foreach (RescueMediumLayout.Write write in writes)
+                Overlay(expected, at, length, write);
 
-            hash.AppendData(chunk, 0, wanted);
-            done += wanted;
-            Report(progress, RescueMediaStep.Verifying, done, imageBytes, ref reported);
+            Check(device, at, expected.AsSpan(0, length), actual, sector, disk.DisplayName);
+            done += length;
+            Report(progress, RescueMediaStep.Verifying, done, total, ref reported);
         }
 
-        if (!hash.GetHashAndReset().AsSpan().SequenceEqual(expected))
-            throw new IOException(Strings.ErrorRescueMediumVerifyFailed(disk.DisplayName));
+        foreach (RescueMediumLayout.Write write in beyond)
+        {
+            for (int from = 0; from < write.Bytes.Length; from += ChunkBytes)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                int length = Math.Min(ChunkBytes, write.Bytes.Length - from);
+                Check(device, write.Offset + from, write.Bytes.AsSpan(from, length), actual, sector, disk.DisplayName);
+                done += length;
+                Report(progress, RescueMediaStep.Verifying, done, total, ref reported);
+            }
+        }
+    }
+
+    /// <summary>Lays the part of <paramref name="write"/> that falls into the chunk at <paramref name="at"/> over it.</summary>
+    private static void Overlay(byte[] chunk, long at, int length, RescueMediumLayout.Write write)
+    {
+        long from = Math.Max(at, write.Offset);
+        long to = Math.Min(at + length, write.Offset + write.Bytes.Length);
+        if (from < to)
+            write.Bytes.AsSpan((int)(from - write.Offset), (int)(to - from)).CopyTo(chunk.AsSpan((int)(from - at)));
+    }
+
+    /// <summary>Reads the device at <paramref name="offset"/>, in whole sectors, and compares.</summary>
+    private static void Check(SafeFileHandle device, long offset, ReadOnlySpan<byte> expected, byte[] buffer, int sector, string where)
+    {
+        long start = offset / sector * sector;
+        int lead = (int)(offset - start);
+        int length = (lead + expected.Length + sector - 1) / sector * sector;
+
+        int read = WindowsRawDevice.Read(device, start, buffer.AsSpan(0, length));
+        if (read < lead + expected.Length || !buffer.AsSpan(lead, expected.Length).SequenceEqual(expected))
+            throw new IOException(Strings.ErrorRescueMediumVerifyFailed(where));
     }
 
     /// <summary>Reports a step's percentage, once per whole percent.</summary>
