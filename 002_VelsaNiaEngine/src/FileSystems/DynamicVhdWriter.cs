@@ -14,7 +14,7 @@ namespace VelsaNia.Engine.FileSystems;
 /// laid over, and the data is not read twice: the volume restore streams into it
 /// like any other writer.
 /// </summary>
-public sealed class DynamicVhdWriter : IRandomAccessWriter
+public sealed class DynamicVhdWriter : IRandomAccessWriter, IRandomAccessReader
 {
     /// The size of a block: two megabytes of data sectors.
     public const int BlockSize = 2 * 1024 * 1024;
@@ -92,6 +92,23 @@ public sealed class DynamicVhdWriter : IRandomAccessWriter
             RandomAccess.Write(_stream.SafeFileHandle, data[..take], location * Sector + inBlock);
             offset += take;
             data = data[take..];
+        }
+    }
+
+    /// <summary>Reads back what was written; a block never written reads as zeroes.</summary>
+    public void ReadExact(long offset, Span<byte> buffer)
+    {
+        if (offset < 0 || offset + buffer.Length > Length)
+            throw new EndOfStreamException();
+        while (!buffer.IsEmpty)
+        {
+            var block = (int)(offset / BlockSize);
+            var inBlock = (int)(offset % BlockSize);
+            var take = Math.Min(buffer.Length, BlockSize - inBlock);
+            if (_table[block] == Unallocated) buffer[..take].Clear();
+            else RandomAccess.Read(_stream.SafeFileHandle, buffer[..take], (_table[block] + _bitmapSectors) * (long)Sector + inBlock);
+            offset += take;
+            buffer = buffer[take..];
         }
     }
 

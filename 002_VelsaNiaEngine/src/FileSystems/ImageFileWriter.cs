@@ -9,7 +9,7 @@ namespace VelsaNia.Engine.FileSystems;
 /// footer sector when it is built as a VHD. Other images are made sparse where the platform
 /// allows.
 /// </summary>
-public sealed class ImageFileWriter : IRandomAccessWriter
+public sealed class ImageFileWriter : IRandomAccessWriter, IRandomAccessReader
 {
     private const long MaxVhdSize = 2190433320960L;
 
@@ -36,7 +36,7 @@ public sealed class ImageFileWriter : IRandomAccessWriter
             throw new IOException(Strings.ErrorImageTooBigForVhd(length, MaxVhdSize));
         }
 
-        _stream = new FileStream(path, overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20);
+        _stream = new FileStream(path, overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 1 << 20);
         // A VHD is not made sparse; only plain images are.
         if (!_vhd)
         {
@@ -62,6 +62,14 @@ public sealed class ImageFileWriter : IRandomAccessWriter
         }
 
         RandomAccess.Write(_stream.SafeFileHandle, data, offset);
+    }
+
+    /// <summary>Reads back what was written; the rest of the image reads as zeroes.</summary>
+    public void ReadExact(long offset, Span<byte> buffer)
+    {
+        if (offset < 0 || offset + buffer.Length > Length
+            || RandomAccess.Read(_stream.SafeFileHandle, buffer, offset) != buffer.Length)
+            throw new EndOfStreamException();
     }
 
     public void Flush()

@@ -14,7 +14,7 @@ namespace VelsaNia.Engine.FileSystems;
 /// <see cref="DynamicVhdWriter"/> does for a .vhd, so a small volume restores
 /// into a small file and the volume restore streams into it like any other writer.
 /// </summary>
-public sealed class VhdxWriter : IRandomAccessWriter
+public sealed class VhdxWriter : IRandomAccessWriter, IRandomAccessReader
 {
     /// The size of a block: two megabytes of data.
     public const int BlockSize = 2 * 1024 * 1024;
@@ -91,6 +91,24 @@ public sealed class VhdxWriter : IRandomAccessWriter
             RandomAccess.Write(_stream.SafeFileHandle, data[..take], Allocate(block) + inBlock);
             offset += take;
             data = data[take..];
+        }
+    }
+
+    /// <summary>Reads back what was written; a block never written reads as zeroes.</summary>
+    public void ReadExact(long offset, Span<byte> buffer)
+    {
+        if (offset < 0 || offset + buffer.Length > Length)
+            throw new EndOfStreamException();
+        while (!buffer.IsEmpty)
+        {
+            var block = offset / BlockSize;
+            var inBlock = (int)(offset % BlockSize);
+            var take = Math.Min(buffer.Length, BlockSize - inBlock);
+            var entry = _table[block + block / ChunkRatio];
+            if (entry == 0) buffer[..take].Clear();
+            else RandomAccess.Read(_stream.SafeFileHandle, buffer[..take], (long)(entry & ~0xFFFFFUL) + inBlock);
+            offset += take;
+            buffer = buffer[take..];
         }
     }
 

@@ -94,6 +94,11 @@ public sealed class ImageDiskTarget : IDiskTarget
     private void Write(PartitionTableImage.Layout layout) => layout.WriteTo(_writer);
 
     /// <inheritdoc />
+    /// <remarks>Reads through the image's own writer, which knows where it put every byte; the
+    /// reader leaves the image open.</remarks>
+    public IRandomAccessReader OpenReadBack() => new PartitionReader((IRandomAccessReader)_writer, 0, _writer.Length);
+
+    /// <inheritdoc />
     public void WriteExact(long offset, ReadOnlySpan<byte> data)
     {
         _writer.WriteExact(offset, data);
