@@ -794,7 +794,7 @@ internal static class Commands
         // A system volume is labelled as such whatever its drive kind.
         var kind = volume.IsSystem ? Strings.VolumeKindSystem : volume.Kind switch
         {
-            VolumeKind.FixedDisk => Strings.VolumeKindFixed,
+            VolumeKind.Fixed => Strings.VolumeKindFixed,
             VolumeKind.Removable => Strings.VolumeKindRemovable,
             VolumeKind.Network => Strings.VolumeKindNetwork,
             VolumeKind.Optical => Strings.VolumeKindOptical,

@@ -106,7 +106,7 @@ internal static class DiskCommands
                     // Structured progress is reported on every callback, before the throttle
                     // check, so only console output is rate-limited.
                     RunProgress.Report(new RunProgress.Snapshot(
-                        RunStage.Scanning,
+                        RunStage.Backup,
                         state.Part.Percent,
                         state.Part.BytesRead,
                         state.Part.BytesWritten,
@@ -412,6 +412,110 @@ internal static class DiskCommands
         return 0;
     }
 
+    /// <summary>
+    /// Restores a disk point into a VHDX in <paramref name="workFolder"/> (the temporary folder's
+    /// <see cref="BootTestOperation.FolderName"/> when null) and boots it on this machine's
+    /// hypervisor (<c>velsania boot-test</c>). Exit 0 when the guest booted, 1 when it did not or
+    /// did not answer.
+    /// </summary>
+    public static int BootTest(string? repositoryPath, string snapshotId, bool keepImage, bool noSecureBoot, string? workFolder)
+    {
+        if (string.IsNullOrWhiteSpace(repositoryPath) || string.IsNullOrWhiteSpace(snapshotId))
+        {
+            Console.Error.WriteLine(Strings.CliBootTestUsage);
+            return ExitCodes.Usage;
+        }
+
+        var host = PlatformFactory.CreateBootTestHost();
+        if (!host.IsAvailable)
+        {
+            Console.Error.WriteLine("✗ " + Strings.CliBootTestUnavailable(host.UnavailableReason));
+            return ExitCodes.Unavailable;
+        }
+
+        var passphrase = RepositoryCommands.AskForPassphrase(Strings.CliPassphrasePrompt, repositoryPath);
+        if (passphrase == null)
+        {
+            return ExitCodes.Usage;
+        }
+
+        using var repository = BackupRepository.Open(repositoryPath, passphrase);
+        var snapshot = FindDiskSnapshot(repository, snapshotId);
+        if (snapshot == null)
+        {
+            Console.Error.WriteLine("✗ " + (repository.ListDiskSnapshots().Count == 0
+                ? Strings.CliRestoreDiskNone
+                : Strings.CliRestoreNotFound(snapshotId)));
+            return ExitCodes.NoInput;
+        }
+
+        var folder = workFolder ?? Path.Combine(Path.GetTempPath(), BootTestOperation.FolderName);
+        Console.WriteLine();
+        Console.WriteLine("  " + Strings.CliBootTestTitle(snapshot.Id));
+        Console.WriteLine();
+        Console.WriteLine("  " + Strings.CliBootTestRestoring);
+
+        using var cancellation = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; cancellation.Cancel(); };
+        var reporter = new DiskRestoreReporter();
+
+        BootTestResult result;
+        try
+        {
+            result = new BootTestOperation(repository, host).Run(
+                snapshot,
+                folder,
+                secureBoot: !noSecureBoot,
+                keepImage: keepImage,
+                restoring: reporter.Report,
+                stage: stage =>
+                {
+                    RepositoryCommands.ClearProgressLine(reporter.Redirected);
+                    ReportBootTest(stage);
+                },
+                cancellationToken: cancellation.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            RepositoryCommands.ClearProgressLine(reporter.Redirected);
+            Console.WriteLine();
+            Console.WriteLine("  " + Strings.CliRestoreInterrupted);
+            Console.WriteLine();
+            return ExitCodes.Interrupted;
+        }
+
+        Console.WriteLine();
+        switch (result.Verdict)
+        {
+            case BootVerdict.Booted:
+                Console.WriteLine("  ✓ " + Strings.CliBootTestBooted(Format.Duration(result.Elapsed)));
+                if (!string.IsNullOrWhiteSpace(result.BootPath))
+                    Console.WriteLine("    " + Strings.CliBootTestBootPath(result.BootPath));
+                break;
+            case BootVerdict.Failed:
+                Console.WriteLine("  ✗ " + Strings.CliBootTestNotBooted);
+                break;
+            default:
+                // What the guest showed is kept beside the image, since nothing else tells why it
+                // did not answer.
+                if (result.Screenshot is { Length: > 0 })
+                {
+                    Directory.CreateDirectory(folder);
+                    var screen = Path.Combine(folder, "velsania-boottest-" + snapshot.Id + ".png");
+                    File.WriteAllBytes(screen, result.Screenshot);
+                    Console.WriteLine("  ! " + Strings.CliBootTestNoAnswer);
+                    Console.WriteLine("    " + Strings.CliBootTestScreen(screen));
+                }
+                else
+                {
+                    Console.WriteLine("  ! " + Strings.CliBootTestNoAnswerNoScreen);
+                }
+                break;
+        }
+        Console.WriteLine();
+        return result.Verdict == BootVerdict.Booted ? ExitCodes.Ok : ExitCodes.GeneralError;
+    }
+
     private static DiskSnapshot? FindDiskSnapshot(BackupRepository repository, string snapshotId)
     {
         var snapshots = repository.ListDiskSnapshots();
@@ -429,7 +533,7 @@ internal static class DiskCommands
     {
         foreach (var member in point.Parts)
         {
-            // A snapshot part with no matching layout entry is still listed, with role Other and
+            // A snapshot part with no matching layout entry is still listed, with role Unknown and
             // size 0.
             var partition = point.Disk.Partitions.FirstOrDefault(p => p.Number == member.PartitionNumber);
             var kind = Strings.PartitionBackupKindName(member.KindValue);
@@ -457,11 +561,11 @@ internal static class DiskCommands
 
     private static PartitionRole RoleOf(PartitionLayout? partition)
     {
-        // Role text is parsed ignoring case; an unknown or missing role becomes Other rather than
+        // Role text is parsed ignoring case; an unknown or missing role becomes Unknown rather than
         // failing.
         return partition != null && Enum.TryParse<PartitionRole>(partition.Role, true, out var role)
             ? role
-            : PartitionRole.Other;
+            : PartitionRole.Unknown;
     }
 
     /// <summary>
@@ -471,7 +575,7 @@ internal static class DiskCommands
     {
         var line = state switch
         {
-            BootTestStage.Starting => Strings.CliBootTestStarting,
+            BootTestStage.Preparing => Strings.CliBootTestStarting,
             BootTestStage.Waiting => Strings.CliBootTestWaiting,
             _ => Strings.CliBootTestCleaning,
         };

@@ -191,9 +191,9 @@ internal static class FileBackupCommand
     {
         // A zero total reports 0% instead of dividing by zero.
         Engine.Jobs.RunProgress.Report(new Engine.Jobs.RunProgress.Snapshot(
-            Engine.Jobs.RunStage.BackingUp,
+            Engine.Jobs.RunStage.Backup,
             state.BytesTotal > 0 ? state.BytesRead * 100.0 / state.BytesTotal : 0,
-            bytesDone: state.BytesRead));
+            BytesRead: state.BytesRead));
         if (System.Console.IsOutputRedirected)
         {
             // Nothing makes sense there: carriage return does not go over a pipe.

@@ -42,10 +42,10 @@ public static class HealthCommand
         System.Console.WriteLine();
 
         // Without history, exit 1 even if the verdict is different. The hint prints only for
-        // NeedsAttention.
+        // Unknown (points stored but no history).
         if (!health.HasHistory)
         {
-            if (health.Verdict == HealthVerdict.NeedsAttention)
+            if (health.Verdict == HealthVerdict.Unknown)
             {
                 System.Console.WriteLine("  " + Strings.CliHealthNoHistory);
                 System.Console.WriteLine();

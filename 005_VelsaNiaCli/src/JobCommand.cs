@@ -110,7 +110,7 @@ internal static class JobCommand
         var given = ValueAfter(arguments, "--name");
 
         // --disk overrides --what: the disk number becomes the job's What, and the source is
-        // always Partition.
+        // always Disk.
         var from = ValueAfter(arguments, "--disk");
         JobDisk? disk = null;
         if (!string.IsNullOrWhiteSpace(from))
@@ -154,9 +154,9 @@ internal static class JobCommand
         // Písmeno se nesmí brát za složku jen proto, že zrovna existuje –
         // zálohuje se svazek, ne jeho prázdný kořen.
         var whatIsFolder = string.IsNullOrWhiteSpace(from) && Directory.Exists(what) && !IsVolumeName(what);
-        // Order of precedence: a disk gives Partition, an existing directory that is not a bare
-        // volume name gives Folder, anything else is taken as a Drive.
-        var source = disk is not null ? JobSource.Partition : whatIsFolder ? JobSource.Folder : JobSource.Drive;
+        // Order of precedence: a disk gives Disk, an existing directory that is not a bare
+        // volume name gives Folder, anything else is taken as a Volume.
+        var source = disk is not null ? JobSource.Disk : whatIsFolder ? JobSource.Folder : JobSource.Volume;
 
         // A schedule error is reported only after What and repository have been validated, so a
         // bad schedule never hides a missing required option.
@@ -213,17 +213,17 @@ internal static class JobCommand
         var user = PlatformFactory.CreateSecretStore();       // ten, kdo sám dosáhne na server
         var service = PlatformFactory.CreateMachineSecretStore(); // to, odkud ho dosáhne služba
 
-        // Any reach other than Both or Self, including no stores outside Windows, falls through to
+        // Any reach other than Ready or OnlyForUser, including no stores outside Windows, falls through to
         // the warning.
         switch (ServiceReach.Of(user, service, job.Repository))
         {
-            case Reach.Both:
+            case Reach.Ready:
                 return;
 
-            case Reach.Self:
+            case Reach.OnlyForUser:
                 // Reach is checked again after the copy; the success message is printed only when
                 // the service store really reaches the repository.
-                if (ServiceReach.Ensure(user, service, job.Repository) == Reach.Both)
+                if (ServiceReach.Ensure(user, service, job.Repository) == Reach.Ready)
                 {
                     Console.WriteLine("  ✓ " + Strings.CliJobKeyCopied);
                     return;

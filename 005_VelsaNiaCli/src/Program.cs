@@ -1,10 +1,8 @@
 using System.Text;
 using VelsaNia.Cli;
 using VelsaNia.Engine;
-using VelsaNia.Engine.Discovery;
 using VelsaNia.Engine.Errors;
 using VelsaNia.Engine.Platform;
-using VelsaNia.Engine.Progress;
 using VelsaNia.Engine.Repository;
 using VelsaNia.Engine.Resources;
 
@@ -124,7 +122,7 @@ internal class Program
                     live: filtered.Contains("--live", StringComparer.OrdinalIgnoreCase)),
                 "init" => RepositoryCommands.Init(
                     arguments.Count > 1 ? arguments[1] : null,
-                    noEncryption: filtered.Contains("--no-encryption", StringComparer.OrdinalIgnoreCase)),
+                    withoutEncryption: filtered.Contains("--no-encryption", StringComparer.OrdinalIgnoreCase)),
                 "backup" => RepositoryCommands.Backup(
                     arguments.Count > 1 ? arguments[1] : null,
                     arguments.Count > 2 ? arguments[2] : null),
@@ -132,7 +130,7 @@ internal class Program
                     arguments.Count > 1 ? arguments[1] : null),
                 "remember" => RepositoryCommands.Remember(
                     arguments.Count > 1 ? arguments[1] : null,
-                    machineWide: filtered.Contains("--machine", StringComparer.OrdinalIgnoreCase)),
+                    machine: filtered.Contains("--machine", StringComparer.OrdinalIgnoreCase)),
                 "forget" => RepositoryCommands.Forget(
                     arguments.Count > 1 ? arguments[1] : null),
                 "compact" => RepositoryCommands.Compact(
@@ -160,8 +158,8 @@ internal class Program
                     arguments.Count > 3 ? arguments[3] : null,
                     RescueMediumTestCommand.InterruptAt(filtered)),
                 "rescue-image" => RescueImageCommand.Run(
-                    info: filtered.Contains("--info", StringComparer.OrdinalIgnoreCase),
-                    urlOverride: OptionValue(filtered, "--url")),
+                    jenSeZeptat: filtered.Contains("--info", StringComparer.OrdinalIgnoreCase),
+                    url: OptionValue(filtered, "--url")),
                 "rescue-key" => RepositoryCommands.RescueKey(filtered),
                 "health" => HealthCommand.Run(arguments.Count > 1 ? arguments[1] : null),
                 "job" => JobCommand.Run(filtered),

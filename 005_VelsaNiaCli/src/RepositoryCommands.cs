@@ -5,6 +5,7 @@ using VelsaNia.Engine.Repository;
 using VelsaNia.Engine.Volumes;
 using VelsaNia.Engine.Resources;
 using static VelsaNia.Engine.Resources.Strings;
+using Format = VelsaNia.Engine.Resources.Format;
 
 namespace VelsaNia.Cli;
 
@@ -20,6 +21,9 @@ namespace VelsaNia.Cli;
 internal static class RepositoryCommands
 {
     private const string PassphraseVariable = "VELSANIA_PASSPHRASE";
+
+    /// <summary>The codes of <see cref="ExitCodes"/> under the names the file commands use.</summary>
+    internal const int ExitOk = ExitCodes.Ok, ExitUsage = ExitCodes.Usage, ExitDataError = ExitCodes.DataError;
 
     /// <summary>
     /// Creates an empty backup repository at the path, then shows the recovery
@@ -643,7 +647,7 @@ internal static class RepositoryCommands
                 // A zero pack total reports 0 percent instead of dividing by zero, for example 3
                 // of 12 packs gives 25.0.
                 RunProgress.Report(new(
-                    RunStage.Compacting,
+                    RunStage.Cleanup,
                     state.PacksTotal > 0 ? state.PacksDone * 100.0 / state.PacksTotal : 0.0));
 
                 var line = Strings.CliCompactProgress(state.PacksDone, state.PacksTotal, Format.Size(state.BytesMoved));
@@ -870,7 +874,7 @@ internal static class RepositoryCommands
             result = new VolumeBackupOperation(repository, platform).Run(volume, DateTimeOffset.Now, Prepared, state =>
             {
                 RunProgress.Report(new(
-                    RunStage.Backing,
+                    RunStage.Backup,
                     state.Percent,
                     state.BytesRead,
                     state.BytesWritten,
@@ -894,7 +898,7 @@ internal static class RepositoryCommands
             }, (DiskBackupProgress state) =>
             {
                 RunProgress.Report(new(
-                    RunStage.Backing,
+                    RunStage.Backup,
                     state.Part.Percent,
                     state.Part.BytesRead,
                     state.Part.BytesWritten,
@@ -1596,7 +1600,7 @@ internal static class RepositoryCommands
             result = new VerifyOperation(repository).Run(deep: !quick, state =>
             {
                 RunProgress.Report(new(
-                    RunStage.Verifying,
+                    RunStage.Verify,
                     state.Percent,
                     state.BytesRead,
                     Remaining: state.Remaining));

@@ -30,7 +30,7 @@ internal static class RescueImageCommand
         Console.WriteLine();
         // A null url falls back to the default manifest address only in this message; the store
         // receives the url as given.
-        Console.WriteLine("  " + Strings.CliRescueImageAsking(url ?? "https://updates.example/rescue.json"));
+        Console.WriteLine("  " + Strings.CliRescueImageAsking(url ?? RescueImageStore.DefaultUrl));
 
         RescueImageManifest manifest = store.FetchManifestAsync(url).GetAwaiter().GetResult();
 

@@ -534,7 +534,7 @@ internal static class RescueMediumTestCommand
 
                     // While Building, Detail is read as a percentage; the build is cancelled at
                     // the first report at or above interruptAt.
-                    if (interruptAt.HasValue && state.Step == RescueMediaStep.Building && int.TryParse(state.Detail, out var p) && p >= interruptAt.Value)
+                    if (interruptAt.HasValue && state.Step == RescueMediaStep.ApplyingImage && int.TryParse(state.Detail, out var p) && p >= interruptAt.Value)
                     {
                         cancellation.Cancel();
                     }

@@ -112,7 +112,7 @@ internal static class RestoreJobCommand
         {
             using BackupRepository repository = BackupRepository.Open(zadost.Repository, Environment.GetEnvironmentVariable("VELSANIA_PASSPHRASE") ?? string.Empty);
 
-            RepositoryAccess access = RepositoryAccess.Programmatically;
+            RepositoryAccess access = RepositoryAccess.Read;
             Stopwatch cas = Stopwatch.StartNew();
             int dil = 0;
             RestoreJobResult vysledek = RepositoryWait.RunAsync(repository.Layout, access, () =>

@@ -339,14 +339,14 @@ internal static class RunDueCommand
             Environment.SetEnvironmentVariable(PassphraseVariable, passphrase);
         }
 
-        RunStatus.Finished(exitCode == 0 ? RunState.Done : RunState.Failed, job.Name, job.WhatText, exitCode == 0 ? null : failureText);
+        RunStatus.Finished(exitCode == 0 ? RunState.Ok : RunState.Failed, job.Name, job.WhatText, exitCode == 0 ? null : failureText);
 
         RunLog.Append(new RunRecord(
             job.Id,
             job.Name,
             startedAt,
             Math.Round(elapsed.Elapsed.TotalSeconds, 1),
-            exitCode == 0 ? RunOutcome.Succeeded : RunOutcome.Failed,
+            exitCode == 0 ? RunOutcome.Ok : RunOutcome.Failed,
             exitCode == 0 ? null : failureText,
             plus,
             reached ? RunLog.StorageBytes(job.Repository) : null), null);
@@ -358,7 +358,7 @@ internal static class RunDueCommand
         try
         {
             Console.WriteLine("    " + Strings.CliRunDueVerifying);
-            RunProgress.Report(new RunProgress.Snapshot(RunStage.Verifying, 0, null, null, null, null, null));
+            RunProgress.Report(new RunProgress.Snapshot(RunStage.Verify, 0, null, null, null, null, null));
             return RepositoryCommands.Verify(job.Repository, false);
         }
         catch (RepositoryBusyException ex)
@@ -378,7 +378,7 @@ internal static class RunDueCommand
         try
         {
             Console.WriteLine("    " + Strings.CliRunDueCleaning(job.KeepLast, job.KeepDays));
-            RunProgress.Report(new RunProgress.Snapshot(RunStage.Cleaning, 0, null, null, null, null, null));
+            RunProgress.Report(new RunProgress.Snapshot(RunStage.Cleanup, 0, null, null, null, null, null));
 
             // Without the restore point list taken before the backup, the sources to clean cannot
             // be told apart, so cleanup is skipped rather than guessed.
@@ -477,7 +477,7 @@ internal static class RunDueCommand
             int exitCode;
             switch (job.Source)
             {
-                case JobSource.Files:
+                case JobSource.Folder:
                     exitCode = FileBackupCommand.RunMany(job.AllFolders, job.Repository);
                     break;
                 case JobSource.Disk:
