@@ -501,7 +501,7 @@ internal static class DiskCommands
                 if (result.Screenshot is { Length: > 0 })
                 {
                     Directory.CreateDirectory(folder);
-                    var screen = Path.Combine(folder, "velsania-boottest-" + snapshot.Id + ".png");
+                    var screen = Path.Combine(folder, "velsania-boottest-" + snapshot.Id + ".bmp");
                     File.WriteAllBytes(screen, result.Screenshot);
                     Console.WriteLine("  ! " + Strings.CliBootTestNoAnswer);
                     Console.WriteLine("    " + Strings.CliBootTestScreen(screen));
