@@ -730,7 +730,7 @@ internal static class Commands
 
             foreach (var mountPoint in volume.MountPoints)
             {
-                if (string.Equals(mountPoint.TrimEnd('\\'), wanted, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(mountPoint.TrimEnd('\\', '/'), wanted, StringComparison.OrdinalIgnoreCase))
                 {
                     return volume;
                 }

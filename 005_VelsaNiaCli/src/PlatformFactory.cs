@@ -19,8 +19,11 @@ internal static class PlatformFactory
     public static IPlatform Create() => OperatingSystem.IsWindows()
         ? new WindowsPlatform()
         : OperatingSystem.IsLinux()
-            ? new LinuxPlatform()
+            ? new LinuxPlatform(LinuxRoots?.SysBlock, LinuxRoots?.Mounts)
             : throw new PlatformNotSupportedException(Strings.ErrorPlatformNotSupported(Environment.OSVersion.ToString()));
+
+    /// <summary>The /sys/block folder and mounts file LinuxPlatform reads; null for the system's own.</summary>
+    internal static (string SysBlock, string Mounts)? LinuxRoots { get; set; }
 
     /// <summary>
     /// Zkušební oživení běží v Hyper-V, a to je jen ve Windows.
