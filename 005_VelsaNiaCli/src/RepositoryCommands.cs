@@ -1696,11 +1696,11 @@ internal static class RepositoryCommands
     /// swallow input entirely. Escape or an empty entry yields
     /// <see langword="null"/>.
     /// </remarks>
-    internal static string? AskForPassphrase(string prompt)
+    internal static string? AskForPassphrase(string prompt, bool useEnvironment = true)
     {
-        // A non-empty VELSANIA_PASSPHRASE wins over any prompt, including the PIN prompts and the
-        // new-passphrase prompts that call this overload. An empty variable is treated as unset.
-        var fromEnvironment = Environment.GetEnvironmentVariable(PassphraseVariable);
+        // A non-empty VELSANIA_PASSPHRASE wins over any prompt, including the PIN prompts, unless
+        // the caller says not to. An empty variable is treated as unset.
+        var fromEnvironment = useEnvironment ? Environment.GetEnvironmentVariable(PassphraseVariable) : null;
         if (!string.IsNullOrEmpty(fromEnvironment))
             return fromEnvironment;
 
@@ -2014,7 +2014,7 @@ internal static class RepositoryCommands
         if (!string.IsNullOrEmpty(fromEnvironment))
             return fromEnvironment;
 
-        var first = AskForPassphrase(Strings.CliPassphrasePrompt);
+        var first = AskForPassphrase(Strings.CliPassphrasePrompt, useEnvironment: false);
         if (first is null)
         {
             // Null from the prompt means Escape or an empty entry; both are reported as an empty
@@ -2023,7 +2023,7 @@ internal static class RepositoryCommands
             return null;
         }
 
-        var repeat = AskForPassphrase(Strings.CliPassphraseRepeat);
+        var repeat = AskForPassphrase(Strings.CliPassphraseRepeat, useEnvironment: false);
         // Ordinal comparison makes the check exact. A null repeat (Escape or an empty entry) never
         // equals a non-null first, so it counts as a mismatch.
         if (!string.Equals(first, repeat, StringComparison.Ordinal))
