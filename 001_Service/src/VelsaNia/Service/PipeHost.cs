@@ -343,7 +343,7 @@ internal sealed class PipeHost : BackgroundService
         {
         }
         // The raw line is used as both texts of the error, so nothing the helper said is lost.
-        return new FriendlyError(ErrorKind.Other, ErrorSide.LocalSystem, zprava, null,
+        return new FriendlyError(ErrorKind.Unknown, ErrorSide.None, zprava, null,
             zprava);
     }
 
