@@ -40,7 +40,8 @@ public sealed class ServiceTests : IDisposable
     {
         var jobs = new JobStore(Path.Combine(_root, "jobs.json"));
 #pragma warning disable CA1416 // the request handling itself is plain .NET
-        var host = new PipeHost(new ServiceLog(Path.Combine(_root, "service.log")), "velsania", jobs, new MachineSecretStore());
+        var host = new PipeHost(new ServiceLog(Path.Combine(_root, "service.log")), "velsania", jobs,
+            new MachineSecretStore(Path.Combine(_root, "keys")));
         Task<ServiceResponse> Ask(ServiceRequest request) =>
             host.VyriditAsync(request, "test", _ => Task.CompletedTask, CancellationToken.None);
 
@@ -49,7 +50,7 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal("Nightly", jobs.Find("j1")?.Name);
         var removed = await Ask(new ServiceRequest { Op = "job-remove", JobId = "j1" });
 #pragma warning restore CA1416
-        Assert.True(removed.Ok && removed.Has);
+        Assert.True(removed.Ok && removed.Has == true);
         Assert.Empty(jobs.Read());
     }
 }
