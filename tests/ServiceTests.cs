@@ -5,11 +5,17 @@ using Xunit;
 
 namespace VelsaNia.Tests;
 
+/// <summary>The run status override is process-wide, so these share the CLI tests' collection.</summary>
+[Collection("Cli")]
 public sealed class ServiceTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("velsania-service-").FullName;
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        RunStatus.PathOverride = null;
+        Directory.Delete(_root, recursive: true);
+    }
 
     [Fact]
     public async Task SchedulerLogsItsStartAndHoldsADuePlanInItsQuietWindow()
