@@ -192,7 +192,10 @@ public sealed class CliSystemTests : IDisposable
     {
         var refusal = Strings.ErrorPlatformNotSupported(Environment.OSVersion.ToString());
 
-        Assert.Equal((2, "✗ " + refusal), Trimmed(Velsania("service")));
+        // service goes straight to sc.exe, which Linux lacks: the catch-all reports that.
+        var (code, output) = Velsania("service");
+        Assert.Equal(1, code);
+        Assert.Contains("sc.exe", output);
         Assert.Equal((2, "✗ " + refusal), Trimmed(Velsania("setup", "status")));
         Assert.Equal((64, Strings.CliShareUsage.Trim()), Trimmed(Velsania("share", "status", @"\\nas\backup")));
     }

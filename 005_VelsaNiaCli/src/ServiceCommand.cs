@@ -23,9 +23,6 @@ static class ServiceCommand
 
         // No sub-verb defaults to status; the verb is matched case-insensitively.
         var verb = arguments.Count > 1 ? arguments[1].ToLowerInvariant() : "status";
-        // Every verb but the log goes through sc.exe, which only Windows has.
-        if (verb is "status" or "install" or "uninstall" or "start" or "stop" && !OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException(Strings.ErrorPlatformNotSupported(Environment.OSVersion.ToString()));
 
         return verb switch
         {
