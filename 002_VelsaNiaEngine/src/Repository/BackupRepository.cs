@@ -474,11 +474,17 @@ public sealed class BackupRepository : IDisposable
     /// </summary>
     internal SealedBytes Seal(ReadOnlySpan<byte> content)
     {
-        var id = NewHasher().Compute(content);
+        using var codec = NewCodec();
+        return Seal(content, NewHasher(), codec);
+    }
+
+    /// <summary>The same sealing under the given hasher and codec, as encryption does with the new keys.</summary>
+    internal static SealedBytes Seal(ReadOnlySpan<byte> content, IContentHasher hasher, BlockCodec codec)
+    {
+        var id = hasher.Compute(content);
         // 17 extra bytes over the content length is the room the codec is given for its framing
         // and any encryption overhead.
         var buffer = new byte[content.Length + 17];
-        using var codec = NewCodec();
         var result = codec.Encode(content, id, buffer);
         return new SealedBytes(content.Length, id.ToString(),
             Convert.ToBase64String(buffer, 0, result.StoredLength));

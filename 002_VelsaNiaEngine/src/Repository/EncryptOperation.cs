@@ -130,13 +130,13 @@ public sealed class EncryptOperation
                     {
                         Blocks = entry.Blocks.Select(id => Renamed(renamed, ChunkId.Parse(id), file).ToString()).ToList(),
                     }).ToList(),
-                }).Save(file + ".new", bytes => Seal(bytes, hasher, codec));
+                }).Save(file + ".new", bytes => BackupRepository.Seal(bytes, hasher, codec));
             }
 
             foreach (var (file, (snapshot, head)) in diskSnapshots)
             {
                 Prepare(file, prepared);
-                var sealedHead = head is null ? null : Seal(head, hasher, codec);
+                var sealedHead = head is null ? null : BackupRepository.Seal(head, hasher, codec);
                 (snapshot with
                 {
                     Head = sealedHead is null ? null : new DiskSnapshotHead(sealedHead.Length, sealedHead.Id, sealedHead.Data),
@@ -243,15 +243,6 @@ public sealed class EncryptOperation
         // SnapshotManifest.Save never overwrites, so a side file left by an interrupted run goes first.
         File.Delete(file + ".new");
         prepared.Add(file);
-    }
-
-    /// <summary>What <see cref="BackupRepository"/> seals in an encrypted repository, under the new keys.</summary>
-    private static SealedBytes Seal(ReadOnlySpan<byte> content, IContentHasher hasher, BlockCodec codec)
-    {
-        var id = hasher.Compute(content);
-        var buffer = new byte[content.Length + BlockCodec.Overhead];
-        var stored = codec.Encode(content, id, buffer).StoredLength;
-        return new SealedBytes(content.Length, id.ToString(), Convert.ToBase64String(buffer, 0, stored));
     }
 
     /// <summary>Reads every new block back from its pack and checks that it decodes to its new name.</summary>
