@@ -61,7 +61,7 @@ public sealed class LinuxPlatformTests : IDisposable
         const string blkid =
             "DEVNAME=/dev/sda1\nUUID=AB12\nTYPE=ntfs\nLABEL=Windows\n\n" +
             "DEVNAME=/dev/sda2\nTYPE=swap\n\n" +
-            "DEVNAME=/dev/sdb1\nLABEL=VELSANIA-KEY\nTYPE=vfat\n" +
+            "DEVNAME=/dev/sdb1\nLABEL=VELSANIA-KE\nTYPE=vfat\n" +
             "DEVNAME=/dev/sdb2\nLABEL=Data\nTYPE=ext4\n\n" +
             "DEVNAME=/dev/sr0\nLABEL=VELSANIA_RESCUE\nTYPE=iso9660\n\n" +
             "DEVNAME=/dev/sr1\nLABEL=VELSANIA_RESCUE\nTYPE=iso9660\n\n" +
@@ -80,6 +80,20 @@ public sealed class LinuxPlatformTests : IDisposable
         Assert.Equal(RescueMounts.SearchRoot + "/sda1", plan[0].Folder);
         Assert.Equal([("ntfs3", "ro"), ("ntfs-3g", "ro")], plan[0].Attempts);
         Assert.Equal([("ext4", "ro,noload")], plan[3].Attempts);
+    }
+
+    [Fact]
+    public void KeyVolumeTheEngineWritesIsTheOneTheRescueSystemMountsAsKey()
+    {
+        var image = Path.Combine(_root, "sdb1");
+        File.WriteAllBytes(image, RescueKeyVolume.Create(64L << 20, "{}"));
+        var blkid = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+            "blkid", ["-p", "-o", "export", image]) { RedirectStandardOutput = true })!;
+        var output = blkid.StandardOutput.ReadToEnd();
+        blkid.WaitForExit();
+
+        var mount = Assert.Single(RescueMounts.Plan(RescueMounts.ParseBlkid(output)));
+        Assert.Equal((image, MountKind.Key), (mount.Device, mount.Kind));
     }
 
     [Fact]

@@ -10,7 +10,7 @@ namespace VelsaNia.Platform.Windows;
 
 /// <summary>
 /// Makes a rescue medium out of a disk: the live image written over it byte for byte, then the
-/// VELSANIA-KEY volume with the key, the settings and the installer in a partition of its own past
+/// VELSANIA-KE volume with the key, the settings and the installer in a partition of its own past
 /// the image (<see cref="RescueMediumLayout"/>), then a read-back of all that was written.
 /// </summary>
 [SupportedOSPlatform("windows")]

@@ -404,7 +404,7 @@ public sealed partial class RescueMounts
 
     /// <summary>Oddíl s klíčem.</summary>
     private static bool JeKlic(BlockFilesystem fs)
-        => fs.Type == "vfat" && string.Equals(fs.Label, "VELSANIA-KEY", StringComparison.Ordinal);
+        => fs.Type == "vfat" && string.Equals(fs.Label, RescueKeyVolume.Label, StringComparison.Ordinal);
 
     private static bool JeObraz(BlockFilesystem fs)
         => fs.Type == "iso9660"

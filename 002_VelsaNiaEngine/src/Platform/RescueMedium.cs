@@ -9,13 +9,13 @@ namespace VelsaNia.Engine.Platform;
 /// Writer for the small FAT volume on the rescue medium that is readable on every machine.
 ///
 /// The partition holds the remote key it is bound to and the installer itself. A machine that does
-/// not start from the medium gets them from <c>VelsaNia-KEY:\VelsaNia\</c>, and the installer can be started
+/// not start from the medium gets them from <c>VELSANIA-KE:\VelsaNia\</c>, and the installer can be started
 /// from there.
 /// </summary>
 public static class RescueKeyVolume
 {
     /// <summary>The volume name the installer and its environment look it up by.</summary>
-    public const string Label = "VELSANIA-KEY";
+    public const string Label = "VELSANIA-KE";
 
     /// <summary>The folder the files are kept in, on the volume and in the installer's environment.</summary>
     public const string Folder = "VelsaNia";
@@ -31,7 +31,7 @@ public static class RescueKeyVolume
 
     /// <summary>
     /// Whether the volume can take the installer as well. About 4 MiB of the volume go to the file
-    /// system's own overhead, so it has to fit with room to spare — <c>VELSANIA-KEY</c> is FAT32.
+    /// system's own overhead, so it has to fit with room to spare — <c>VELSANIA-KE</c> is FAT32.
     /// </summary>
     public static bool InstallerFits(long sizeBytes, string? installerPath) =>
         !string.IsNullOrWhiteSpace(installerPath)
@@ -270,9 +270,9 @@ public static class RescueMediumLayout
 
 /// <summary>
 /// The settings the rescue medium's own boot scripts agree on, written where every machine that runs
-/// it can read them: the VELSANIA-KEY volume.
+/// it can read them: the VELSANIA-KE volume.
 ///
-/// They are stored in <c>VelsaNia-KEY:\VelsaNia\velsania-rescue.json</c>, which the medium reads before it has put
+/// They are stored in <c>VELSANIA-KE:\VelsaNia\velsania-rescue.json</c>, which the medium reads before it has put
 /// its own screen up.
 /// </summary>
 public sealed record RescueMediumSettings
