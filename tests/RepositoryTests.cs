@@ -109,6 +109,21 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
+    public void PruneKeepsAPointOfEachDiskThatReportsNoModel()
+    {
+        using var repository = NewRepository(encrypted: false);
+        var now = DateTimeOffset.UtcNow;
+        foreach (var (id, days, disk) in new[] { ("d1-new", 1, 1), ("d1-old", 5, 1), ("d2", 3, 2) })
+            repository.SaveDiskSnapshot(new DiskSnapshot { Id = id, Created = now.AddDays(-days), Disk = new DiskLayout { DiskNumber = disk, Model = "" } });
+        var prune = new PruneOperation(repository);
+
+        var plan = prune.Plan(new PruneRules(KeepLast: 1, KeepDays: null), now);
+
+        Assert.Equal(["d1-new", "d2"], plan.Keep.Select(point => point.Id).Order());
+        Assert.Equal(["d1-old"], plan.Delete.Select(point => point.Id));
+    }
+
+    [Fact]
     public void EncryptTurnsAnUnencryptedRepositoryIntoOneThatRestoresWithThePassphrase()
     {
         var source = SourceTree();

@@ -20,9 +20,9 @@ public sealed record DiskLayout
     [JsonPropertyName("diskNumber")]
     public int DiskNumber { get; init; }
 
-    /// <summary>Model disku.</summary>
+    /// <summary>Model disku; null, když ho disk neuvádí.</summary>
     [JsonPropertyName("model")]
-    public string Model { get; init; } = "";
+    public string? Model { get; init => field = string.IsNullOrEmpty(value) ? null : value; }
 
     /// <summary>Tabulka částí (MBR, GPT).</summary>
     [JsonPropertyName("style")]
