@@ -47,13 +47,13 @@ public static class QrEncoder
         {
             int code = str[index];
 
-            if (code > 2048)
+            if (code >= 2048)
             {
                 list.Add((byte)(224 | ((code & 61440) >> 12)));
                 list.Add((byte)(128 | ((code & 4032) >> 6)));
                 list.Add((byte)(128 | (code & 63)));
             }
-            else if (code > 128)
+            else if (code >= 128)
             {
                 list.Add((byte)(192 | ((code & 1984) >> 6)));
                 list.Add((byte)(128 | (code & 63)));
