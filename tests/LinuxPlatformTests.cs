@@ -87,10 +87,7 @@ public sealed class LinuxPlatformTests : IDisposable
     {
         var image = Path.Combine(_root, "sdb1");
         File.WriteAllBytes(image, RescueKeyVolume.Create(64L << 20, "{}"));
-        var blkid = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-            "blkid", ["-p", "-o", "export", image]) { RedirectStandardOutput = true })!;
-        var output = blkid.StandardOutput.ReadToEnd();
-        blkid.WaitForExit();
+        var output = ChildProcess.Run(new System.Diagnostics.ProcessStartInfo("blkid", ["-p", "-o", "export", image])).Output;
 
         var mount = Assert.Single(RescueMounts.Plan(RescueMounts.ParseBlkid(output)));
         Assert.Equal((image, MountKind.Key), (mount.Device, mount.Kind));
