@@ -132,4 +132,12 @@ public sealed class EngineOperationsTests : IDisposable
         Assert.Equal(0, remainder);
         Assert.Equal(0, format >> 13);
     }
+
+    [Fact]
+    public void QrTextWithACharacterOutsideTheBmpTakesTheVersionOfItsUtf8Count()
+    {
+        var matrix = QrEncoder.Encode("thanks \U0001F600");   // 11 UTF-8 bytes: version 1
+
+        Assert.Equal(21, matrix.Length);
+    }
 }

@@ -39,15 +39,23 @@ public static class QrEncoder
     // ------------------------------------------------------------------
     private static byte[] ToParsedData(string text)
     {
-        // Each UTF-16 char is encoded on its own into 1–3 bytes, so the list grows past
-        // text.Length only when some char took more than one byte.
+        // Each UTF-16 char is encoded into 1–3 bytes and each surrogate pair into the 4 bytes of
+        // its code point, so the list grows past text.Length only when some char took more than one byte.
         var list = new List<byte>(text.Length + 3);
         var str = text;
         for (var index = 0; index < str.Length; index++)
         {
             int code = str[index];
 
-            if (code >= 2048)
+            if (char.IsSurrogatePair(str, index))
+            {
+                code = char.ConvertToUtf32(str[index], str[++index]);
+                list.Add((byte)(240 | (code >> 18)));
+                list.Add((byte)(128 | ((code & 258048) >> 12)));
+                list.Add((byte)(128 | ((code & 4032) >> 6)));
+                list.Add((byte)(128 | (code & 63)));
+            }
+            else if (code >= 2048)
             {
                 list.Add((byte)(224 | ((code & 61440) >> 12)));
                 list.Add((byte)(128 | ((code & 4032) >> 6)));
