@@ -138,7 +138,9 @@ public static partial class FriendlyErrors
             case ErrorKind.Network:
                 // Only the storage side names a host; a source or target network failure gets the
                 // generic text.
-                string? host = context.Storage ?? (side == ErrorSide.Storage ? who : null);
+                string? host = side is ErrorSide.Source or ErrorSide.Target
+                    ? null
+                    : context.Storage ?? (side == ErrorSide.Storage ? who : null);
                 (text, next) = host != null
                     ? (Strings.ErrNetworkStorage(host), Strings.ErrNetworkNext)
                     : (Strings.ErrNetwork, Strings.ErrNetworkNext);
