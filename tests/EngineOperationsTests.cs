@@ -55,13 +55,15 @@ public sealed class EngineOperationsTests : IDisposable
         Assert.Equal(source.Data, File.ReadAllBytes(image + ".raw"));
     }
 
-    [Fact]
-    public void FileBrowseImageIsAVhdxHoldingTheBackedUpVolume()
+    [Theory]
+    [InlineData("512")]
+    [InlineData("4096")]
+    public void FileBrowseImageIsAVhdxHoldingTheBackedUpVolume(string sectorSize)
     {
         var volume = Path.Combine(_root, "ntfs.img");
         File.WriteAllBytes(volume, new byte[16 << 20]);
         File.WriteAllText(Path.Combine(_root, "hello.txt"), "hello from the volume");
-        RepositoryTests.Run("mkntfs", "-F", "-Q", "-q", volume);
+        RepositoryTests.Run("mkntfs", "-F", "-Q", "-q", "-s", sectorSize, volume);
         RepositoryTests.Run("ntfscp", volume, Path.Combine(_root, "hello.txt"), "hello.txt");
         var bytes = File.ReadAllBytes(volume);
         using var repository = BackupRepository.CreateUnencrypted(Path.Combine(_root, "repo"));

@@ -103,14 +103,14 @@ public sealed class NtfsFileRecord
         var offset = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(4));
         var count = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(6));
 
-        // The array holds one entry per sector, plus the signature itself.
+        // The array holds one entry per 512-byte stride, whatever the sector size, plus the signature itself.
         if (count < 1)
         {
             return false;
         }
 
         var sectors = count - 1;
-        if (sectors * bytesPerSector > data.Length)
+        if (sectors * 512 > data.Length)
         {
             return false;
         }
@@ -124,7 +124,7 @@ public sealed class NtfsFileRecord
 
         for (var i = 0; i < sectors; i++)
         {
-            var sectorEnd = ((i + 1) * bytesPerSector) - 2;
+            var sectorEnd = ((i + 1) * 512) - 2;
             if (BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(sectorEnd)) != signature)
             {
                 return false;
