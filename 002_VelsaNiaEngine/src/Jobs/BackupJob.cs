@@ -123,7 +123,7 @@ public sealed record BackupJob
     /// time, so a fresh job does not fire at once). Null when not overdue. Missed runs are not run
     /// back-to-back — one catch-up, at the end of Quiet hours.</summary>
     public DateTime? CatchUpAt(DateTime now, DateTime? quietEnds)
-        => IsOverdue(now) ? quietEnds : null;
+        => IsOverdue(now) ? quietEnds ?? now : null;
 
     /// <summary>How overdue it is right now: 0 when it is not.</summary>
     public TimeSpan Overdue(DateTime now)
