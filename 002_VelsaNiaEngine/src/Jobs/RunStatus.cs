@@ -351,7 +351,7 @@ public sealed record RunStatus
     /// change. Setting a deadline also lifts a pause-until-sign-in.
     /// </remarks>
     public static void Pause(DateTime? until)
-        => (Read() with { PausedUntil = until, PausedUntilSignIn = null }).Write();
+        => (Read() with { PausedUntil = until ?? DateTime.MaxValue, PausedUntilSignIn = null }).Write();
 
     /// <summary>
     /// Pauses automatic runs until the user signs in again. Only <see cref="SignedIn" /> can lift
