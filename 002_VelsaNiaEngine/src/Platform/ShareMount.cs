@@ -24,6 +24,7 @@ public sealed record ShareAddress(string Server, string Share, string SubPath)
         var s = text.Trim();
         if (s.StartsWith("smb:", StringComparison.OrdinalIgnoreCase)) s = s[4..];
         var unc = s.Replace('\\', '/');
+        if (!unc.StartsWith("//", StringComparison.Ordinal)) return null;
 
         if (unc.StartsWith("//./", StringComparison.Ordinal) || unc.StartsWith("//?/", StringComparison.Ordinal))
             return null;
