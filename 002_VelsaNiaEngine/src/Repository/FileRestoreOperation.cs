@@ -104,8 +104,14 @@ public sealed class FileRestoreOperation
                 // I/O errors while the file is restored are marked as the target's.
                 try
                 {
-                    // Create truncates an existing file. An existing read-only file fails to open,
-                    // and that error is marked as the target's.
+                    // Create truncates an existing file. A read-only flag left on an existing file
+                    // is cleared first so it can be opened.
+                    if (File.Exists(destination))
+                    {
+                        var existing = File.GetAttributes(destination);
+                        if ((existing & FileAttributes.ReadOnly) != 0)
+                            File.SetAttributes(destination, existing & ~FileAttributes.ReadOnly);
+                    }
                     using var stream = new FileStream(destination, FileMode.Create, FileAccess.Write,
                         FileShare.None);
                     foreach (var id in entry.Blocks)
