@@ -65,7 +65,10 @@ public sealed class RepositoryLock : IDisposable
 
                 // Výhradně otevřený soubor slouží jako zámek. Zápis drží zapis.lock;
                 // úklid navíc i cteni.lock, čímž vyloučí čtenáře.
-                opened.Add(Open(Path.Combine(folder, "zapis.lock"), exclusive: true));
+                // A flow that already holds Write keeps zapis.lock open through that lock.
+                bool holdsWrite = held != null && held.TryGetValue(key, out RepositoryAccess mine) && mine == RepositoryAccess.Write;
+                if (!holdsWrite)
+                    opened.Add(Open(Path.Combine(folder, "zapis.lock"), exclusive: true));
             }
             if (access == RepositoryAccess.Exclusive)
                 opened.Add(Open(Path.Combine(folder, "cteni.lock"), exclusive: true));
