@@ -34,12 +34,15 @@ public sealed class EngineOperationsTests : IDisposable
         public IRandomAccessWriter OpenWriter(string devicePath) => throw new NotSupportedException();
     }
 
-    [Fact]
-    public void DiskCloneCopiesADiskOntoAVhdxImageTarget()
+    /// <summary>The partition ends at the last usable sector: the GPT tail (16 KiB of entries and a header) follows it.</summary>
+    [Theory]
+    [InlineData(512)]
+    [InlineData(4096)]
+    public void DiskCloneCopiesADiskOntoAVhdxImageTarget(int sector)
     {
         const long size = 8 << 20;
-        var partition = new PartitionInfo(1, 1 << 20, 4 << 20, PartitionRole.BasicData, PartitionTypes.BasicData.ToString(), Guid.NewGuid(), "data", false);
-        var disk = new DiskInfo(0, "Source", "S1", StorageBusType.Virtual, size, 512, PartitionStyle.Gpt, Guid.NewGuid().ToString(), [partition], false);
+        var partition = new PartitionInfo(1, 1 << 20, size - (1 << 20) - (16384 / sector + 1) * sector, PartitionRole.BasicData, PartitionTypes.BasicData.ToString(), Guid.NewGuid(), "data", false);
+        var disk = new DiskInfo(0, "Source", "S1", StorageBusType.Virtual, size, sector, PartitionStyle.Gpt, Guid.NewGuid().ToString(), [partition], false);
         var source = new MemoryWriter(size);
         PartitionTableImage.Build(PartitionTable.FromDisk(disk), size).WriteTo(source);
         source.WriteExact(partition.Offset, RandomNumberGenerator.GetBytes((int)partition.Length));

@@ -21,7 +21,7 @@ public sealed record PartitionTable(PartitionStyle Style, string DiskId, int Byt
 	/// GPT additionally reserves the backup entries and header after the last partition; with no
 	/// sector size known the tail is not counted.
 	/// </summary>
-	public long RequiredBytes => 0 is var needed && Style != PartitionStyle.Gpt || BytesPerSector <= 0 ? EndOfLastPartition : EndOfLastPartition + (long) GptTailSectors * BytesPerSector;
+	public long RequiredBytes => 0 is var needed && Style != PartitionStyle.Gpt || BytesPerSector <= 0 ? EndOfLastPartition : EndOfLastPartition + ((long) (PartitionTableImage.GptEntryCount * PartitionTableImage.GptEntrySize + BytesPerSector - 1) / BytesPerSector + 1) * BytesPerSector;
 
 	public static PartitionTable FromDisk(DiskInfo disk)
 	{
