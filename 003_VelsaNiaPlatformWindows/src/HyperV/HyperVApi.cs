@@ -31,9 +31,9 @@ internal static class HyperVApi
 
     public static ManagementObject? FindMachine(string name)
     {
-        // Single quotes are doubled so a name containing an apostrophe stays inside the WQL string
-        // literal.
-        var query = "SELECT * FROM Msvm_ComputerSystem WHERE ElementName = '" + name.Replace("'", "''", StringComparison.Ordinal) + "'";
+        // Backslashes and single quotes are escaped with a backslash so a name containing them stays
+        // inside the WQL string literal.
+        var query = "SELECT * FROM Msvm_ComputerSystem WHERE ElementName = '" + name.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("'", "\\'", StringComparison.Ordinal) + "'";
         using var searcher = new ManagementObjectSearcher(new ManagementScope(Namespace), new ObjectQuery(query));
         foreach (var instance in searcher.Get())
         {
