@@ -102,6 +102,17 @@ internal sealed class VolumeLocks : IDisposable
                 // The volume cannot be opened: no lock, but no error either.
                 return;
 
+            // Another instance may have taken the lock meanwhile; then it is only counted.
+            lock (Sync)
+            {
+                if (Drzene.TryGetValue(key, out var drzeno) && drzeno > 0)
+                {
+                    Drzene[key] = drzeno + 1;
+                    _zapocteno.Add(key);
+                    return;
+                }
+            }
+
             // The deadline is checked only after a failed try, so even a zero limit gets one try.
             if (DateTime.UtcNow >= limitVyprsi)
             {
