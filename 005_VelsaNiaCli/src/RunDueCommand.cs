@@ -307,7 +307,7 @@ internal static class RunDueCommand
         RunProgress.Enabled = true;
         try
         {
-            (int exitCode, string? failureText, bool reached, IReadOnlySet<string>? known) run = RunOne(job);
+            (int exitCode, string? failureText, bool reached, IReadOnlySet<string>? known) run = RunOneGuarded(job);
             exitCode = run.exitCode;
             failureText = run.failureText;
             reached = run.reached;
@@ -404,6 +404,26 @@ internal static class RunDueCommand
         {
             // Cleanup errors are printed but never change the run's exit code.
             Console.Error.WriteLine("    ! " + ex.Message);
+        }
+    }
+
+    private static (int ExitCode, string? FailureText, bool Reached, IReadOnlySet<string>? Known) RunOneGuarded(BackupJob job)
+    {
+        try
+        {
+            return RunOne(job);
+        }
+        catch (Exception ex)
+        {
+            // A failure before the backup started leaves the repository untouched, so the job stays due.
+            FriendlyError failure = ErrorLog.Describe("plán " + job.Name, ex, new ErrorContext
+            {
+                Storage = job.Repository,
+                Source = job.WhatText,
+                StoragePaths = new[] { job.Repository },
+            });
+            Console.Error.WriteLine("    ✗ " + failure.Text);
+            return (70, failure.Text, false, null);
         }
     }
 
