@@ -8,7 +8,7 @@ namespace VelsaNia.Tests;
 public sealed class StringsTests
 {
     private static readonly string[] Parts =
-        ["001_Service", "002_VelsaNiaEngine", "003_VelsaNiaPlatformWindows", "004_VelsaNiaPlatformLinux", "005_VelsaNiaCli"];
+        ["VelsaNia.Service", "VelsaNia.Engine", "VelsaNia.Platform.Windows", "VelsaNia.Platform.Linux", "VelsaNia.Cli"];
 
     /// <summary>Keys Strings builds at run time: the prefix plus an enum member's name.</summary>
     private static readonly Dictionary<string, string[]> RunTimeKeys = new()
