@@ -9,7 +9,7 @@ using Xunit;
 
 namespace VelsaNia.Tests;
 
-/// <summary>Engine operations no command reaches (issue 9): clone, browse image, finder, glance, QR.</summary>
+/// <summary>Engine operations no command reaches: clone, browse image, finder, glance, QR.</summary>
 public sealed class EngineOperationsTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("velsania-ops-").FullName;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace VelsaNia.Tests;
 
-/// <summary>Repository storage (issue 3): backup and restore, damage, prune, encryption, VHDX.</summary>
+/// <summary>Repository storage: backup and restore, damage, prune, encryption, VHDX.</summary>
 public sealed class RepositoryTests : IDisposable
 {
     internal const string Passphrase = "correct horse battery staple";

@@ -6,7 +6,7 @@ using VelsaNia.Engine.Platform;
 using VelsaNia.Engine.Repository;
 using VelsaNia.Engine.Resources;
 
-// `velsania` — the maintenance-oriented backup CLI (docs/design/03-cli-design.md).
+// `velsania` — the maintenance-oriented backup CLI.
 // The Commands class holds the implementations (usable in console tests);
 // Program wraps them with exit codes.
 
@@ -17,9 +17,8 @@ internal class Program
         // Set UTF-8 explicitly so emoji and special characters are written correctly.
         Console.OutputEncoding = Encoding.UTF8;
 
-        // --lang / -l selects the language (system language otherwise,
-        // docs/design/04-usability.md §Internationalisation). It has to
-        // be stripped out before the command name is detected.
+        // --lang / -l selects the language (system language otherwise).
+        // It has to be stripped out before the command name is detected.
         var filtered = new List<string>(args.Length);
         for (var i = 0; i < args.Length; i++)
         {

@@ -66,7 +66,7 @@ public sealed record BackupJob
     /// </summary>
     [JsonPropertyName("schedule")] public Schedule Schedule { get; init; } = new();
 
-    /// <summary>Snapshots kept: the N most recent (Part 7e).</summary>
+    /// <summary>Snapshots kept: the N most recent.</summary>
     [JsonPropertyName("keepLast")] public int? KeepLast { get; init; }
 
     /// <summary>Snapshots kept: those newer than N days; OR with <see cref="KeepLast"/> — one of them beats.</summary>
@@ -84,7 +84,7 @@ public sealed record BackupJob
     /// <summary>Paused: the record stays, but no run is due.</summary>
     [JsonPropertyName("enabled")] public bool Enabled { get; init; } = true;
 
-    /// <summary>When it last started (Part 7j).</summary>
+    /// <summary>When it last started.</summary>
     [JsonPropertyName("lastRun")] public DateTime? LastRun { get; init; }
 
     /// <summary>

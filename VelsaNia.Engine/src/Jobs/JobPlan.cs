@@ -32,8 +32,8 @@ public static class JobPlan
 
     /// <summary>
     /// Jobs feeding a repository, by its full path — case-folded, no trailing backslash: the two
-    /// spellings of one folder must not count as different repositories [Part 8d]. The empty path is none —
-    /// a finishing folder check may arrive without one [Part 12i].
+    /// spellings of one folder must not count as different repositories. The empty path is none —
+    /// a finishing folder check may arrive without one.
     /// </summary>
     public static IReadOnlyList<BackupJob> For(IEnumerable<BackupJob> jobs, string repository)
     {

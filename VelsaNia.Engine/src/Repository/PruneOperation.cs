@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace VelsaNia.Engine.Repository;
 
 /// <summary>
-/// Schnitt der Sicherungshistorie (#16).
+/// Schnitt der Sicherungshistorie.
 ///
 /// Ein Wiederherstellungspunkt ist ein Laufwerk, ein eigenständiges Volume oder
 /// eine Dateisicherung — mit allen zugehörigen Dateien. Gelöscht wird immer der
@@ -94,7 +94,7 @@ public sealed class PruneOperation(BackupRepository repository)
         DateTimeOffset? now = null) => Plan(rules, null, now);
 
     /// <summary>
-    /// Planung mit Bereichsschlüsseln (#27). `null` bedeutet alle.
+    /// Planung mit Bereichsschlüsseln. `null` bedeutet alle.
     ///
     /// Punkte außerhalb der genannten Bereiche bleiben unangetastet.
     /// </summary>
@@ -170,7 +170,7 @@ public sealed class PruneOperation(BackupRepository repository)
 
     /// <summary>
     /// Die Bereiche der Wiederherstellungspunkte, deren Kennung nicht unter den
-    /// bekannten ist (#27).
+    /// bekannten ist.
     /// </summary>
     public IReadOnlyList<string> SourcesNotIn(IReadOnlySet<string> knownIds)
     {

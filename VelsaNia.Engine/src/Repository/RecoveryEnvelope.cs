@@ -4,7 +4,7 @@ namespace VelsaNia.Engine.Repository;
 
 /// <summary>
 /// Der unter einem Wiederherstellungsschlüssel gewickelte Repository-Schlüssel
-/// samt Salt (#17).
+/// samt Salt.
 ///
 /// Das Salt liegt im Klartext in der Hülle selbst; es verrät nichts über den
 /// Schlüssel.

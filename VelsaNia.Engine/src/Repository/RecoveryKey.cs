@@ -4,7 +4,7 @@ using System.Text;
 namespace VelsaNia.Engine.Repository;
 
 /// <summary>
-/// Wiederherstellungsschlüssel: 30 Zeichen Base32 in Fünfergruppen (§8). Die
+/// Wiederherstellungsschlüssel: 30 Zeichen Base32 in Fünfergruppen. Die
 /// Gruppen sind Prüfsummen-light — eine falsche Länge fällt beim Abtippen auf.
 /// </summary>
 public static class RecoveryKey

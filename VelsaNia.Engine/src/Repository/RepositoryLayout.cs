@@ -3,7 +3,7 @@ using VelsaNia.Engine.Resources;
 namespace VelsaNia.Engine.Repository;
 
 /// <summary>
-/// Rozvržení složek repozitáře definované v PLAN.md:
+/// Rozvržení složek repozitáře:
 ///   repo/config, repo/history, repo/packs/, repo/snapshots/, repo/index/
 /// Cesty se skládají přes <see cref="Combine"/>, který hlídá, že zůstávají
 /// uvnitř repozitáře – maže se jen v něm.

@@ -3,7 +3,7 @@ using System.Collections.Immutable;
 namespace VelsaNia.Engine.Repository;
 
 /// <summary>
-/// Zámek repozitáře podle PLAN.md §6: ve složce <c>locks</c> drží soubory
+/// Zámek repozitáře: ve složce <c>locks</c> drží soubory
 /// <c>zapis.lock</c> a <c>cteni.lock</c> otevřené s omezeným sdílením.
 /// Zámky drží operační systém, takže je po pádu procesu uvolní sám.
 /// </summary>

@@ -11,7 +11,7 @@ public sealed class RepositoryBusyException(string message, Exception? inner = n
 }
 
 /// <summary>
-/// Čekání na obsazený repozitář podle PLAN.md §6.4.
+/// Čekání na obsazený repozitář.
 /// </summary>
 public static class RepositoryWait
 {
