@@ -67,7 +67,7 @@ internal static class Commands
         Console.Error.WriteLine($"✗ {Strings.CliUnknownCommand(command)}");
         // 64 is the sysexits code for a usage error. The other commands in this file use 66 and 77
         // the same way.
-        return 64;  // EX_USAGE
+        return ExitCodes.Usage;
     }
 
     // -- info --------------------------------------------------------------
@@ -272,7 +272,7 @@ internal static class Commands
         if (string.IsNullOrWhiteSpace(target))
         {
             Console.Error.WriteLine(Strings.CliSnapshotUsage);
-            return 64;
+            return ExitCodes.Usage;
         }
 
         var platform = PlatformFactory.Create();
@@ -280,14 +280,14 @@ internal static class Commands
         if (!platform.IsElevated)
         {
             Console.Error.WriteLine($"✗ {Strings.CliSnapshotNeedsElevation}");
-            return 77; // EX_NOPERM
+            return ExitCodes.NoPermission;
         }
 
         var volume = FindVolume(platform.EnumerateVolumes(), target);
         if (volume is null)
         {
             Console.Error.WriteLine($"✗ {Strings.CliSnapshotVolumeNotFound(target)}");
-            return 66; // EX_NOINPUT
+            return ExitCodes.NoInput;
         }
 
         Console.WriteLine();
@@ -361,7 +361,7 @@ internal static class Commands
         if (string.IsNullOrWhiteSpace(target))
         {
             Console.Error.WriteLine(Strings.CliUsageUsage);
-            return 64;
+            return ExitCodes.Usage;
         }
 
         var platform = PlatformFactory.Create();
@@ -369,14 +369,14 @@ internal static class Commands
         if (!platform.IsElevated)
         {
             Console.Error.WriteLine($"✗ {Strings.CliSnapshotNeedsElevation}");
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         var volume = FindVolume(platform.EnumerateVolumes(), target);
         if (volume is null)
         {
             Console.Error.WriteLine($"✗ {Strings.CliSnapshotVolumeNotFound(target)}");
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         Console.WriteLine();
@@ -547,7 +547,7 @@ internal static class Commands
         if (string.IsNullOrWhiteSpace(target))
         {
             Console.Error.WriteLine(Strings.CliScanUsage);
-            return 64;
+            return ExitCodes.Usage;
         }
 
         var platform = PlatformFactory.Create();
@@ -555,14 +555,14 @@ internal static class Commands
         if (!platform.IsElevated)
         {
             Console.Error.WriteLine($"✗ {Strings.CliSnapshotNeedsElevation}");
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         var volume = FindVolume(platform.EnumerateVolumes(), target);
         if (volume is null)
         {
             Console.Error.WriteLine($"✗ {Strings.CliSnapshotVolumeNotFound(target)}");
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         Console.WriteLine();
@@ -665,7 +665,7 @@ internal static class Commands
             Console.WriteLine($"  {Strings.CliScanInterrupted}");
             Console.WriteLine();
             // 130 is the conventional exit code for termination by Ctrl+C (128 + SIGINT).
-            return 130;
+            return ExitCodes.Interrupted;
         }
 
         if (interactive)

@@ -23,36 +23,36 @@ internal static class DiskCommands
         if (string.IsNullOrWhiteSpace(diskArgument) || string.IsNullOrWhiteSpace(repositoryPath))
         {
             Console.Error.WriteLine(Strings.CliBackupDiskUsage);
-            return 64;
+            return ExitCodes.Usage;
         }
         if (!int.TryParse(diskArgument, out var diskNumber) || diskNumber < 0)
         {
             Console.Error.WriteLine("✗ " + Strings.CliPartitionBadDisk(diskArgument));
-            return 64;
+            return ExitCodes.Usage;
         }
 
         var platform = PlatformFactory.Create();
         if (!platform.IsElevated)
         {
             Console.Error.WriteLine("✗ " + Strings.CliSnapshotNeedsElevation);
-            return 77;
+            return ExitCodes.NoPermission;
         }
         var disk = platform.EnumerateDisks().FirstOrDefault(d => d.Number == diskNumber);
         if (disk == null)
         {
             Console.Error.WriteLine("✗ " + Strings.CliPartitionDiskNotFound(diskNumber));
-            return 66;
+            return ExitCodes.NoInput;
         }
         if (disk.Partitions.Count == 0)
         {
             Console.Error.WriteLine("✗ " + Strings.ErrorDiskBackupNoPartitions(disk.DisplayName));
-            return 65;
+            return ExitCodes.DataError;
         }
 
         var passphrase = RepositoryCommands.AskForPassphrase(Strings.CliPassphrasePrompt, repositoryPath);
         if (passphrase == null)
         {
-            return 64;
+            return ExitCodes.Usage;
         }
 
         using var repository = BackupRepository.Open(repositoryPath, passphrase);
@@ -135,7 +135,7 @@ internal static class DiskCommands
             Console.WriteLine();
             Console.WriteLine("  " + Strings.CliBackupInterrupted);
             Console.WriteLine();
-            return 130;
+            return ExitCodes.Interrupted;
         }
 
         RepositoryCommands.ClearProgressLine(redirected);
@@ -177,7 +177,7 @@ internal static class DiskCommands
             || string.IsNullOrWhiteSpace(targetArgument))
         {
             Console.Error.WriteLine(Strings.CliRestoreDiskUsage);
-            return 64;
+            return ExitCodes.Usage;
         }
 
         // Cistě číselný cíl je disk; cokoli jiného je obraz.
@@ -196,13 +196,13 @@ internal static class DiskCommands
         if (File.Exists(imagePath) && !force)
         {
             Console.Error.WriteLine("✗ " + Strings.CliRestoreDiskImageExists(imagePath));
-            return 73;
+            return ExitCodes.CantCreate;
         }
 
         var passphrase = RepositoryCommands.AskForPassphrase(Strings.CliPassphrasePrompt, repositoryPath);
         if (passphrase == null)
         {
-            return 64;
+            return ExitCodes.Usage;
         }
 
         using var repository = BackupRepository.Open(repositoryPath, passphrase);
@@ -213,7 +213,7 @@ internal static class DiskCommands
             Console.Error.WriteLine("✗ " + (repository.ListDiskSnapshots().Count == 0
                 ? Strings.CliRestoreDiskNone
                 : Strings.CliRestoreNotFound(snapshotId)));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         var operation = new DiskRestoreOperation(repository);
@@ -223,7 +223,7 @@ internal static class DiskCommands
         if (missing.Count > 0)
         {
             Console.Error.WriteLine("✗ " + Strings.CliRestoreDiskMissingParts(string.Join(", ", missing)));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         var table = point.Disk.ToPartitionTable();
@@ -266,7 +266,7 @@ internal static class DiskCommands
             Console.WriteLine();
             Console.WriteLine("  " + Strings.CliRestoreInterrupted);
             Console.WriteLine();
-            return 130;
+            return ExitCodes.Interrupted;
         }
 
         RepositoryCommands.ClearProgressLine(reporter.Redirected);
@@ -286,13 +286,13 @@ internal static class DiskCommands
         if (!platform.IsElevated)
         {
             Console.Error.WriteLine("✗ " + Strings.CliSnapshotNeedsElevation);
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         var passphrase = RepositoryCommands.AskForPassphrase(Strings.CliPassphrasePrompt, repositoryPath);
         if (passphrase == null)
         {
-            return 64;
+            return ExitCodes.Usage;
         }
 
         using var repository = BackupRepository.Open(repositoryPath, passphrase);
@@ -301,20 +301,20 @@ internal static class DiskCommands
         if (repository.ListDiskSnapshots().Count == 0)
         {
             Console.Error.WriteLine("✗ " + Strings.CliRestoreDiskNone);
-            return 66;
+            return ExitCodes.NoInput;
         }
         var snapshot = FindDiskSnapshot(repository, snapshotId);
         if (snapshot == null)
         {
             Console.Error.WriteLine("✗ " + Strings.CliRestoreNotFound(snapshotId));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         var targetDisk = platform.EnumerateDisks().FirstOrDefault(d => d.Number == diskNumber);
         if (targetDisk == null)
         {
             Console.Error.WriteLine("✗ " + Strings.CliPartitionDiskNotFound(diskNumber));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         var targetVolumes = platform.EnumerateVolumes()
@@ -350,7 +350,7 @@ internal static class DiskCommands
         {
             Console.Error.WriteLine("✗ " + Strings.CliRestoreDiskMissingParts(string.Join(", ", missing)));
             Console.Error.WriteLine();
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         // Every problem the plan found is listed before exiting with 65, and the disk is left
@@ -363,14 +363,14 @@ internal static class DiskCommands
                 Console.Error.WriteLine("      · " + Strings.PartitionProblemName(problem));
             }
             Console.Error.WriteLine();
-            return 65;
+            return ExitCodes.DataError;
         }
 
         // Confirmation is the last gate: it comes after every check that can refuse, so a declined
         // or forced prompt never meets a plan that cannot be written.
         if (!RepositoryCommands.ConfirmDiskOverwrite(targetDisk, targetVolumes, force))
         {
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         using var cancellation = new CancellationTokenSource();
@@ -394,7 +394,7 @@ internal static class DiskCommands
             Console.WriteLine();
             Console.WriteLine("  " + Strings.CliRestoreInterrupted);
             Console.WriteLine();
-            return 130;
+            return ExitCodes.Interrupted;
         }
 
         RepositoryCommands.ClearProgressLine(reporter.Redirected);

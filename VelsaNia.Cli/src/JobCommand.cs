@@ -43,14 +43,14 @@ internal static class JobCommand
         catch (UnauthorizedAccessException) when (sub is "add" or "remove" or "enable" or "disable")
         {
             Console.Error.WriteLine("✗ " + Strings.CliJobNeedsElevation);
-            return 77;
+            return ExitCodes.NoPermission;
         }
     }
 
     private static int Usage()
     {
         Console.Error.WriteLine(Strings.CliJobUsage);
-        return 64;
+        return ExitCodes.Usage;
     }
 
     private static int List()
@@ -120,7 +120,7 @@ internal static class JobCommand
             if (!int.TryParse(from, out var number) || number < 0)
             {
                 Console.Error.WriteLine("✗ " + Strings.CliPartitionBadDisk(from));
-                return 64;
+                return ExitCodes.Usage;
             }
 
             // Disk se musí najít teď, ne až při zálohování – a uloží se celý, ne jen jeho číslo.
@@ -129,7 +129,7 @@ internal static class JobCommand
             if (found is null)
             {
                 Console.Error.WriteLine("✗ " + Strings.CliPartitionDiskNotFound(number));
-                return 66;
+                return ExitCodes.NoInput;
             }
 
             disk = JobDisk.From(found);
@@ -148,7 +148,7 @@ internal static class JobCommand
         if (!RepositoryLayout.LooksLikeRepository(repository))
         {
             Console.Error.WriteLine("✗ " + Strings.ErrorRepoNotFound(repository));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         // Písmeno se nesmí brát za složku jen proto, že zrovna existuje –
@@ -164,7 +164,7 @@ internal static class JobCommand
         if (problem is not null)
         {
             Console.Error.WriteLine("✗ " + problem);
-            return 64;
+            return ExitCodes.Usage;
         }
 
         var store = new JobStore();
@@ -246,7 +246,7 @@ internal static class JobCommand
         if (job is null || !store.Remove(job.Id))
         {
             Console.Error.WriteLine("✗ " + Strings.CliJobNotFound(id));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         Console.WriteLine();
@@ -265,7 +265,7 @@ internal static class JobCommand
         if (job is null)
         {
             Console.Error.WriteLine("✗ " + Strings.CliJobNotFound(id));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         // The record is saved as a copy with only Enabled changed. Enabling an already enabled job

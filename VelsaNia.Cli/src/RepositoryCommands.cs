@@ -520,10 +520,10 @@ internal static class RepositoryCommands
             return ExitCodes.Ok;
         }
 
-        // A declined confirmation returns the literal 77, the same value the restore and partition
+        // A declined confirmation returns NoPermission, the same value the restore and partition
         // refusals use.
         if (!ConfirmPrune(plan.Delete.Count))
-            return 77;
+            return ExitCodes.NoPermission;
 
         var result = operation.Run(plan);
 
@@ -1063,7 +1063,7 @@ internal static class RepositoryCommands
 
         // Consent is asked only after the source and target have been printed.
         if (ontoVolume && !ConfirmOverwrite(targetVolume!, force))
-            return 77;
+            return ExitCodes.NoPermission;
 
         using var cancellation = new CancellationTokenSource();
         ConsoleCancelEventHandler onInterrupt = delegate (object? _, ConsoleCancelEventArgs e)
@@ -1432,7 +1432,7 @@ internal static class RepositoryCommands
         }
 
         if (!ConfirmDiskOverwrite(target, volumesOnDisk, force))
-            return 77;
+            return ExitCodes.NoPermission;
 
         // The only write to the disk; every check and the confirmation come before it.
         platform.WritePartitionTable(target.DevicePath, table);

@@ -39,7 +39,7 @@ internal static class RescueImageCommand
             Console.Error.WriteLine();
             Console.Error.WriteLine("✗ " + Strings.CliRescueImageNoManifest);
             Console.Error.WriteLine();
-            return 69;
+            return ExitCodes.Unavailable;
         }
 
         Console.WriteLine();
@@ -99,7 +99,7 @@ internal static class RescueImageCommand
             Console.Error.WriteLine();
             Console.Error.WriteLine("✗ " + bad.Message);
             Console.Error.WriteLine();
-            return 65;
+            return ExitCodes.DataError;
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException)
         {
@@ -108,7 +108,7 @@ internal static class RescueImageCommand
             Console.Error.WriteLine();
             Console.Error.WriteLine("✗ " + Strings.CliRescueImageFailed(exception.Message));
             Console.Error.WriteLine();
-            return 69;
+            return ExitCodes.Unavailable;
         }
     }
 }

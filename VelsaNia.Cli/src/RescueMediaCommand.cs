@@ -39,14 +39,14 @@ internal static class RescueMediaCommand
         if (string.IsNullOrWhiteSpace(diskArgument))
         {
             Console.Error.WriteLine(Strings.CliRescueMediaUsage);
-            return 64;
+            return ExitCodes.Usage;
         }
 
         var platform = PlatformFactory.Create();
         if (!platform.IsElevated)
         {
             Console.Error.WriteLine("✗ " + Strings.CliSnapshotNeedsElevation);
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         // An argument that is not an integer is taken as an ISO file path. "-1" parses and is
@@ -59,20 +59,20 @@ internal static class RescueMediaCommand
         if (diskNumber < 0)
         {
             Console.Error.WriteLine("✗ " + Strings.CliPartitionBadDisk(diskArgument));
-            return 64;
+            return ExitCodes.Usage;
         }
 
         var disk = platform.EnumerateDisks().FirstOrDefault(d => d.Number == diskNumber);
         if (disk == null)
         {
             Console.Error.WriteLine("✗ " + Strings.CliPartitionDiskNotFound(diskNumber));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         if (disk.SizeBytes < smallestDisk)
         {
             Console.Error.WriteLine("✗ " + Strings.CliRescueMediaTooSmall(Format.Size(smallestDisk), Format.Size(disk.SizeBytes)));
-            return 65;
+            return ExitCodes.DataError;
         }
 
         var volumes = platform.EnumerateVolumes()
@@ -92,7 +92,7 @@ internal static class RescueMediaCommand
         if (MediumTargetContents.RepositoriesOn(volumes).Count > 0)
         {
             Console.Error.WriteLine("✗ " + disk.DisplayName + ": " + Strings.GuiRescueMediaRefuseRepository);
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         // UsedBytes is summed over every volume with an extent on this disk.
@@ -100,7 +100,7 @@ internal static class RescueMediaCommand
         if (usedBytes > DiskWithDataBytes && !allowFixedDisk)
         {
             Console.Error.WriteLine("✗ " + Strings.CliRescueMediaDiskHasData(disk.DisplayName, Format.Size(usedBytes)));
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         Console.WriteLine();
@@ -117,7 +117,7 @@ internal static class RescueMediaCommand
         // disk that could actually be written.
         if (!RepositoryCommands.ConfirmDiskOverwrite(disk, volumes, force))
         {
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         // The passphrase and PIN are collected before the long image preparation, so a wrong
@@ -128,7 +128,7 @@ internal static class RescueMediaCommand
             request = AskForKey(repositoryPath);
             if (request == null)
             {
-                return 64;
+                return ExitCodes.Usage;
             }
         }
         else
@@ -140,7 +140,7 @@ internal static class RescueMediaCommand
         var imagePath = PrepareImage();
         if (imagePath == null)
         {
-            return 69;
+            return ExitCodes.Unavailable;
         }
 
         // The key is issued only after the image is ready; issuing replaces the repository's
@@ -181,7 +181,7 @@ internal static class RescueMediaCommand
             Console.WriteLine();
             Console.WriteLine("  " + Strings.CliRescueMediaInterrupted);
             Console.WriteLine();
-            return 130;
+            return ExitCodes.Interrupted;
         }
 
         Console.WriteLine();
@@ -210,7 +210,7 @@ internal static class RescueMediaCommand
             exception is ArgumentException or NotSupportedException or PathTooLongException)
         {
             Console.Error.WriteLine("✗ " + Strings.CliPartitionBadDisk(isoArgument));
-            return 64;
+            return ExitCodes.Usage;
         }
 
         // The ISO's folder must already exist; it is not created here.
@@ -218,7 +218,7 @@ internal static class RescueMediaCommand
         if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
         {
             Console.Error.WriteLine("✗ " + Strings.ErrorRescueNoIsoFolder(folder ?? isoArgument));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         Console.WriteLine();
@@ -234,14 +234,14 @@ internal static class RescueMediaCommand
             if (!force)
             {
                 Console.Error.WriteLine("✗ " + Strings.CliRescueMediaIsoNeedsForce);
-                return 77;
+                return ExitCodes.NoPermission;
             }
         }
 
         var imagePath = PrepareImage();
         if (imagePath == null)
         {
-            return 69;
+            return ExitCodes.Unavailable;
         }
 
         var imageLength = new FileInfo(imagePath).Length;
@@ -251,7 +251,7 @@ internal static class RescueMediaCommand
         if (freeSpace < imageLength)
         {
             Console.Error.WriteLine("✗ " + Strings.CliRescueMediaIsoNoRoom(Format.Size(imageLength), Format.Size(freeSpace)));
-            return 65;
+            return ExitCodes.DataError;
         }
 
         File.Copy(imagePath, isoPath, true);
@@ -363,7 +363,7 @@ internal static class RescueMediumTestCommand
         {
             Console.Error.WriteLine("  velsania rescue-medium-test <obraz.iso> <vysledek.img> [velikost v MB]");
             Console.Error.WriteLine("  velsania rescue-medium-test <obraz.iso> <cislo disku> \"disk <cislo disku>\"");
-            return 64;
+            return ExitCodes.Usage;
         }
 
         // A non-negative integer second argument selects a real disk; anything else is an output
@@ -376,7 +376,7 @@ internal static class RescueMediumTestCommand
         if (!File.Exists(imagePath))
         {
             Console.Error.WriteLine("✗ Obraz tu není: " + imagePath);
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         var imageLength = new FileInfo(imagePath).Length;
@@ -411,7 +411,7 @@ internal static class RescueMediumTestCommand
         if (before == null)
         {
             Console.Error.WriteLine("✗ Na obrazu jsem nenašel tabulku oddílů.");
-            return 65;
+            return ExitCodes.DataError;
         }
 
         Console.WriteLine($"  v obrazu: {before.Partitions.Count} oddílů");
@@ -420,7 +420,7 @@ internal static class RescueMediumTestCommand
         if (plan == null)
         {
             Console.Error.WriteLine("✗ Oddíl na klíč se nevejde.");
-            return 65;
+            return ExitCodes.DataError;
         }
 
         Console.WriteLine($"  klíč:     oddíl {plan.KeyPartition.Number} na {plan.KeyPartition.Offset / 1048576} MB");
@@ -457,7 +457,7 @@ internal static class RescueMediumTestCommand
         if (!firstBefore.AsSpan().SequenceEqual(firstAfter))
         {
             Console.Error.WriteLine("✗ PRVNÍ SEKTOR SE ZMĚNIL - starý BIOS by nenabootoval.");
-            return 65;
+            return ExitCodes.DataError;
         }
 
         Console.WriteLine("  ✓ první sektor nedotčený (MBR pro starý BIOS zůstal)");
@@ -490,7 +490,7 @@ internal static class RescueMediumTestCommand
         if (!string.Equals(potvrzeni?.Trim(), ocekavano, StringComparison.OrdinalIgnoreCase))
         {
             Console.Error.WriteLine($"✗ Disk {diskNumber} se přepíše celý. Potvrď to třetím argumentem \"{ocekavano}\".");
-            return 64;
+            return ExitCodes.Usage;
         }
 
         var builder = PlatformFactory.CreateRescueMediaBuilder();
@@ -500,14 +500,14 @@ internal static class RescueMediumTestCommand
         if (disk == null)
         {
             Console.Error.WriteLine($"✗ Disk {diskNumber} tu není.");
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         // Fixed disks are always refused here; unlike rescue-media, there is no override.
         if (!disk.IsVirtual && !disk.IsRemovableMedia)
         {
             Console.Error.WriteLine("✗ " + disk.DisplayName + " je pevný disk v tomhle počítači, ne klíčenka ani virtuální disk.");
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         Console.WriteLine();

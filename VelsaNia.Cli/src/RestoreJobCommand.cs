@@ -30,7 +30,7 @@ internal static class RestoreJobCommand
         {
             // Procesu bez práv bychom jen zbytečně četli z roury.
             Console.Error.WriteLine("✗ " + Strings.CliSnapshotNeedsElevation);
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         StreamReader vstup = new(Console.OpenStandardInput(), new UTF8Encoding(false));
@@ -50,7 +50,7 @@ internal static class RestoreJobCommand
         if (zadost is null)
         {
             Hlasit("@error Missing restore request.");
-            return 64;
+            return ExitCodes.Usage;
         }
 
         using CancellationTokenSource zastaveni = new();
@@ -158,7 +158,7 @@ internal static class RestoreJobCommand
             // Exit code 130 means stopped. The word after @stopped tells whether the restore body
             // had already begun.
             Hlasit("@stopped " + (zacalo ? "started" : "waiting"));
-            return 130;
+            return ExitCodes.Interrupted;
         }
         catch (Exception ex)
         {

@@ -252,7 +252,7 @@ internal static class RunDueCommand
         if (string.IsNullOrWhiteSpace(id))
         {
             Console.Error.WriteLine(Strings.CliJobUsage);
-            return 64;
+            return ExitCodes.Usage;
         }
 
         JobStore store = new();
@@ -260,7 +260,7 @@ internal static class RunDueCommand
         if (job is null)
         {
             Console.Error.WriteLine("✗ " + Strings.CliJobNotFound(id));
-            return 66;
+            return ExitCodes.NoInput;
         }
 
         Console.WriteLine();

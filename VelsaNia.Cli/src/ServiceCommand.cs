@@ -40,7 +40,7 @@ static class ServiceCommand
     static int Usage()
     {
         Console.Error.WriteLine(Strings.CliServiceUsage);
-        return 64;
+        return ExitCodes.Usage;
     }
 
     /// <summary>
@@ -87,14 +87,14 @@ static class ServiceCommand
         if (!PlatformFactory.Create().IsElevated)
         {
             Console.Error.WriteLine($"✗ {Strings.CliServiceNeedsElevation}");
-            return 77;   // EX_NOPERM
+            return ExitCodes.NoPermission;
         }
 
         var program = FindService();
         if (program is null)
         {
             Console.Error.WriteLine($"✗ {Strings.CliServiceNoProgram}");
-            return 66;   // EX_NOINPUT
+            return ExitCodes.NoInput;
         }
 
         // Checked before creating so a second install reports a plain error instead of sc's
@@ -146,7 +146,7 @@ static class ServiceCommand
         if (!PlatformFactory.Create().IsElevated)
         {
             Console.Error.WriteLine($"✗ {Strings.CliServiceNeedsElevation}");
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         // Removing something absent counts as success, so uninstall can be repeated safely.
@@ -181,7 +181,7 @@ static class ServiceCommand
         if (!PlatformFactory.Create().IsElevated)
         {
             Console.Error.WriteLine($"✗ {Strings.CliServiceNeedsElevation}");
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         var (code, output) = Sc($"{verb} {Name}");

@@ -22,7 +22,7 @@ internal static class ShareCommand
         {
             Console.Error.WriteLine(VelsaNia.Engine.Resources.Strings.CliShareUsage);
 
-            return 64;
+            return ExitCodes.Usage;
         }
 
         // With no subcommand the tool reports status; arguments[0] is the command word itself and
@@ -44,7 +44,7 @@ internal static class ShareCommand
     {
         Console.Error.WriteLine(VelsaNia.Engine.Resources.Strings.CliShareUsage);
 
-        return 64;
+        return ExitCodes.Usage;
     }
 
     /// <summary>
@@ -78,14 +78,14 @@ internal static class ShareCommand
         var share = ShareOrComplain(path);
         if(share is null)
         {
-            return 64;
+            return ExitCodes.Usage;
         }
 
         if(string.IsNullOrWhiteSpace(user))
         {
             Console.Error.WriteLine("✗ " + VelsaNia.Engine.Resources.Strings.CliShareNeedsUser);
 
-            return 64;
+            return ExitCodes.Usage;
         }
 
         // Saved details apply to the whole machine, so saving and removing them stop with exit
@@ -94,7 +94,7 @@ internal static class ShareCommand
         {
             Console.Error.WriteLine("✗ " + VelsaNia.Engine.Resources.Strings.CliShareNeedsElevation);
 
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         // The environment variable is read first so scripted runs need no prompt; an empty value
@@ -109,7 +109,7 @@ internal static class ShareCommand
         {
             Console.Error.WriteLine("✗ " + VelsaNia.Engine.Resources.Strings.CliShareNoPassword);
 
-            return 64;
+            return ExitCodes.Usage;
         }
 
         // Prove them against the share itself: a wrong password must fail here,
@@ -142,14 +142,14 @@ internal static class ShareCommand
         var share = ShareOrComplain(path);
         if(share is null)
         {
-            return 64;
+            return ExitCodes.Usage;
         }
 
         if(!PlatformFactory.Create().IsElevated)
         {
             Console.Error.WriteLine("✗ " + VelsaNia.Engine.Resources.Strings.CliShareNeedsElevation);
 
-            return 77;
+            return ExitCodes.NoPermission;
         }
 
         ShareAccess.Forget(share);
@@ -167,7 +167,7 @@ internal static class ShareCommand
         var share = ShareOrComplain(path);
         if(share is null)
         {
-            return 64;
+            return ExitCodes.Usage;
         }
 
         Console.WriteLine();
@@ -184,7 +184,7 @@ internal static class ShareCommand
         var share = ShareOrComplain(path);
         if(share is null)
         {
-            return 64;
+            return ExitCodes.Usage;
         }
 
         if(!ShareAccess.Knows(share))
