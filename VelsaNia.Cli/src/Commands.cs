@@ -594,7 +594,7 @@ internal static class Commands
         var chunker = new VolumeChunker(
             reader,
             new HmacSha256Hasher(new byte[32]),
-            1_048_576)
+            VolumeChunker.DefaultBlockSize)
         {
             // A fresh codec per call.
             CodecFactory = measure ? () => new BlockCodec(new byte[32]) : null,
@@ -602,7 +602,7 @@ internal static class Commands
 
         // The 1 MiB here must stay equal to the chunk size passed to the chunker above, since it
         // is only displayed.
-        Console.WriteLine($"  {Strings.CliScanPlan(Format.Size(chunker.PlannedBytes(map, ntfs.Boot.VolumeBytes)), Format.Size(1_048_576))}");
+        Console.WriteLine($"  {Strings.CliScanPlan(Format.Size(chunker.PlannedBytes(map, ntfs.Boot.VolumeBytes)), Format.Size(VolumeChunker.DefaultBlockSize))}");
         Console.WriteLine();
 
         using var cancellation = new CancellationTokenSource();

@@ -251,9 +251,7 @@ internal static class RepositoryCommands
 
         if (!RescueKeyFile.IsUsablePin(first))
         {
-            // The length in the message is hard-coded to 6, while the actual rule lives in
-            // RescueKeyFile.IsUsablePin.
-            Console.Error.WriteLine($"✗ {Strings.ErrorPinTooShort(6)}");
+            Console.Error.WriteLine($"✗ {Strings.ErrorPinTooShort(RescueKeyFile.MinimumPinLength)}");
             return null;
         }
 

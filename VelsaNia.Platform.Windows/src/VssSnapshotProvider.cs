@@ -26,17 +26,17 @@ public sealed class VssException : Exception
     /// </summary>
     private static string Describe(int hresult) => Strings.VssFailure(hresult switch
     {
-        -2147212543 => "Vss_BadState",
-        -2147212542 => "Vss_Unexpected",
-        -2147212538 => "Vss_ProviderVeto",
-        -2147212536 => "Vss_ObjectNotFound",
-        -2147212532 => "Vss_VolumeNotSupported",
-        -2147212522 => "Vss_SnapshotSetInProgress",
-        -2147212521 => "Vss_MaximumSnapshots",
-        -2147212517 => "Vss_UnsupportedContext",
+        VssApi.VssEBadState => "Vss_BadState",
+        VssApi.VssEUnexpected => "Vss_Unexpected",
+        VssApi.VssEProviderVeto => "Vss_ProviderVeto",
+        VssApi.VssEObjectNotFound => "Vss_ObjectNotFound",
+        VssApi.VssEVolumeNotSupported => "Vss_VolumeNotSupported",
+        VssApi.VssESnapshotSetInProgress => "Vss_SnapshotSetInProgress",
+        VssApi.VssEMaximumNumberOfSnapshotsReached => "Vss_MaximumSnapshots",
+        VssApi.VssEUnsupportedContext => "Vss_UnsupportedContext",
         -2147212513 => "Vss_InsufficientStorage",
-        -2147023838 => "Vss_ServiceDisabled",
-        -2147221164 => "Vss_ClassNotRegistered",
+        VssApi.ErrorServiceDisabled => "Vss_ServiceDisabled",
+        VssApi.RegdbEClassNotReg => "Vss_ClassNotRegistered",
         -2147024891 => "Vss_AccessDenied",
         _ => "Vss_Unknown",
     });

@@ -125,7 +125,7 @@ internal static class WindowsDiskEnumerator
     private static (PartitionStyle Style, string? DiskId, List<PartitionInfo> Partitions) ReadLayout(
         SafeFileHandle handle)
     {
-        var buffer = new byte[48 + (128 * DiskIoctl.PartitionInformationExSize)];
+        var buffer = new byte[DiskIoctl.DriveLayoutHeaderSize + (128 * DiskIoctl.PartitionInformationExSize)];
         if (!Control(handle, DiskIoctl.GetDriveLayoutEx, buffer))
         {
             return (PartitionStyle.Unknown, null, []);
@@ -136,9 +136,9 @@ internal static class WindowsDiskEnumerator
 
         var style = rawStyle switch
         {
-            0 => PartitionStyle.Mbr,
-            1 => PartitionStyle.Gpt,
-            2 => PartitionStyle.Raw,
+            DiskIoctl.PartitionStyleMbr => PartitionStyle.Mbr,
+            DiskIoctl.PartitionStyleGpt => PartitionStyle.Gpt,
+            DiskIoctl.PartitionStyleRaw => PartitionStyle.Raw,
             _ => PartitionStyle.Unknown
         };
 
@@ -153,7 +153,7 @@ internal static class WindowsDiskEnumerator
         var partitions = new List<PartitionInfo>(partitionCount);
         for (var i = 0; i < partitionCount; i++)
         {
-            var offset = 48 + (i * DiskIoctl.PartitionInformationExSize);
+            var offset = DiskIoctl.DriveLayoutHeaderSize + (i * DiskIoctl.PartitionInformationExSize);
             if (offset + DiskIoctl.PartitionInformationExSize > buffer.Length)
             {
                 break;
@@ -182,7 +182,7 @@ internal static class WindowsDiskEnumerator
             return null;
         }
 
-        if (rawStyle == 1) // GPT
+        if (rawStyle == DiskIoctl.PartitionStyleGpt) // GPT
         {
             var typeId = ReadGuid(entry, 32);
             var partitionId = ReadGuid(entry, 48);
@@ -201,7 +201,7 @@ internal static class WindowsDiskEnumerator
                 attributes);
         }
 
-        if (rawStyle == 0) // MBR
+        if (rawStyle == DiskIoctl.PartitionStyleMbr) // MBR
         {
             var typeByte = entry[32];
             if (typeByte == 0)

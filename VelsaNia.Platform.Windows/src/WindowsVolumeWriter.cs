@@ -141,7 +141,7 @@ public sealed partial class WindowsVolumeWriter : IRandomAccessWriter, IDisposab
             0,
             DiskIoctl.OpenExisting,
             // FILE_FLAG_WRITE_THROUGH: a write completes only once it has reached the device.
-            0x8000_0000u,
+            DiskIoctl.FileFlagWriteThrough,
             0);
 
         if (handle.IsInvalid)

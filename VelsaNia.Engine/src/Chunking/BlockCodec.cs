@@ -160,7 +160,7 @@ public sealed class BlockCodec : IDisposable
     // Nonce = prvních 12 B identifikátoru bloku.
     private static void DeriveNonce(ChunkId id, Span<byte> nonce)
     {
-        Span<byte> digest = stackalloc byte[32];
+        Span<byte> digest = stackalloc byte[ChunkId.Size];
         id.WriteTo(digest);
         digest[..NonceSize].CopyTo(nonce);
     }

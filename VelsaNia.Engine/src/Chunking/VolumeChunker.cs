@@ -141,7 +141,7 @@ public sealed class VolumeChunker
 
                             // The output buffer is 17 bytes larger than the block, leaving room
                             // beyond the data for raw blocks that do not shrink.
-                            var holder = ArrayPool<byte>.Shared.Rent(slice.Length + 17);
+                            var holder = ArrayPool<byte>.Shared.Rent(slice.Length + BlockCodec.Overhead);
                             try
                             {
                                 var result = codec.Encode(slice, ids[index], holder);

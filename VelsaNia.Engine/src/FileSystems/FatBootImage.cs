@@ -91,16 +91,16 @@ public sealed class FatBootImage
         int fatSectors = FatSectors(clusters);
         // A floppy layout is used only with one-sector clusters and when the content needs no more
         // than the 2880 sectors of a 1.44 MB disk.
-        bool floppy = clusterSectors == 1 && 1 + 2 * fatSectors + RootSectors + clusters <= FloppySectors;
+        bool floppy = clusterSectors == 1 && ReservedSectors + FatCount * fatSectors + RootSectors + clusters <= FloppySectors;
         if (floppy)
         {
             fatSectors = FloppyFatSectors;
             // The floppy always gets its standard geometry: 2880 - 1 - 18 - 14 = 2847 clusters,
             // whatever the content uses.
-            clusters = FloppySectors - 1 - 2 * FloppyFatSectors - RootSectors;
+            clusters = FloppySectors - ReservedSectors - FatCount * FloppyFatSectors - RootSectors;
         }
 
-        int dataSector = 1 + 2 * fatSectors + RootSectors;
+        int dataSector = ReservedSectors + FatCount * fatSectors + RootSectors;
         byte[] image = new byte[(dataSector + clusters * clusterSectors) * SectorSize];
 
         WriteBootSector(image, volumeLabel, clusterSectors, fatSectors, image.Length / SectorSize, floppy, volumeId ?? DefaultVolumeId);
@@ -130,7 +130,7 @@ public sealed class FatBootImage
             int fit = Allocate(root, clusterSectors);
             if (fit <= clusters)
             {
-                int dataSector = 1 + 2 * fatSectors + RootSectors;
+                int dataSector = ReservedSectors + FatCount * fatSectors + RootSectors;
                 byte[] image = new byte[totalSectors * (long)SectorSize];
                 WriteBootSector(image, volumeLabel, clusterSectors, fatSectors, totalSectors, false, volumeId);
                 WriteFat(image, root, fatSectors, false);
@@ -159,7 +159,7 @@ public sealed class FatBootImage
                 break;
             }
             fatSectors = needed;
-            clusters = (totalSectors - ReservedSectors - RootSectors - 2 * fatSectors) / clusterSectors;
+            clusters = (totalSectors - ReservedSectors - RootSectors - FatCount * fatSectors) / clusterSectors;
         }
         return (clusters, fatSectors);
     }
@@ -213,7 +213,7 @@ public sealed class FatBootImage
         // next free one is 2 + used.
         WriteInfoSector32(image.AsSpan(SectorSize, SectorSize), clusters - used, 2U + used);
         // Copies the boot and info sectors to sector 6, the backup location the boot sector names.
-        image.AsSpan(0, 1024).CopyTo(image.AsSpan(6 * SectorSize)); // the backup boot sector and info sector
+        image.AsSpan(0, 1024).CopyTo(image.AsSpan(Fat32BackupSector * SectorSize)); // the backup boot sector and info sector
         WriteFat32(image, root, reserved, fatSectors);
         WriteDirectories(image, root, volumeLabel, dataSector, clusterSectors);
         WriteFiles(image, root, dataSector, clusterSectors);

@@ -61,7 +61,7 @@ public sealed class NtfsVolume
     {
         ArgumentNullException.ThrowIfNull(reader);
 
-        Span<byte> boot = stackalloc byte[512];
+        Span<byte> boot = stackalloc byte[NtfsBootSector.Size];
         reader.ReadExact(0, boot);
         if (!NtfsBootSector.TryParse(boot, out var bootSector) || bootSector is null)
         {

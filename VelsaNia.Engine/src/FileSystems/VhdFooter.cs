@@ -35,7 +35,7 @@ public static class VhdFooter
     /// <param name="dynamic">Dynamic disk: points to a header that lists the blocks and their bitmaps.</param>
     public static byte[] Create(long length, DateTimeOffset created, bool dynamic = false)
     {
-        if (length <= 0 || length % DynamicHeaderOffset != 0)
+        if (length <= 0 || length % Size != 0)
         {
             throw new ArgumentException("A VHD disk size must be a positive multiple of 512 bytes.", nameof(length));
         }
@@ -65,7 +65,7 @@ public static class VhdFooter
         BinaryPrimitives.WriteInt64BigEndian(span[40..], length); // OriginalSize
         BinaryPrimitives.WriteInt64BigEndian(span[48..], length); // CurrentSize
 
-        WriteGeometry(span[56..], length / DynamicHeaderOffset);
+        WriteGeometry(span[56..], length / Size);
 
         BinaryPrimitives.WriteUInt32BigEndian(span[60..], dynamic ? 3u : 2u); // Fixed = 2, Dynamic = 3
         BinaryPrimitives.WriteUInt32BigEndian(span[64..], 0);

@@ -20,7 +20,7 @@ namespace VelsaNia.Engine.Jobs
         /// file in the machine-wide application data folder.
         /// </summary>
         public static string DefaultPath => PathOverride ?? System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelsaNia", "jobs.json");
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelsaNia", FileName);
 
         /// <summary>
         /// Replaces <see cref="DefaultPath"/> for this process. Set it before any store is constructed, so every part

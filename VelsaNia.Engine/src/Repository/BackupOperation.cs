@@ -260,7 +260,7 @@ public sealed class BackupOperation
                 {
                     // The target is 17 bytes larger than the input; only StoredLength bytes of it
                     // are stored.
-                    var target = new byte[size + 17];
+                    var target = new byte[size + BlockCodec.Overhead];
                     var result = working.Encode(buffer.AsSpan(start, size), ids[index], target);
                     return (target, result.StoredLength);
                 },

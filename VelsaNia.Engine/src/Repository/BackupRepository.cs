@@ -484,7 +484,7 @@ public sealed class BackupRepository : IDisposable
         var id = hasher.Compute(content);
         // 17 extra bytes over the content length is the room the codec is given for its framing
         // and any encryption overhead.
-        var buffer = new byte[content.Length + 17];
+        var buffer = new byte[content.Length + BlockCodec.Overhead];
         var result = codec.Encode(content, id, buffer);
         return new SealedBytes(content.Length, id.ToString(),
             Convert.ToBase64String(buffer, 0, result.StoredLength));

@@ -204,8 +204,8 @@ public sealed class BootTestOperation
             if (end <= offset) continue;
             // Blocks already counted by an earlier range are skipped. With 2 MB blocks, a range at
             // [1 MB, 5 MB) after one that ended in block 0 counts only blocks 1 and 2.
-            var first = System.Math.Max(offset / 2097152L, previousBlock + 1);
-            var last = (end - 1) / 2097152L;
+            var first = System.Math.Max(offset / VhdxWriter.BlockSize, previousBlock + 1);
+            var last = (end - 1) / VhdxWriter.BlockSize;
             // This happens when the range lies entirely inside blocks already counted.
             if (last < first) continue;
             blocks += last - first + 1;

@@ -86,7 +86,7 @@ public sealed class FileBackupOperation
         {
             var buffer = ArrayPool<byte>.Shared.Rent(blockSize);
             // The codec writes its encoded output here, which is given room beyond one block.
-            var scratch = ArrayPool<byte>.Shared.Rent(blockSize + 17);
+            var scratch = ArrayPool<byte>.Shared.Rent(blockSize + BlockCodec.Overhead);
             try
             {
                 foreach (var file in files)

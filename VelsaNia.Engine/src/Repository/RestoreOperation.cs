@@ -76,7 +76,7 @@ public sealed class RestoreOperation(BackupRepository repository)
         using var reader = new BlockReader(_repository);
         // Každý blok stojí na svém místě. Jediný špatný by posunul všechno za sebou;
         // proto si každý dekóduje do vlastního místa, ověřením pak vydá svou bajtovou délku.
-        var buffer = ArrayPool<byte>.Shared.Rent(64 * 1024 * 1024);
+        var buffer = ArrayPool<byte>.Shared.Rent(BlockPlan.BatchSize);
         try
         {
             foreach (var batch in BlockPlan.Batches(volume, header.VolumeBytes, blockSize))

@@ -54,8 +54,8 @@ public sealed class SnapshotManifest
         writer.Write(Blocks.Count);
         // Each block id takes exactly 32 bytes; 1000 blocks give a 32,000-byte array written in
         // one call.
-        var bytes = new byte[Blocks.Count * 32];
-        for (var i = 0; i < Blocks.Count; i++) Blocks[i].WriteTo(bytes.AsSpan(i * 32));
+        var bytes = new byte[Blocks.Count * ChunkId.Size];
+        for (var i = 0; i < Blocks.Count; i++) Blocks[i].WriteTo(bytes.AsSpan(i * ChunkId.Size));
         writer.Write(bytes);
         // Flushes through to the disk before returning, so a completed Save survives a power loss.
         stream.Flush(flushToDisk: true);
@@ -127,13 +127,13 @@ public sealed class SnapshotManifest
 
         var blockCount = reader.ReadInt32();
         // The int.MaxValue / 32 cap keeps blockCount * 32 from overflowing Int32.
-        if (blockCount < 0 || blockCount > int.MaxValue / 32 || blockCount > (stream.Length - stream.Position) / 32)
+        if (blockCount < 0 || blockCount > int.MaxValue / ChunkId.Size || blockCount > (stream.Length - stream.Position) / ChunkId.Size)
             throw new InvalidDataException(Strings.ErrorSnapshotIncomplete);
         // Exact count - a short read mid-array would hide truncation and forge the snapshot.
-        var idBytes = reader.ReadBytes(blockCount * 32);
-        if (idBytes.Length != blockCount * 32) throw new InvalidDataException(Strings.ErrorSnapshotIncomplete);
+        var idBytes = reader.ReadBytes(blockCount * ChunkId.Size);
+        if (idBytes.Length != blockCount * ChunkId.Size) throw new InvalidDataException(Strings.ErrorSnapshotIncomplete);
         var blocks = new List<ChunkId>(blockCount);
-        for (var i = 0; i < blockCount; i++) blocks.Add(ChunkId.FromBytes(idBytes.AsSpan(i * 32, 32)));
+        for (var i = 0; i < blockCount; i++) blocks.Add(ChunkId.FromBytes(idBytes.AsSpan(i * ChunkId.Size, ChunkId.Size)));
 
         return new SnapshotManifest { Header = header, Disk = disk, Extents = extents, Blocks = blocks };
     }

@@ -186,7 +186,7 @@ public static class PartitionTableImage
 	{
 		GptSignature.CopyTo(destination);                                      // the "EFI PART" signature
 		System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(destination[8..], 0x00010000); // revision 1.0
-		System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(destination[12..], 92);        // the header size — up to the CRC-32
+		System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(destination[12..], GptHeaderSize);        // the header size — up to the CRC-32
 		System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(destination[16..], 0);         // the CRC-32 itself is computed afterwards
 		System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(destination[20..], 0);         // reserved
 		System.Buffers.Binary.BinaryPrimitives.WriteInt64LittleEndian(destination[24..], myLba);

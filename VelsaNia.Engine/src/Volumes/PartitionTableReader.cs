@@ -192,7 +192,7 @@ public static class PartitionTableReader
             // Number 0 for the container: logical drives carry their own
             // numbers from the chain.
             var partition = new PartitionInfo(
-                Number: isContainer ? 0 : partitions.Count(p => p.Number != 0) + 1,
+                Number: isContainer ? MbrExtended.ContainerNumber : partitions.Count(p => p.Number != MbrExtended.ContainerNumber) + 1,
                 Offset: (long)first * sector,
                 Length: (long)sectors * sector,
                 Role: PartitionTypes.RoleOf(type),
@@ -211,7 +211,7 @@ public static class PartitionTableReader
         if (extended is not null)
             partitions.AddRange(MbrExtended.ReadChain(
                 device, extended, sector,
-                firstNumber: partitions.Count(p => p.Number != 0) + 1));
+                firstNumber: partitions.Count(p => p.Number != MbrExtended.ContainerNumber) + 1));
 
         // The 32-bit disk signature doubles as the MBR disk's identifier, printed as eight hex
         // digits.
