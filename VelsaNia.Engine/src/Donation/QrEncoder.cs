@@ -42,14 +42,13 @@ public static class QrEncoder
         // Each UTF-16 char is encoded into 1–3 bytes and each surrogate pair into the 4 bytes of
         // its code point, so the list grows past text.Length only when some char took more than one byte.
         var list = new List<byte>(text.Length + 3);
-        var str = text;
-        for (var index = 0; index < str.Length; index++)
+        for (var index = 0; index < text.Length; index++)
         {
-            int code = str[index];
+            int code = text[index];
 
-            if (char.IsSurrogatePair(str, index))
+            if (char.IsSurrogatePair(text, index))
             {
-                code = char.ConvertToUtf32(str[index], str[++index]);
+                code = char.ConvertToUtf32(text[index], text[++index]);
                 list.Add((byte)(240 | (code >> 18)));
                 list.Add((byte)(128 | ((code & 258048) >> 12)));
                 list.Add((byte)(128 | ((code & 4032) >> 6)));

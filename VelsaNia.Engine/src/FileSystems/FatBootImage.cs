@@ -245,7 +245,7 @@ public sealed class FatBootImage
         WriteLittle16(255, boot.Slice(26)); // heads
         WriteLittle32((int)totalSectors, boot.Slice(32));
         WriteLittle32(fatSectors, boot.Slice(36));
-        WriteLittle32((int)2, boot.Slice(44)); // cluster of the root directory, its first
+        WriteLittle32(2, boot.Slice(44)); // cluster of the root directory, its first
         WriteLittle16((ushort)Fat32InfoSector, boot.Slice(48));
         WriteLittle16((ushort)Fat32BackupSector, boot.Slice(50));
         boot[64] = 0x80;

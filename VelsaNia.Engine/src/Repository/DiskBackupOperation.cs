@@ -44,8 +44,7 @@ public sealed class DiskBackupOperation
         }
         catch (Exception exception)
         {
-            var layout = _repository.Layout;
-            RepositoryHistory.RecordFailedBackup(layout,
+            RepositoryHistory.RecordFailedBackup(_repository.Layout,
                 disk?.Model ?? Strings.HistoryWholeDisk(disk?.Number ?? 0), exception, sw.Elapsed);
             throw;
         }

@@ -65,9 +65,8 @@ public sealed class FileRestoreOperation
         if (!string.IsNullOrWhiteSpace(only))
         {
             // Matching ignores case, so entries whose paths differ only in case are all restored.
-            IReadOnlyList<FileSnapshotEntry> scoped = new List<FileSnapshotEntry>(
+            entries = new List<FileSnapshotEntry>(
                 snapshot.Files.Where(f => string.Equals(f.Path, only, StringComparison.OrdinalIgnoreCase)));
-            entries = scoped;
         }
         else
             entries = snapshot.Files;

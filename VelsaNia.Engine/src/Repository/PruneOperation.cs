@@ -215,8 +215,7 @@ public sealed class PruneOperation(BackupRepository repository)
             }
         }
 
-        int unreferencedBlocks = CountUnreferencedBlocks();
-        return new PruneResult(plan.Delete.Count, filesRemoved, unreferencedBlocks);
+        return new PruneResult(plan.Delete.Count, filesRemoved, CountUnreferencedBlocks());
     }
 
     private bool DeleteIfExists(string path)

@@ -97,8 +97,7 @@ public static class RestoreJob
         using PlatformDiskTarget target = new(platform, disk, plan.Disk.ToPartitionTable());
         // The disk operation gets the same DamagePolicy as the volume path, so an ask callback is
         // consulted the same way for both targets.
-        DiskRestoreOperation operation = new(repository);
-        DiskRestoreResult result = operation.Run(plan, target, damage,
+        DiskRestoreResult result = new DiskRestoreOperation(repository).Run(plan, target, damage,
             stav => progress(new RestoreJobProgress(stav.PartIndex, stav.PartCount,
                 stav.Part.Percent, stav.Part.BytesWritten, stav.Part.BytesPerSecond, stav.Part.Remaining)),
             token);

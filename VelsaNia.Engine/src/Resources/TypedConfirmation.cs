@@ -34,7 +34,6 @@ public static class TypedConfirmation
 
         // A null separator splits on any whitespace, and RemoveEmptyEntries drops leading,
         // trailing and repeated whitespace; e.g. "  a \t b " becomes "a b".
-        var collapsed = string.Join(' ', builder.ToString().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-        return collapsed;
+        return string.Join(' ', builder.ToString().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
     }
 }

@@ -16,12 +16,12 @@ public sealed record PartitionTable(PartitionStyle Style, string DiskId, int Byt
 	/// <summary>
 	/// An empty table ends at 0, so Max is never called on an empty sequence.
 	/// </summary>
-	public long EndOfLastPartition => 0 is var none && Partitions.Count == 0 ? none : Partitions.Max(p => p.End);
+	public long EndOfLastPartition => Partitions.Count == 0 ? 0 : Partitions.Max(p => p.End);
 	/// <summary>
 	/// GPT additionally reserves the backup entries and header after the last partition; with no
 	/// sector size known the tail is not counted.
 	/// </summary>
-	public long RequiredBytes => 0 is var needed && Style != PartitionStyle.Gpt || BytesPerSector <= 0 ? EndOfLastPartition : EndOfLastPartition + ((long) (PartitionTableImage.GptEntryCount * PartitionTableImage.GptEntrySize + BytesPerSector - 1) / BytesPerSector + 1) * BytesPerSector;
+	public long RequiredBytes => Style != PartitionStyle.Gpt || BytesPerSector <= 0 ? EndOfLastPartition : EndOfLastPartition + ((long) (PartitionTableImage.GptEntryCount * PartitionTableImage.GptEntrySize + BytesPerSector - 1) / BytesPerSector + 1) * BytesPerSector;
 
 	public static PartitionTable FromDisk(DiskInfo disk)
 	{
