@@ -50,8 +50,8 @@ internal static class PoskozenaZaloha
     {
         Console.WriteLine("  ! " + VelsaNia.Engine.Resources.Strings.DamageDoneHeading);
         // The report is split on the platform newline so every line gets the same indent.
-        foreach (var majitel in zprava.Split(Environment.NewLine))
-            Console.WriteLine("    " + majitel);
+        foreach (var radek in zprava.Split(Environment.NewLine))
+            Console.WriteLine("    " + radek);
 
         Console.WriteLine();
         Console.WriteLine("  " + VelsaNia.Engine.Resources.Strings.DamageNext);

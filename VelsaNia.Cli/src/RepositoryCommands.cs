@@ -1248,11 +1248,11 @@ internal static class RepositoryCommands
 
         // A volume with no disk extents counts as removable only if it reports Removable itself. A
         // disk number missing from the enumeration makes it count as fixed.
-        var isChattel = found.Kind == VolumeKind.Removable
+        var isRemovable = found.Kind == VolumeKind.Removable
             || found.DiskExtents is { Count: > 0 } extents
                 && extents.All(extent => disksByNumber.TryGetValue(extent.DiskNumber, out var disk) && (disk.IsVirtual || disk.IsExternal));
 
-        if (!isChattel && !allowFixedDisk)
+        if (!isRemovable && !allowFixedDisk)
         {
             Console.Error.WriteLine($"✗ {Strings.CliRestoreRefuseFixedDisk(found.DisplayName)}");
             return ExitCodes.NoPermission;

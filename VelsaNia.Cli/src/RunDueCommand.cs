@@ -203,14 +203,14 @@ internal static class RunDueCommand
     {
         int self = Environment.ProcessId;
         // Every Process object returned here is disposed, including when Any throws.
-        Process[] mobs = Process.GetProcessesByName("velsania");
+        Process[] processes = Process.GetProcessesByName("velsania");
         try
         {
-            return mobs.Any(p => p.Id != self);
+            return processes.Any(p => p.Id != self);
         }
         finally
         {
-            foreach (Process process in mobs)
+            foreach (Process process in processes)
             {
                 process.Dispose();
             }

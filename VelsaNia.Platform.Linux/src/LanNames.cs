@@ -312,7 +312,7 @@ public static class LanNames
     private static string? ReadName(ReadOnlySpan<byte> packet, ref int position)
     {
         var labels = new List<string>();
-        int i = position, pauses = 0;
+        int i = position, jumps = 0;
         int? end = null;
         while (true)
         {
@@ -323,7 +323,7 @@ public static class LanNames
             {
                 // At most 16 jumps are followed, so pointers that form a loop end with null rather
                 // than an endless walk.
-                if (i + 1 >= packet.Length || ++pauses > 16) { return null; }
+                if (i + 1 >= packet.Length || ++jumps > 16) { return null; }
                 // Only the first pointer fixes where the caller resumes, two bytes after it; later
                 // jumps move the read position but not the end of the name.
                 end ??= i + 2;

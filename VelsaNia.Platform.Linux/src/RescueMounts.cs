@@ -574,7 +574,7 @@ public sealed partial class RescueMounts
     /// </summary>
     public IReadOnlyList<string> ReleaseShares(Action<string>? zaznam = null)
     {
-        List<string> zustaly = new();
+        List<string> odpojene = new();
         foreach (Mount m in ProcMounts.Read(_mounts, true)
                                       .Where(m => JePod(m.MountPoint, _shareRoot)))
         {
@@ -614,9 +614,9 @@ public sealed partial class RescueMounts
             SmazatPrazdnou(bod);
             // The list holds the mount points that were released, despite its name; a mount point
             // that failed is logged and left out.
-            zustaly.Add(bod);
+            odpojene.Add(bod);
         }
-        return zustaly;
+        return odpojene;
     }
 
     private static int OdpojitHned(string mountPoint)
@@ -633,7 +633,7 @@ public sealed partial class RescueMounts
         VelsaNia.Engine.Platform.ShareAddress address, string mountPoint,
         string? credentialsFile, string ip, string? version)
     {
-        var vosby = new List<string>
+        var volby = new List<string>
         {
             credentialsFile is null ? "guest" : "credentials=" + credentialsFile,
             "ip=" + ip,
@@ -642,10 +642,10 @@ public sealed partial class RescueMounts
             "file_mode=0600,dir_mode=0700",
         };
         if (version is not null)
-            vosby.Add("vers=" + version);
+            volby.Add("vers=" + version);
         // The options are joined into one argument after -o, as mount.cifs expects a single
         // comma-separated list.
-        return new[] { address.CifsSource, mountPoint, "-o", string.Join(',', vosby) };
+        return new[] { address.CifsSource, mountPoint, "-o", string.Join(',', volby) };
     }
 
     /// <summary>Obsah souboru pro <c>credentials=</c> u <c>mount.cifs</c>.</summary>

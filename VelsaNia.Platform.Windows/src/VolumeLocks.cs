@@ -194,8 +194,8 @@ internal sealed class ZamykaniWindows : IZamykaniSvazku
             var chyba = Marshal.GetLastWin32Error();
             handle.Dispose();
 
-            var noHardness = chyba == ErrorFileNotFound || chyba == ErrorPathNotFound || chyba == ErrorNotReady;
-            return (null, !noHardness);
+            var permanent = chyba == ErrorFileNotFound || chyba == ErrorPathNotFound || chyba == ErrorNotReady;
+            return (null, !permanent);
         }
 
         if (!Control(handle, FsctlLockVolume))

@@ -238,15 +238,15 @@ public sealed class VssSnapshotProvider : ISnapshotProvider
     /// </summary>
     private static void FreeSnapshotProperties(ref VssSnapshotProp properties)
     {
-        FreeBstr(ref properties.SnapshotDeviceObject);
-        FreeBstr(ref properties.OriginalVolumeName);
-        FreeBstr(ref properties.OriginatingMachine);
-        FreeBstr(ref properties.ServiceMachine);
-        FreeBstr(ref properties.ExposedName);
-        FreeBstr(ref properties.ExposedPath);
+        FreeString(ref properties.SnapshotDeviceObject);
+        FreeString(ref properties.OriginalVolumeName);
+        FreeString(ref properties.OriginatingMachine);
+        FreeString(ref properties.ServiceMachine);
+        FreeString(ref properties.ExposedName);
+        FreeString(ref properties.ExposedPath);
     }
 
-    internal static void FreeBstr(ref IntPtr pointer)
+    internal static void FreeString(ref IntPtr pointer)
     {
         if (pointer == IntPtr.Zero)
             return;

@@ -123,10 +123,10 @@ public sealed class WindowsDiskWriter : IRandomAccessWriter
     private int QuerySectorSize()
     {
         var buffer = new byte[32];
-        byte disabled = 0;
+        byte none = 0;
         if (!DiskIoctl.DeviceIoControl(
             _handle, DiskIoctl.GetDriveGeometryEx,
-            ref disabled, 0,
+            ref none, 0,
             ref buffer[0], (uint)buffer.Length,
             out _, 0))
         {

@@ -193,11 +193,11 @@ public static class QrEncoder
     /// </summary>
     private static List<(int totalCount, int dataCount)> GetRsBlocks(int version)
     {
-        var junk = RsBlocksM[version - 1];
+        var groups = RsBlocksM[version - 1];
         var list = new List<(int, int)>();
-        for (var i = 0; i < junk.Length; i += 3)
-            for (var j = 0; j < junk[i]; j++)
-                list.Add((junk[i + 1], junk[i + 2]));
+        for (var i = 0; i < groups.Length; i += 3)
+            for (var j = 0; j < groups[i]; j++)
+                list.Add((groups[i + 1], groups[i + 2]));
         return list;
     }
 

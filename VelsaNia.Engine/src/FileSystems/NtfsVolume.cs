@@ -110,7 +110,7 @@ public sealed class NtfsVolume
     internal static ExtentMap BuildMap(ReadOnlySpan<byte> bitmap, long totalClusters, int bytesPerCluster)
     {
         var map = new ExtentMap();
-        var cistaDo = -1L; // first set cluster of the current run; -1 = not in one
+        var runStart = -1L; // first set cluster of the current run; -1 = not in one
 
         var available = Math.Min(totalClusters, (long)bitmap.Length * 8);
         for (long i = 0; i < available; i++)
@@ -118,21 +118,21 @@ public sealed class NtfsVolume
             var set = (bitmap[(int)(i >> 3)] & (1 << (int)(i & 7))) != 0;
             if (set)
             {
-                if (cistaDo < 0)
+                if (runStart < 0)
                 {
-                    cistaDo = i;
+                    runStart = i;
                 }
             }
-            else if (cistaDo >= 0)
+            else if (runStart >= 0)
             {
-                map.AddClusters(cistaDo, i - cistaDo, bytesPerCluster);
-                cistaDo = -1;
+                map.AddClusters(runStart, i - runStart, bytesPerCluster);
+                runStart = -1;
             }
         }
 
-        if (cistaDo >= 0)
+        if (runStart >= 0)
         {
-            map.AddClusters(cistaDo, available - cistaDo, bytesPerCluster);
+            map.AddClusters(runStart, available - runStart, bytesPerCluster);
         }
 
         map.Normalize();

@@ -47,8 +47,8 @@ public sealed record BackupJob
             ? AllFolders.Count > 1
                 ? Resources.Strings.JobFolders(AllFolders[0], AllFolders.Count - 1)
                 : What
-            : Source == JobSource.Disk && int.TryParse(What, out int disqCislo)
-                ? Resources.Strings.GuiJobsDiskName(disqCislo)
+            : Source == JobSource.Disk && int.TryParse(What, out int cisloDisku)
+                ? Resources.Strings.GuiJobsDiskName(cisloDisku)
                 : What;
 
     /// <summary>

@@ -420,17 +420,17 @@ public static class KeyboardLayout
 
         // The whole id first — Windows' layouts with their own in the upper word exist (QWERTZ and
         // QWERTY variants of the same language); the rest are reached by their low word alone.
-        if (Laytouty.TryGetValue(id, out var layout))
+        if (Layouty.TryGetValue(id, out var layout))
             return layout;
 
         // Ids not listed in full are looked up by their low word. For example, 0x00010407 is not
         // listed, falls to 0x0407 and gives "de". An id whose low word is unknown falls back to
         // "us".
-        return Laytouty.TryGetValue(id & 0xFFFFu, out layout) ? layout : (Fallback, string.Empty);
+        return Layouty.TryGetValue(id & 0xFFFFu, out layout) ? layout : (Fallback, string.Empty);
     }
 
     /// <summary>The Windows layout ids with a known keyboard map.</summary>
-    private static readonly Dictionary<uint, (string Layout, string Variant)> Laytouty = new()
+    private static readonly Dictionary<uint, (string Layout, string Variant)> Layouty = new()
     {
         [0x0405] = ("cz", ""),
         [0x10405] = ("cz", "qwerty"),
@@ -494,7 +494,7 @@ public static class RescueMediumVerification
         var tail = 34L * sectorBytes;
 
         var chunk = new byte[ChunkBytes];
-        var wanted = new byte[ChunkBytes];
+        var actual = new byte[ChunkBytes];
 
         // Progress is measured against the image and the writes together.
         var verification = new Verification
@@ -508,12 +508,12 @@ public static class RescueMediumVerification
         for (long o = 0; o < imageBytes; o += ChunkBytes)
         {
             var chunkBytes = (int)Math.Min(ChunkBytes, imageBytes - o);
-            // The image is read into chunk and the drive into wanted, so offsets returned below
+            // The image is read into chunk and the drive into actual, so offsets returned below
             // are drive offsets of the first byte that differs.
             image.ReadExact(o, chunk.AsSpan(0, chunkBytes));
-            device.ReadExact(o, wanted.AsSpan(0, chunkBytes));
+            device.ReadExact(o, actual.AsSpan(0, chunkBytes));
 
-            var inconsistentAt = FirstInconsistent(chunk.AsSpan(0, chunkBytes), wanted.AsSpan(0, chunkBytes), o, start, tail);
+            var inconsistentAt = FirstInconsistent(chunk.AsSpan(0, chunkBytes), actual.AsSpan(0, chunkBytes), o, start, tail);
             if (inconsistentAt is not null)
                 return inconsistentAt;
 

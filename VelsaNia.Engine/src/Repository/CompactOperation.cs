@@ -104,7 +104,7 @@ public sealed class CompactOperation
                 survivors.Add((id, location));
         }
 
-        var movedPacks = 0;
+        var movedBlocks = 0;
         var movedBytes = 0L;
         IReadOnlyList<int> createdPacks = Array.Empty<int>();
 
@@ -132,9 +132,8 @@ public sealed class CompactOperation
 
                     survivors.Add((id, writer.Write(stored)));
                     movedBytes += stored.Length;
-                    // This counts moved blocks, not packs, even though it is reported as the
-                    // result's moved count.
-                    movedPacks++;
+                    // This counts moved blocks, reported as the result's BlocksMoved.
+                    movedBlocks++;
                 }
 
                 progress?.Invoke(new CompactProgress(i + 1, units, movedBytes, stopwatch.Elapsed));
@@ -198,7 +197,7 @@ public sealed class CompactOperation
         return new CompactResult(
             deleted,
             punched,
-            movedPacks,
+            movedBlocks,
             deadBlocks,
             spent - createdBytes,
             stopwatch.Elapsed)

@@ -42,6 +42,6 @@ public sealed record CompactResult(
     long BytesFreed,
     TimeSpan Elapsed)
 {
-    // The (offset, genesis) of every hole a failed punch left.
-    public IReadOnlyList<(int Offset, string Genesis)> PunchFailures { get; init; } = Array.Empty<(int, string)>();
+    // The (pack, reason) of every pack whose punch failed.
+    public IReadOnlyList<(int Pack, string Reason)> PunchFailures { get; init; } = Array.Empty<(int, string)>();
 }

@@ -101,10 +101,10 @@ public sealed record RepositoryGlance
         var points = new List<GlanceEntry>();
         // Only backup events become points, whatever their outcome, so failed backups are listed
         // too.
-        foreach (var newest in events)
+        foreach (var evt in events)
         {
-            if (newest.Kind == HistoryEventKind.Backup)
-                points.Add(new GlanceEntry(newest.When, newest.What, newest.Bytes, newest.Outcome));
+            if (evt.Kind == HistoryEventKind.Backup)
+                points.Add(new GlanceEntry(evt.When, evt.What, evt.Bytes, evt.Outcome));
         }
         // The sort is descending by time; events with equal times may come out in any order, since
         // List.Sort is not stable.

@@ -44,12 +44,12 @@ public sealed class VolumeBackupOperation
         {
             return RunCore(volume, timestamp, prepared, progress, bootProgress, cancellationToken);
         }
-        catch (Exception cesta)
+        catch (Exception exception)
         {
             // RunCore checks volume for null only after taking the lock, so a null volume still
             // reaches this handler and is recorded with an empty name. The elapsed time covers
             // everything up to the failure.
-            RepositoryHistory.RecordFailedBackup(_repository.Layout, volume?.DisplayName ?? string.Empty, cesta, watch.Elapsed);
+            RepositoryHistory.RecordFailedBackup(_repository.Layout, volume?.DisplayName ?? string.Empty, exception, watch.Elapsed);
             throw;
         }
     }

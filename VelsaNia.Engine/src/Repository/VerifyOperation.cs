@@ -140,9 +140,9 @@ public sealed class VerifyOperation
         long bytesRead = 0;
         if (deep)
         {
-            var checkedBytes = CheckStoredBlocks(problems, progress, clock, cancellationToken);
-            blocksChecked = checkedBytes.blocks;
-            bytesRead = checkedBytes.bytes;
+            var checkedTotals = CheckStoredBlocks(problems, progress, clock, cancellationToken);
+            blocksChecked = checkedTotals.blocks;
+            bytesRead = checkedTotals.bytes;
         }
 
         clock.Stop();
@@ -197,16 +197,16 @@ public sealed class VerifyOperation
         var referenced = new HashSet<ChunkId>();
         int checkedCount = 0;
 
-        // Only the block list - not Open: for several thousand snapshots, with blocked snapshots carrying
-        // several megabytes of head of data each, a full load would stay in memory completely.
-        foreach (var shipFile in _repository.BlockHoldingSnapshotFiles())
+        // Only the block list - not Open: for several thousand snapshots, with block snapshots carrying
+        // several megabytes of block ids each, a full load would stay in memory completely.
+        foreach (var snapshotFile in _repository.BlockHoldingSnapshotFiles())
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var name = Path.GetFileNameWithoutExtension(shipFile);
+            var name = Path.GetFileNameWithoutExtension(snapshotFile);
             IReadOnlyList<ChunkId> blocks;
             try
             {
-                blocks = _repository.BlocksOf(shipFile);
+                blocks = _repository.BlocksOf(snapshotFile);
             }
             catch (Exception ex) when (ex is InvalidDataException or IOException or JsonException)
             {

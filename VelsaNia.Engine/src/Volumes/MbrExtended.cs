@@ -125,12 +125,12 @@ public static class MbrExtended
         var starts = new long[logical.Count];
         // Odstup EBR před oddílem se převezme z prvního logického oddílu; nevejde-li se, leží EBR
         // v sektoru těsně před oddílem.
-        var rucnikBytes = logical[0].Offset - container.Offset;
+        var odstupBytes = logical[0].Offset - container.Offset;
         // The first EBR always sits in the first sector of the extended partition.
         starts[0] = container.Offset;
         for (var i = 1; i < logical.Count; i++)
         {
-            var start = logical[i].Offset - rucnikBytes;
+            var start = logical[i].Offset - odstupBytes;
             if (start < logical[i - 1].End)
                 start = logical[i].Offset - sectorSize;
             if (start < logical[i - 1].End)

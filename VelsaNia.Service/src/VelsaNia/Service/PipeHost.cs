@@ -334,10 +334,10 @@ internal sealed class PipeHost : BackgroundService
     {
         try
         {
-            var poradi = JsonSerializer.Deserialize<FriendlyError>(
+            var chyba = JsonSerializer.Deserialize<FriendlyError>(
                 zprava, RestoreJobLines.Json);
-            if (poradi is not null)
-                return poradi;
+            if (chyba is not null)
+                return chyba;
         }
         catch (JsonException)
         {
