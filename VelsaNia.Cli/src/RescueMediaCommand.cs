@@ -532,7 +532,7 @@ internal static class RescueMediumTestCommand
                 {
                     Console.WriteLine($"    {state.Step} {state.Detail}");
 
-                    // While Building, Detail is read as a percentage; the build is cancelled at
+                    // While ApplyingImage, Detail is read as a percentage; the build is cancelled at
                     // the first report at or above interruptAt.
                     if (interruptAt.HasValue && state.Step == RescueMediaStep.ApplyingImage && int.TryParse(state.Detail, out var p) && p >= interruptAt.Value)
                     {

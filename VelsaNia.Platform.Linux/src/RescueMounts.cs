@@ -612,7 +612,7 @@ public sealed partial class RescueMounts
             if (!lazy.IsCompleted)
                 zaznam?.Invoke(bod + " odpojeno, jádro ho dorovná na pozadí");
             SmazatPrazdnou(bod);
-            // The list holds the mount points that were released, despite its name; a mount point
+            // The list holds the mount points that were released; a mount point
             // that failed is logged and left out.
             odpojene.Add(bod);
         }

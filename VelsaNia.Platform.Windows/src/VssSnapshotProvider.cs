@@ -234,7 +234,7 @@ public sealed class VssSnapshotProvider : ISnapshotProvider
     }
 
     /// <summary>
-    /// Frees the strings of a shadow copy allocated by the component (VSS_FreeSnapshotProperties).
+    /// Frees the strings of a shadow copy allocated by the component (VssFreeSnapshotProperties).
     /// </summary>
     private static void FreeSnapshotProperties(ref VssSnapshotProp properties)
     {

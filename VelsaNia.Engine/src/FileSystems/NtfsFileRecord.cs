@@ -4,8 +4,8 @@ namespace VelsaNia.Engine.FileSystems;
 
 /// <summary>A read-only view of one MFT record — one "file record".</summary>
 /// <remarks>
-/// Encoding source: `ntfsprogs` — specifically `include/ntfs-3g/layout.h`, the `FILE_record`
-/// struct and the `FILE_RECORD_NEW_BIT` constant.
+/// Encoding source: `ntfsprogs` — specifically `include/ntfs-3g/layout.h`, the `MFT_RECORD`
+/// struct and the `MFT_RECORD_IN_USE` constant.
 ///
 /// An MFT record is a fixed-size block (usually 1024 B) made of a small header, followed by
 /// however many attributes the file has. Each attribute has a type, a name, and — because a

@@ -61,7 +61,7 @@ public sealed record BackupJob
     [JsonPropertyName("repository")] public string Repository { get; init; } = string.Empty;
 
     /// <summary>
-    /// Run times come from this schedule; a Manualni kind never makes the job overdue, because
+    /// Run times come from this schedule; a Manual kind never makes the job overdue, because
     /// Odkdy returns null for it.
     /// </summary>
     [JsonPropertyName("schedule")] public Schedule Schedule { get; init; } = new();

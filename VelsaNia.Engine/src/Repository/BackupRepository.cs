@@ -120,7 +120,7 @@ public sealed class BackupRepository : IDisposable
         IsEncrypted ? new HmacSha256Hasher(Keys.HashKey) : new Sha256Hasher();
 
     /// <summary>
-    /// The recovery key issued when this repository was created, in wordy form.
+    /// The recovery key issued when this repository was created, in grouped form.
     /// Present only on the instance returned by creation. Null otherwise.
     /// </summary>
     public string? IssuedRecoveryKey { get; private init; }
@@ -155,7 +155,7 @@ public sealed class BackupRepository : IDisposable
     /// and keeps the master key and EVERY existing recovery key valid. Never disturbs
     /// the legacy `RecoveryWrappedKey` (unlike <see cref="IssueRecoveryKey"/>, which
     /// rewraps and invalidates).
-    /// Returns the key once (wordy, for printing) and the envelope's
+    /// Returns the key once (grouped, for printing) and the envelope's
     /// id (for revocation).
     /// </summary>
     public (string RecoveryKey, string EnvelopeId) IssueMediumKey(string? label = null)

@@ -86,7 +86,7 @@ public sealed class BlockReader : IDisposable
     /// <summary>
     /// Reads the block and decodes it (checks the checksum, decrypts if needed, decompresses).
     /// <paramref name="destination"/> must be at least the block length
-    /// (<see cref="ChunkId.Length"/>).
+    /// (at most <see cref="RepositoryConfig.BlockSize"/>).
     /// </summary>
     public int Read(ChunkId id, Span<byte> destination)
     {

@@ -4,7 +4,7 @@ using VelsaNia.Engine.Chunking;
 namespace VelsaNia.Engine.Repository;
 
 /// <summary>
-/// Makes <see cref="BackupRepository.Forget"/> give the space back. Packs without live blocks are deleted,
+/// Makes <see cref="PruneOperation"/> give the space back. Packs without live blocks are deleted,
 /// holes are punched for the dead runs of packs whose holes reach the disk's hole unit, and mostly dead packs are rewritten.
 /// </summary>
 public sealed class CompactOperation

@@ -26,22 +26,16 @@ public sealed record RepositoryConfig
     public const string FileName = "config";
 
     /// <summary>
-    /// A modern repository's pack. Sized for the drive it will sit on when the hole can tell
-    /// (64 GiB leaves room to spare). Measured on a real repo, not guessed: the variance
-    /// transfer walk cost 16% of wall time opening and verifying every containing pack, and
-    /// growing the pack from 64 MiB to 640 MiB sped the whole diff phase up 19% — cold-cache
-    /// there is almost nothing but pack opens, so the cost tracks the file count. The upload
-    /// side lost every one of its own timings to exactly that magnitude of noise and cannot be
-    /// trusted at this granularity; the direction still holds because the scan-side effect is
-    /// that large and the two share no confound.
+    /// The pack size of a new repository whose packs directory can punch holes (see
+    /// <see cref="NewPackSize"/>); 64 GiB leaves room to spare. Compaction then frees dead
+    /// blocks inside a pack, and fewer, larger packs mean fewer files to open.
     /// </summary>
     public const long LargePackSize = 64L * 1024 * 1024 * 1024;
 
     /// <summary>
-    /// The modern default when the hole's filesystem cannot be euthanized: 1 MiB under 4 GiB,
-    /// within FAT32's 4 GiB - 1 ceiling. Still far bigger than what launched for the same
-    /// reason — a drag that lands briefly on a non-euthanizable hole is the usual case, and the
-    /// pack cannot be resized later.
+    /// The default when the packs directory cannot punch holes: 1 MiB under 4 GiB, within
+    /// FAT32's 4 GiB - 1 ceiling. Still far bigger than <see cref="LegacyPackSize"/>; a
+    /// repository's pack size is not changed later.
     /// </summary>
     public const long SmallPackSize = 4L * 1024 * 1024 * 1024 - 1024 * 1024;
 
@@ -58,22 +52,15 @@ public sealed record RepositoryConfig
     public const long LegacyPackSize = 64L * 1024 * 1024;
 
     /// <summary>
-    /// The readable's size (<see cref="Mount.HoleUnit"/>), chosen once at creation. The
-    /// hole's filesystem is what decides it — the real limit, not the drive's size: 64 GiB on
-    /// exFAT, 4 GiB under FAT32's 4 GiB - 1 ceiling, and <c>null</c> when the hole cannot be
-    /// euthanized at all.
+    /// The pack size of a new repository, chosen once at creation from the hole unit that
+    /// <see cref="PackHoles.Probe"/> measured in its packs directory: <see cref="LargePackSize"/>
+    /// when holes can be punched there, otherwise <see cref="SmallPackSize"/>.
     ///
-    /// The fallback is the small number rather than the large one, and that is deliberate. The
-    /// more ordinary case is one note that does not last — a drag that lands briefly on a
-    /// non-euthanizable volume, the seat that creates it, or a restore of this repository
-    /// somewhere its size gets measured. For a hole that does stay, this under-sizes it
-    /// recoverably too: <see cref="VelsaNia.Engine.Backup.Pipelined"/>'s <c>Coerce</c> grows a pack
-    /// the hole's filesystem turns out to impose — on the first file that does not fit, so
-    /// only a repository that actually grows carries the larger packs.
+    /// The fallback is the small number rather than the large one, and that is deliberate: a
+    /// unit that could not be measured (<c>null</c>) or a file system that gives nothing back
+    /// (0) gets packs within FAT32's 4 GiB - 1 ceiling.
     ///
-    /// Deliberately a free function rather than something the finding logic below calls out
-    /// to: whether the immutable marker survived is the caller's question, and that answer
-    /// already sits in <see cref="Mount.HoleUnit"/>. Keeping the decision where its inputs
+    /// Deliberately a free function of the measured unit: keeping the decision where its inputs
     /// live keeps it testable without a repository or a filesystem in the room.
     /// </summary>
     public static long NewPackSize(long? holeUnit)
@@ -102,40 +89,11 @@ public sealed record RepositoryConfig
     [JsonPropertyName("blockSize")] public int BlockSize { get; init; } = 1 * 1024 * 1024;
 
     /// <summary>
-    /// The maximum size of one pack — and therefore of one <em>readable</em>, since
-    /// <see cref="VelsaNia.Engine.Backup.Pipelined"/> finalizes a pack exactly when writing the next
-    /// entry would take it past this.
+    /// The maximum size of one pack: <see cref="PackWriter"/> starts a new pack when the next
+    /// block would take the current one past this; a larger block still gets a pack of its own.
     ///
-    /// This is a <em>schedule parameter</em>, not a format property: packs are ordinary zip
-    /// archives, <c>PackReader</c> finds entries by what the pack SAYS rather than what the
-    /// repository says, and retention and the sweep reason about entries and blocks. Nothing
-    /// on the engine's side of the tree needs to know this number, which is what lets the app
-    /// change it freely without a repository's packs becoming unreadable or its history
-    /// re-cutting.
-    ///
-    /// Why that is a real freedom and not an assumption: the sweep does not delete a pack — it
-    /// rewrites it without the dead blocks (<see cref="VelsaNia.Engine.Retention.Sweep.Prepare"/>).
-    /// The entry is the unit of reading, writing and deleting; the pack is only the unit of how
-    /// many files the hole ends up holding. A repository's packs may therefore be different
-    /// sizes, and a repository's packs may be a different size from its holes'.
-    ///
-    /// Why it is worth changing rather than left at 64 MiB everywhere: the number of
-    /// simultaneously open archives is bounded by <em>repo size / pack size</em>, and
-    /// <c>ZipFile</c> holds its whole central directory — one entry per <em>file</em>, not per
-    /// pack. Measured on a real repository at 100% cache, the verify-variance transfer phase —
-    /// a full open-and-enumerate of every containing pack — was 16% of total wall time swapping
-    /// 640 MiB packs, and growing the pack to 10x sped the whole diff phase up 19% (a change
-    /// confined to how packs are filled). First-open was the dominant cost and it scales with
-    /// the NUMBER of packs, which is the real lever.
-    ///
-    /// It is also what makes the format AGREE with the hole. A repository asking to make ~566
-    /// packs for what <em>fits in one hole</em> is not efficient, it is incoherent. So the
-    /// pack is sized to the drive the repository will sit on, because the repository is made
-    /// by choosing a drive — no new input. 64 GiB is exFAT's documented limit and leaves room
-    /// to spare. FAT32's ceiling is 4 GB - 1 byte, which is why the LAUNCH default below is
-    /// small: that is the case the readable actually shipped with, a restore somewhere
-    /// unknown, or one drag that lands briefly — and the ordinary case is a repository that
-    /// stays, which grows to whatever its hole can hold.
+    /// This is a <em>write parameter</em>, not a format property: blocks are found through the
+    /// index, never through the pack size, so a repository's packs may be different sizes.
     ///
     /// A repository WITHOUT the key keeps reading as the legacy default, which is why this is
     /// an optional key rather than a format bump: <see cref="PackSizeOrDefault"/> is what a

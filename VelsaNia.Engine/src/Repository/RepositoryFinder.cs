@@ -10,13 +10,10 @@ namespace VelsaNia.Engine.Repository;
 /// updated in place, which means it can be mounted, moved, and lost, and the app has to be
 /// able to find it again without being told where it is.
 ///
-/// It is a scan rather than a registry, deliberately: a registry is the namespace stored
-/// separately, which is the "two stores in sync" decision the architecture rejects (the
-/// chat card is already the user-visible registry of a sync's own files). Walking a
-/// directory and reading each <c>config</c> finds what is really there, and a remount is
-/// simply found rather than missing because the registry never heard about it. The existing
-/// <c>Sweep</c>/<c>Repartition</c> live-inventory fallbacks are the precedent for preferring
-/// "what is there" over a second copy that can disagree.
+/// It is a scan rather than a registry, deliberately: a registry would be a second copy that
+/// can disagree with what is there. Walking a directory and reading each <c>config</c> finds
+/// what is really there, and a remount is simply found rather than missing because the
+/// registry never heard about it.
 /// </summary>
 public static class RepositoryFinder
 {
@@ -32,30 +29,15 @@ public static class RepositoryFinder
     /// Searches <paramref name="roots"/> for repositories, newest <c>created</c> first.
     ///
     /// <paramref name="remembered"/> exists because a repository is not always reachable from any
-    /// root the app scans. The automatic drive — the headline drive the app sizes for itself —
-    /// opens NO file, declares its own filesystem and reads its own capacity (see
-    /// <see cref="VelsaNia.ServiceAdapters.UsbDevice"/>), which is the whole point of it: a drive the
-    /// user plugged in without being asked to. The cost is that its repository never appears in
-    /// the chat even though it was added "through" this app, and that the repository is then
-    /// reachable only through a flow that REMEMBERED where it was drawn.
-    ///
-    /// That memory is a single volume label, scoped below the drive the hole shares, and the
-    /// reformat a creation performs is what ties the drive to it: a volume may hold one
-    /// repository, a repository may hold other archives inside it, but a volume is never shared
-    /// by TWO repositories — so within a drive a remembered label is an answer, not a hint. It
-    /// is also the one thing an Android folder pick (an SAF document URI, layer 0023) can be
-    /// matched against, which a full remembered PATH cannot: that path begins "/storage/...",
-    /// which is not even ancestry-equal to <c>primary%3Aothm</c>. The label is the identity;
-    /// the path is a speed-up.
+    /// root the app scans: it is the relative path where one was found before.
     ///
     /// A relative memory is anchored AT each root (its segments appended to the root wholesale)
-    /// rather than tried independently, which is what makes the drive tie unbreakable: a store
-    /// under ANOTHER host drive's root keeps that drive's own trail past the shared root, so
-    /// anchoring it here yields a path that is not a repository → a clean miss, never that
-    /// drive's bytes found under this drive's name.
+    /// rather than tried independently: a store under ANOTHER drive's root keeps that drive's
+    /// own trail past the shared root, so anchoring it here yields a path that is not a
+    /// repository → a clean miss, never that drive's bytes found under this drive's name.
     ///
-    /// Walking still runs after a remembered hit, because several capacities can live under the
-    /// hole's one directory and a hint that named the wrong one would otherwise hide the rest.
+    /// Walking still runs after a remembered hit, because several repositories can live under
+    /// one root and a hint that named one of them would otherwise hide the rest.
     /// </summary>
     public static IReadOnlyList<Found> Search(
         IEnumerable<string> roots, int depth = DefaultDepth, string? remembered = null,
@@ -113,10 +95,9 @@ public static class RepositoryFinder
         if (depth <= 0)
             return;
 
-        // A directory that will not be listed is skipped, not fatal: a hole has a System
+        // A directory that will not be listed is skipped, not fatal: a drive has a System
         // Volume Information folder the process may not be allowed into, and failing the whole
-        // dialog because of it would make a usable user interface quietly inconsistent with
-        // itself (the same rule LocalSource and Forager already follow for unreadable files).
+        // search because of it would hide every repository that can be reached.
         string[] folders;
         // Errors while reading each child's config are handled in TryRead; this catch covers only
         // the directory listing. Cancellation still throws past it.
@@ -135,9 +116,8 @@ public static class RepositoryFinder
     /// root, or <c>null</c> for one that is empty or not relative. A store under another host
     /// drive's root KEEPS that drive's segment ("Samsung_SSD_T7/VelsaNia/backup") — anchoring it here
     /// yields a path that is not a repository → a clean miss, never that drive's bytes found
-    /// under this drive's name, which is what lets the scope widen to the whole memory without
-    /// breaking the one-repository-per-drive tie. "." and ".." are refused for the same reason
-    /// <see cref="VolumeReadable"/> refuses them.
+    /// under this drive's name. "." and ".." are refused, so the path cannot climb out of the
+    /// root.
     /// </summary>
     static string[]? Segmenty(string? remembered)
     {
@@ -157,10 +137,9 @@ public static class RepositoryFinder
     /// <summary>
     /// <paramref name="folder"/> as a repository header, or <c>null</c> when it is not one.
     ///
-    /// Only the two LAYOUT files decide this — every other host reads one, and they are tiny.
-    /// Made recursive for the SIZE, below: measuring afterwards costs one directory read per
-    /// pack, and measuring during the walk would have cost that for every folder looked at,
-    /// repository or not (which was every folder, see <see cref="LooksLikeRepository"/>).
+    /// Only the <c>config</c> file decides this (see <see cref="RepositoryLayout.LooksLikeRepository"/>),
+    /// and it is tiny. The SIZE is measured afterwards, only for a repository: measuring during
+    /// the walk would have read every folder looked at recursively, repository or not.
     /// </summary>
     public static Found? TryRead(string folder)
     {
@@ -180,11 +159,11 @@ public static class RepositoryFinder
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
                                     or InvalidDataException or System.Text.Json.JsonException)
         {
-            // A memory that has gone bad is reported as absent rather than thrown, so the
-            // refresh around it still completes and still shows every repository it CAN
+            // A config that has gone bad is reported as absent rather than thrown, so the
+            // search around it still completes and still shows every repository it CAN
             // still reach. Crashing here would turn one unreadable store into the app
             // claiming there is no repository at all — which reads as the user's data
-            // having gone, the exact failure list-can-lose-repositories already documents.
+            // having gone.
             return null;
         }
     }
@@ -193,15 +172,9 @@ public static class RepositoryFinder
     /// <summary>
     /// How much a repository actually holds, in bytes — -1 when it cannot be counted.
     ///
-    /// A COUNTED sum and an estimate are not the same thing, and only one of these is a
-    /// number anyone says. Counting reads every file's length, which on a slow mount is real
-    /// time — but none of the remount dialog's choices are costed in bytes. One choice
-    /// ("Use as given") is a single read away, any ordinary choice needs no size, and
-    /// estimating this from the preset-sized pack's layout would be an ESTIMATE — which is
-    /// what its sender calls the number. Nothing restored changes anyone's drive; a working
-    /// keep-going pass that transferred nothing does (<c>BackupOperation</c>'s
-    /// FinalCarrierMustBeSmaller), so a wrong answer here would premise destructive work on a
-    /// guess. Honest and late beats cheap and wrong.
+    /// A COUNTED sum, not an estimate from the pack size: counting reads every file's length,
+    /// which on a slow mount is real time, but an estimate can be wrong. Honest and late beats
+    /// cheap and wrong.
     /// </summary>
     static long MeasureSize(string folder)
     {
@@ -226,9 +199,7 @@ public static class RepositoryFinder
 /// One line of "what has this backup put away", newest first.
 ///
 /// A record rather than a message string so a consumer can filter a repository's whole history
-/// DOWN to the one item it is attached to (one hole, one drive) and re-render it in another
-/// locale without re-reading the repository. The formatting lives in <c>Handler</c> on purpose:
-/// it is the only place that owns these strings (<see cref="Strings"/> is internal to the
-/// engine, so a consumer could not even reach them).
+/// DOWN to the one item it is attached to (one volume, one drive) and render it in its own
+/// locale without re-reading the repository.
 /// </summary>
 public sealed record GlanceEntry(DateTimeOffset When, string What, long Bytes, HistoryOutcome Outcome);

@@ -34,7 +34,7 @@ public sealed class RestoreOperation(BackupRepository repository)
     private readonly BackupRepository _repository = repository
         ?? throw new ArgumentNullException(nameof(repository));
 
-    /// <summary>Obnoví obraz bez figurace; poškozený blok ji skončí chybou.</summary>
+    /// <summary>Obnoví obraz bez <see cref="DamagePolicy"/>; poškozený blok ji skončí chybou.</summary>
     public RestoreResult Run(
         SnapshotManifest manifest,
         FileSystems.IRandomAccessWriter writer,
@@ -42,7 +42,7 @@ public sealed class RestoreOperation(BackupRepository repository)
         CancellationToken cancellationToken = default) =>
         Run(manifest, writer, damage: null, progress, cancellationToken);
 
-    /// <summary>Obnoví obraz a poškozené bloky řeší uloženou figurací.</summary>
+    /// <summary>Obnoví obraz a poškozené bloky řeší podle <see cref="DamagePolicy"/>.</summary>
     public RestoreResult Run(
         SnapshotManifest manifest,
         FileSystems.IRandomAccessWriter writer,
@@ -194,7 +194,7 @@ public sealed class RestoreOperation(BackupRepository repository)
         int length,
         int blockSize)
     {
-        // Bez figurace skončí obnova prvním poškozeným blokem; s ní se poškozené bloky
+        // Bez DamagePolicy skončí obnova prvním poškozeným blokem; s ní se poškozené bloky
         // vynulují a jejich rozsahy se zaznamenají.
         var first = damaged.OrderBy(p => p.Key).First();
         // The policy is asked once per batch, using only the lowest-index damage; declining

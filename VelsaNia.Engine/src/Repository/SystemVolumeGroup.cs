@@ -60,8 +60,8 @@ public static class SystemVolumeGroup
     }
 
     /// <summary>
-    /// Header of the volume snapshot inside a system-volume group (by the VolumeOnDisk id in
-    /// disk.Json), or null for a non-system group or an unknown id.
+    /// Header of the volume snapshot inside a system-volume group (the part on the layout's
+    /// SourcePartition), or null for a non-system group or an unknown id.
     /// </summary>
     public static SnapshotHeader VolumeOf(DiskSnapshot group, IReadOnlyList<SnapshotHeader> snapshots)
     {

@@ -15,7 +15,7 @@ using Path = System.IO.Path;
 namespace VelsaNia.Engine.Repository;
 
 /// <summary>
-/// Result of an integrity test. Problems are collected, not thrown - a shelf in which one pack is rotten,
+/// Result of an integrity test. Problems are collected, not thrown - a repository in which one pack is rotten,
 /// but everything else can be used, has to stay readable; therefore the verification continues with the next
 /// file after every finding. Whether a repository is acceptable is decided by <see cref="ProblemsFound"/>.
 /// </summary>
@@ -33,17 +33,15 @@ public sealed record VerifyResult(
     public bool IsHealthy => ProblemsFound == 0;
 
     /// <summary>
-    /// How many snapshots are valid as a listing but have holes - read on a machine that did not know the full
-    /// index yet (see <see cref="SelectableSnapshotExtensions.HasUnreadableHoles"/>). Such snapshots are
-    /// expected during an interrupted blocked backup; only data a backup read at that time is missing.
+    /// How many snapshots are valid as a listing but have holes - ranges of the source that could not be read
+    /// and were stored as zeros (see <see cref="SnapshotHeader.Unreadable"/>). Only those ranges are missing.
     /// </summary>
     public int SnapshotsWithHoles { get; init; }
 
     /// <summary>
-    /// Payload bytes that the snapshots with holes could not store - the sum of
-    /// <see cref="SnapshotHeader.UnreadableBytes"/>. A gap pattern of data, not of byte size: a fallback writer
-    /// still fills the gap with empty chunks on disk (see <see cref="StorableChunk.RecordEmpty"/>), so 0 bytes
-    /// here may hide a real gap - <see cref="SnapshotsWithHoles"/> gives the count of those snapshots.
+    /// Source bytes that the snapshots with holes could not read - the sum of
+    /// <see cref="SnapshotHeader.UnreadableBytes"/>; <see cref="SnapshotsWithHoles"/> gives the count of those
+    /// snapshots.
     /// </summary>
     public long UnreadableBytes { get; init; }
 
@@ -85,9 +83,9 @@ public readonly record struct VerifyProgress(long BytesRead, long BytesTotal, lo
 /// <summary>
 /// Integrity test of a repository (after the fact as read-only maintenance, no write lock): version, index copy,
 /// reachable block files, and optionally every stored block - decompressed and compared against its fingerprint.
-/// Not all snapshots are opened: blocked snapshots with many blocks load several megabytes of head of data,
+/// Not all snapshots are held in memory: block snapshots with many blocks load several megabytes of block ids,
 /// therefore each is only traversed for its block list (see <see cref="BackupRepository.BlocksOf"/>) - disk
-/// snapshots have no block list, their data stays in <see cref="BackupRepository.DecodeDiskHead"/> per snapshot.
+/// snapshots have no block list, only their head is decoded (<see cref="BackupRepository.DecodeDiskHead"/>).
 /// A deep test is recorded in the repository history.
 /// </summary>
 public sealed class VerifyOperation
@@ -106,10 +104,9 @@ public sealed class VerifyOperation
     }
 
     /// <summary>
-    /// Runs the test. Except for recording the result, it only reads data, although the read lock is held as
-    /// maintenance - a backup on another computer changes the data while it runs, which is exactly why a
-    /// repository has both snapshot kinds. A shared read lock still keeps out everything that writes (prune,
-    /// passwd, reinit), so the test never works against missing block files.
+    /// Runs the test. Except for recording the result, it only reads data. The shared read lock lets a backup
+    /// add data while it runs, but keeps out everything that deletes (prune, compact), so the test never works
+    /// against missing block files.
     /// </summary>
     /// <param name="deep">Whether to check the blocks themselves, not just their existence - the expensive part.</param>
     public VerifyResult Run(bool deep = true, Action<VerifyProgress>? progress = null,
@@ -125,7 +122,7 @@ public sealed class VerifyOperation
         CheckIndexCopy(problems);
         var (snapshotsChecked, blocksReferenced) = CheckSnapshots(problems, cancellationToken);
 
-        // A snapshot with holes reads fine, but data a backup read at the time of a lost index block is missing
+        // A snapshot with holes reads fine, but the source ranges that could not be read are missing
         // from it - surfaced as its own count instead of silently passing as empty areas.
         int snapshotsWithHoles = 0;
         long unreadableBytes = 0;
@@ -254,7 +251,7 @@ public sealed class VerifyOperation
     private (long blocks, long bytes) CheckStoredBlocks(ProblemLog problems, Action<VerifyProgress>? progress,
         Stopwatch clock, CancellationToken cancellationToken)
     {
-        // Of whether it lives in its own block file or in a stash - see BackupRepository.Blocks.
+        // Every indexed block, whichever pack holds it - see BackupRepository.Blocks.
         var blocks = _repository.Blocks.ToArray();
         // Ordering by pack number and then offset makes the fetches in CheckBatch walk each pack
         // front to back instead of seeking back and forth.
@@ -314,7 +311,7 @@ public sealed class VerifyOperation
     }
 
     /// <summary>
-    /// Reads a batch sequentially (pack number and offset - reel print instead of seeks), then decompresses,
+    /// Reads a batch sequentially (pack number and offset - front to back instead of seeks), then decompresses,
     /// decrypts and hashes in parallel: decompression costs clearly more CPU than reading, and encryption too.
     /// </summary>
     private (long blocks, long bytes) CheckBatch(BlockReader reader, IContentHasher hasher,

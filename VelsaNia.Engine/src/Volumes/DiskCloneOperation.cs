@@ -54,7 +54,7 @@ public sealed class DiskCloneOperation
 
 	private readonly IPlatform _platform;
 
-	/// <summary>The transfer unit: a multiple of <see cref="Volume.SectorSize"/> - 33 554 432.</summary>
+	/// <summary>The transfer unit: a multiple of the sector size - 33 554 432.</summary>
 	private readonly int _davka;
 
 	/// <summary>Up to this partition length every chunk is hashed - 1 073 741 824.</summary>
