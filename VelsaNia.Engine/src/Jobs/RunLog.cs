@@ -13,7 +13,7 @@ public static class RunLog {
 
    private static readonly JsonSerializerOptions Options = new() {
       WriteIndented = false,
-      Converters = { new JsonStringEnumConverter() }, // RunState / RunStage as names, not ordinals.
+      Converters = { new JsonStringEnumConverter() }, // RunOutcome as names, not ordinals.
    };
 
    /// <summary>The log path beside <see cref="JobStore.DefaultPath"/>.</summary>

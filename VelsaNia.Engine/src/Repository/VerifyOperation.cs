@@ -56,7 +56,7 @@ public sealed record VerifyResult(
 }
 
 /// <summary><b>Snapshot:</b> progress of the integrity test, suitable for loading bars and percentages.</summary>
-/// <param name="BytesRead">Decompressed block content checked so far - the denominator of <see cref="Percent"/>.</param>
+/// <param name="BytesRead">Stored (fetched) block bytes checked so far - the numerator of <see cref="Percent"/>.</param>
 /// <param name="BytesTotal">All bytes to be checked; 0 while the snapshots are still collected.</param>
 /// <param name="BlocksChecked">Blocks checked so far.</param>
 /// <param name="Problems">Problems found so far.</param>
