@@ -67,15 +67,8 @@ internal sealed class VolumeLocks : IDisposable
         var key = volume.Id.TrimEnd('\\');
 
         // A volume already locked by another instance is only counted; a second handle would be refused.
-        lock (Sync)
-        {
-            if (Drzene.TryGetValue(key, out var pouzito) && pouzito > 0)
-            {
-                Drzene[key] = pouzito + 1;
-                _zapocteno.Add(key);
-                return;
-            }
-        }
+        if (Pripojit(key))
+            return;
 
         // The deadline is set once, so the limit bounds the whole wait and not each try.
         var limitVyprsi = DateTime.UtcNow + limit;
@@ -103,15 +96,8 @@ internal sealed class VolumeLocks : IDisposable
                 return;
 
             // Another instance may have taken the lock meanwhile; then it is only counted.
-            lock (Sync)
-            {
-                if (Drzene.TryGetValue(key, out var drzeno) && drzeno > 0)
-                {
-                    Drzene[key] = drzeno + 1;
-                    _zapocteno.Add(key);
-                    return;
-                }
-            }
+            if (Pripojit(key))
+                return;
 
             // The deadline is checked only after a failed try, so even a zero limit gets one try.
             if (DateTime.UtcNow >= limitVyprsi)
@@ -127,6 +113,21 @@ internal sealed class VolumeLocks : IDisposable
             }
 
             Thread.Sleep(pauza);
+        }
+    }
+
+    /// <summary>
+    /// Counts this instance in a lock another instance already holds; false when nobody holds one.
+    /// </summary>
+    private bool Pripojit(string key)
+    {
+        lock (Sync)
+        {
+            if (!Drzene.TryGetValue(key, out var pouzito) || pouzito <= 0)
+                return false;
+            Drzene[key] = pouzito + 1;
+            _zapocteno.Add(key);
+            return true;
         }
     }
 
