@@ -416,15 +416,21 @@ internal static class RunDueCommand
         catch (Exception ex)
         {
             // A failure before the backup started leaves the repository untouched, so the job stays due.
-            FriendlyError failure = ErrorLog.Describe("plán " + job.Name, ex, new ErrorContext
-            {
-                Storage = job.Repository,
-                Source = job.WhatText,
-                StoragePaths = new[] { job.Repository },
-            });
-            Console.Error.WriteLine("    ✗ " + failure.Text);
-            return (70, failure.Text, false, null);
+            return (70, Failure(job, ex), false, null);
         }
+    }
+
+    /// <summary>Logs the job's failure, prints its friendly text and returns that text.</summary>
+    private static string Failure(BackupJob job, Exception ex)
+    {
+        FriendlyError failure = ErrorLog.Describe("plán " + job.Name, ex, new ErrorContext
+        {
+            Storage = job.Repository,
+            Source = job.WhatText,
+            StoragePaths = new[] { job.Repository },
+        });
+        Console.Error.WriteLine("    ✗ " + failure.Text);
+        return failure.Text;
     }
 
     private static (int ExitCode, string? FailureText, bool Reached, IReadOnlySet<string>? Known) RunOne(BackupJob job)
@@ -519,14 +525,7 @@ internal static class RunDueCommand
         }
         catch (Exception ex)
         {
-            FriendlyError failure = ErrorLog.Describe("plán " + job.Name, ex, new ErrorContext
-            {
-                Storage = job.Repository,
-                Source = job.WhatText,
-                StoragePaths = new[] { job.Repository },
-            });
-            Console.Error.WriteLine("    ✗ " + failure.Text);
-            return (70, failure.Text, true, known);
+            return (70, Failure(job, ex), true, known);
         }
     }
 
