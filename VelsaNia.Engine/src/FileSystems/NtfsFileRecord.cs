@@ -61,7 +61,7 @@ public sealed class NtfsFileRecord
         }
 
         var data = record.ToArray();
-        if (!ApplyFixups(data, bytesPerSector))
+        if (!ApplyFixups(data))
         {
             return false;
         }
@@ -92,13 +92,13 @@ public sealed class NtfsFileRecord
     /// Undoes the Update Sequence Array protection.
     ///
     /// A fixup exists to detect a torn write: NTFS overwrites the last two bytes of every
-    /// sector of a record with a shared signature, and keeps the real bytes in the fixup
+    /// 512-byte stride of a record with a shared signature, and keeps the real bytes in the fixup
     /// array. Reading a record therefore means putting those bytes back, and — being
     /// read-only — checking that each signature still matches. A mismatch means the record was
     /// interrupted mid-write; it is reported rather than returned with a whole sector of
     /// garbage inside it.
     /// </summary>
-    private static bool ApplyFixups(byte[] data, int bytesPerSector)
+    private static bool ApplyFixups(byte[] data)
     {
         var offset = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(4));
         var count = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(6));
