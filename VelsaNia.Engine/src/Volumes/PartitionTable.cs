@@ -21,7 +21,7 @@ public sealed record PartitionTable(PartitionStyle Style, string DiskId, int Byt
 	/// GPT additionally reserves the backup entries and header after the last partition; with no
 	/// sector size known the tail is not counted.
 	/// </summary>
-	public long RequiredBytes => Style != PartitionStyle.Gpt || BytesPerSector <= 0 ? EndOfLastPartition : EndOfLastPartition + ((long) (PartitionTableImage.GptEntryCount * PartitionTableImage.GptEntrySize + BytesPerSector - 1) / BytesPerSector + 1) * BytesPerSector;
+	public long RequiredBytes => Style != PartitionStyle.Gpt || BytesPerSector <= 0 ? EndOfLastPartition : EndOfLastPartition + (PartitionTableImage.GptEntrySectors(BytesPerSector) + 1L) * BytesPerSector;
 
 	public static PartitionTable FromDisk(DiskInfo disk)
 	{
@@ -118,12 +118,15 @@ public static class PartitionTableImage
 		return new(head, tail, tailOffset, [.. chain]);
 	}
 
+	/// <summary>Sectors the entry array takes, rounded up; the tail is these plus the backup header.</summary>
+	internal static int GptEntrySectors(int sector) => (GptEntryCount * GptEntrySize + sector - 1) / sector;
+
 	static Layout BuildGpt(PartitionTable table, long diskSizeBytes, int sector)
 	{
 		var diskSectors = diskSizeBytes / sector;
 		// Sectors the 16 KiB entry array occupies, rounded up: 128 × 128 = 16384 B gives 32
 		// sectors at 512 B and 4 sectors at 4096 B.
-		var entryLbaSpan = (PartitionTableImage.GptEntryCount * PartitionTableImage.GptEntrySize + sector - 1) / sector;
+		var entryLbaSpan = GptEntrySectors(sector);
 		// The usable area starts after the protective MBR, the header and the entry array; at 512
 		// B per sector that is LBA 34.
 		var firstUsable = 2L + entryLbaSpan;
