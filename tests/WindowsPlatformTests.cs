@@ -98,6 +98,37 @@ public sealed class WindowsPlatformTests
     }
 
     [Fact]
+    public void AVolumeStaysLockedUntilTheLastInstanceThatJoinedItsLockIsDisposed()
+    {
+        var volume = new VolumeInfo(@"\\?\Volume{" + Guid.NewGuid() + @"}\", [], "data", "NTFS", VolumeKind.Fixed, MiB, 0, 4096, false, false, [], VolumeExclusionReason.None);
+        var device = new OneHandleDevice();
+
+        var owner = new VolumeLocks([volume], device, TimeSpan.Zero, TimeSpan.Zero);
+        using var joined = new VolumeLocks([volume], device, TimeSpan.Zero, TimeSpan.Zero);
+        owner.Dispose();
+
+        Assert.True(device.Locked);
+        joined.Dispose();
+        Assert.False(device.Locked);
+    }
+
+    /// <summary>A volume that, like a real one, takes one exclusive lock at a time.</summary>
+    private sealed class OneHandleDevice : IZamykaniSvazku, IDisposable
+    {
+        public bool Locked { get; private set; }
+
+        public (IDisposable? Zamek, bool Zkusim) Zkusit(string volumeId)
+        {
+            if (Locked)
+                return (null, true);
+            Locked = true;
+            return (this, true);
+        }
+
+        public void Dispose() => Locked = false;
+    }
+
+    [Fact]
     public void ScreenshotBecomesABottomUpBitmap()
     {
         // Two rows of one pixel each: red above blue.

@@ -19,15 +19,19 @@ internal sealed class VolumeLocks : IDisposable
     public VolumeLocks(IReadOnlyList<VolumeInfo> volumes)
         : this(volumes, new ZamykaniWindows(), VychoziLimit, TimeSpan.FromMilliseconds(500)) { }
 
-    // How many instances use each locked volume; the instance that took the lock also releases it.
+    // How many instances use each locked volume; the last of them releases the lock.
     private static readonly Dictionary<string, int> Drzene = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
-    /// Guards Drzene, which every instance in the process shares.
+    /// The lock handle of each volume in Drzene, whichever instance opened it.
+    /// </summary>
+    private static readonly Dictionary<string, IDisposable> Handles = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// Guards Drzene and Handles, which every instance in the process shares.
     /// </summary>
     private static readonly object Sync = new();
 
     /// <summary>
-    /// The handles this instance opened itself.
+    /// The handles this instance releases, as the last user of their volumes.
     /// </summary>
     private readonly List<IDisposable> _zamky = [];
     /// <summary>
@@ -35,10 +39,6 @@ internal sealed class VolumeLocks : IDisposable
     /// joined a lock.
     /// </summary>
     private readonly List<string> _zapocteno = [];
-    /// <summary>
-    /// The keys whose lock this instance took; on Dispose they drop their entry in Drzene outright.
-    /// </summary>
-    private readonly HashSet<string> _vlastni = new(StringComparer.OrdinalIgnoreCase);
 
     internal VolumeLocks(IReadOnlyList<VolumeInfo> volumes, IZamykaniSvazku zamykani, TimeSpan limit, TimeSpan pauza)
     {
@@ -79,11 +79,11 @@ internal sealed class VolumeLocks : IDisposable
 
             if (zamek is not null)
             {
-                _zamky.Add(zamek);
-                _vlastni.Add(key);
-
                 lock (Sync)
+                {
                     Drzene[key] = Drzene.GetValueOrDefault(key) + 1;
+                    Handles[key] = zamek;
+                }
 
                 _zapocteno.Add(key);
                 return;
@@ -133,18 +133,17 @@ internal sealed class VolumeLocks : IDisposable
 
     public void Dispose()
     {
-        // An entry is removed when this instance owns the lock or when it is the last user;
-        // otherwise its count goes down by one.
+        // An entry is removed, and its handle taken for release, when this instance is the last
+        // user; otherwise its count goes down by one.
         lock (Sync)
             foreach (var key in _zapocteno)
-                if (!_vlastni.Contains(key) && Drzene.TryGetValue(key, out var pouzito) && pouzito > 1)
+                if (Drzene.TryGetValue(key, out var pouzito) && pouzito > 1)
                     Drzene[key] = pouzito - 1;
-                else
-                    Drzene.Remove(key);
+                else if (Drzene.Remove(key) && Handles.Remove(key, out var zamek))
+                    _zamky.Add(zamek);
 
         // A second Dispose finds empty lists and changes nothing.
         _zapocteno.Clear();
-        _vlastni.Clear();
 
         // Unlocking and closing the handle releases the volume.
         foreach (var zamek in _zamky)
