@@ -339,6 +339,14 @@ public sealed class CliRepositoryTests : IDisposable
 
         Assert.Equal(77, code);
         Assert.Contains(mount, output);
+
+        // A repository under the volume's mount point lies on that disk.
+        var moved = Path.Combine(mount, "repo");
+        Directory.Move(repository, moved);
+        (code, output) = Velsania("partition", moved, "latest", "0", "--force", "--allow-fixed-disk");
+
+        Assert.Equal(77, code);
+        Assert.Contains(Strings.CliRestoreRefuseRepository("Disk 0"), output);
     }
 
     [Fact]

@@ -1272,20 +1272,21 @@ internal static class RepositoryCommands
     }
 
     /// <summary>
-    /// True when <paramref name="path"/> lives on the given volume, by
-    /// comparing the path's root against the volume's mount points.
+    /// True when <paramref name="path"/> lives on the given volume, or is reached through it:
+    /// when one of the volume's mount points is a folder that holds the path.
     /// </summary>
     private static bool IsOnVolume(string path, VolumeInfo volume)
     {
-        // Only the root is compared, so a repository under a folder mount point inside another
-        // volume matches that outer volume.
-        var root = Path.GetPathRoot(Path.GetFullPath(path));
-        if (string.IsNullOrEmpty(root))
-            return false;
+        // Every mount point is compared, so a repository under a folder mount point matches that
+        // volume, and the outer volume the mount point folder lies on too.
+        var full = Path.GetFullPath(path);
+        if (!Path.EndsInDirectorySeparator(full))
+            full += Path.DirectorySeparatorChar;
 
         foreach (var mount in volume.MountPoints)
         {
-            if (string.Equals(Path.TrimEndingDirectorySeparator(mount), Path.TrimEndingDirectorySeparator(root), StringComparison.OrdinalIgnoreCase))
+            var folder = Path.EndsInDirectorySeparator(mount) ? mount : mount + Path.DirectorySeparatorChar;
+            if (full.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
                 return true;
         }
 
